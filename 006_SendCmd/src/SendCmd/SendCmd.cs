@@ -1,0 +1,527 @@
+using ConfigLib;
+using SynetorIpcLib;
+using System;
+using System.Collections.Generic;
+using System.Threading;
+
+namespace SendCmd
+{
+    /// <summary>
+    /// Static command handlers used by the command-line tool; each opens its own connection to the
+    /// local client on port 6005 and returns the client's numeric result.
+    /// </summary>
+    class SendCmd
+    {
+        /// <summary>
+        /// Covers every level below NumLevels, so the range check in SendLogLevel guarantees the
+        /// lookup finds a key. A new LogLevel member needs an entry here or the lookup throws
+        /// KeyNotFoundException.
+        /// </summary>
+        private static readonly Dictionary<LogLevel, SynetorIpc.IpcMessage> LogLevelToIpcMessageDict = new Dictionary<LogLevel, SynetorIpc.IpcMessage>
+        {
+            { LogLevel.NoLogs, SynetorIpc.IpcMessage.od_clientServerLog_NoLogs },
+            { LogLevel.Error, SynetorIpc.IpcMessage.od_clientServerLog_Error },
+            { LogLevel.Warning, SynetorIpc.IpcMessage.od_clientServerLog_Warning },
+            { LogLevel.Info, SynetorIpc.IpcMessage.od_clientServerLog_Info },
+            { LogLevel.Verbose, SynetorIpc.IpcMessage.od_clientServerLog_Verbose },
+            { LogLevel.Debug, SynetorIpc.IpcMessage.od_clientServerLog_Debug },
+            { LogLevel.Testing1, SynetorIpc.IpcMessage.od_clientServerLog_Testing1 }
+        };
+
+        static private TestingConfig testConfig = new TestingConfig("testing.json", "user.json");
+
+        const char PORTS_PARTS_DELIMITER = ',';
+        /// <summary>
+        /// Returns a fresh ServiceCommunication on every call, so no connection state is shared
+        /// between commands.
+        /// </summary>
+        static private ServiceCommunication getServiceInstance()
+        {
+            return new ServiceCommunication(6005);
+        }
+        /// <summary>
+        /// Parses the level as an integer, so "3" selects Info. Non-numeric text makes
+        /// Convert.ToInt32 throw before any check runs.
+        /// </summary>
+        internal static int SendLogLevel(string args)
+        {
+            int sendlogRes = -1;
+            LogLevel level = (LogLevel)Convert.ToInt32(args);
+            // The cast does not validate, so an out-of-range number such as 9 must be rejected
+            // here before the dictionary lookup.
+            if (level >= LogLevel.NoLogs && level < LogLevel.NumLevels) // if the value is legal
+            {
+                sendlogRes = getServiceInstance().SetLogLevel(LogLevelToIpcMessageDict[level]);
+                // Only a result of 15 is reported as success; any other value is passed back to
+                // the caller without a message.
+                if (sendlogRes == 15)
+                {
+                    PrintLog.Print.Info("Client Log level set to " + level.ToString());
+                }
+            }
+            else
+            {
+                PrintLog.Print.Error("Bad Log level value " + level);
+            }
+            return sendlogRes;
+        }
+        internal static int GetLogLevel()
+        {
+            int getLogRes = getServiceInstance().GetLogLevel();
+            // Negative results are connection failures and fall outside this range, so they are
+            // returned to the caller without being printed.
+            if (getLogRes >= (int)LogLevel.NoLogs && getLogRes < (int)LogLevel.NumLevels) // if the value is legal
+            {
+                LogLevel level = (LogLevel)getLogRes;
+                PrintLog.Print.Info("Log level is " + level.ToString());
+            }
+            return getLogRes;
+        }
+        /// <summary>
+        /// Starts a diagnostic run, then polls every 200 ms until the client reports completion, a
+        /// conflicting session or an unknown status.
+        /// </summary>
+        internal static int SendDiagnostic()
+        {
+            ServiceCommunication synetorCommunication = getServiceInstance();
+            int res = synetorCommunication.RunDiagnostic();
+
+            if (res == -1)
+            {
+                PrintLog.Print.Error("Run Diagnostic request failed");
+                return res;
+            }
+            // The second call reuses the same instance, so the polling loop talks to the same
+            // connection that started the run.
+            PrintLog.Print.Error("Run Diagnostic request sent");
+            Console.Write("Waiting: ");
+            bool keepRunning = true;
+            do
+            {
+                Thread.Sleep(200);
+                res = synetorCommunication.GetDiagnostic();
+                switch (res)
+                {
+                    // Stops the loop because another session owns the diagnostic run, and -3 is
+                    // returned to the caller.
+                    case -3:
+                        PrintLog.Print.Error("Another Diagnostics session already in progress");
+                        keepRunning = false;
+                        break;
+                    // Statuses 2 and 1 mean still running; the loop continues and prints progress
+                    // on each pass.
+                    case 2:
+                        ProgressCursor.Print();
+                        PrintLog.Print.Error("Diagnostics session is in the finishing stages");
+                        break;
+                    case 1:
+                        ProgressCursor.Print();
+                        break;
+                    case 0:
+                        string fn = synetorCommunication.GetDiagnosticFileName();
+                        PrintLog.Print.Info("diagnostic finished, Zip file placed at " + fn);
+                        keepRunning = false;
+                        break;
+                    // Any status not listed, including -1 from a failed poll, ends the loop so it
+                    // cannot spin forever.
+                    default:
+                        PrintLog.Print.Error("Got wrong response " + res + " at diagnostic");
+                        keepRunning = false;
+                        break;
+                }
+            } while (keepRunning);
+            return res;
+        }
+
+        internal static int printSYNETORVersion()
+        {
+            string result = getServiceInstance().GetVersion();
+            PrintLog.Print.Info("message result = " + result);
+            // Zero stands for OK in inner communication
+            if (result == "")
+            {
+                return -1;
+            }
+
+            return 0;
+        }
+
+        internal static int printDriverVersion()
+        {
+            string result = getServiceInstance().GetDriverVersion();
+            PrintLog.Print.Info("message result = " + result);
+            // Zero stands for OK in inner communication
+            if (result == "")
+            {
+                return -1;
+            }
+
+            return 0;
+        }
+
+        internal static int printSYNETORStatus()
+        {
+            // GetStatus fills fields by reference. If it is left null, the Length checks below
+            // throw.
+            string[] fields = null;
+
+            SynetorIpcLib.SynetorIpc.ClientUIStatus synetorStatus = getServiceInstance().GetStatus(ref fields);
+            // fields[0] is the degraded flag and fields[1] the transparent flag; a missing entry
+            // counts as "not set".
+            string degradedStr = (fields.Length >= 1) && fields[0].Equals("1") ? "DEGRADED " : "";
+            string transparentStr = (fields.Length >= 2) && fields[1].Equals("1") ? "in Transparent mode" : "";
+            PrintLog.Print.Info("Client Status is: " + degradedStr + synetorStatus.ToString() + " " + transparentStr);
+            return (int)synetorStatus;
+        }
+        internal static int isAllowedToDisable()
+        {
+            int disableAllowed = getServiceInstance().IsAllowToDisable();
+            PrintLog.Print.Info($"Allowed to disable client: {disableAllowed > 0}");
+            return disableAllowed;
+        }
+
+        /// <summary>
+        /// enable is "1" to enable and "0" to disable; other numbers are rejected, and non-numeric
+        /// text throws in Convert.ToInt32.
+        /// </summary>
+        internal static int SetClientEnableOnOff(string enable)
+        {
+            int res = -1;
+            int disableValue = Convert.ToInt32(enable);
+            if(disableValue > 1 || disableValue < 0)
+            {
+                Console.WriteLine("value should be 0 or 1");
+                return -1;
+            }
+
+            ServiceCommunication etpc = getServiceInstance();
+            bool disable = disableValue == 0;
+            bool disableAllowed = false, isEntitlementEnforced = false, isDisableForever = false;
+            
+            // Only disabling is gated by the client's disable policy; enabling goes straight to
+            // SetEnableOnOff.
+            if (disable)
+            {
+                // A nonzero result means the options could not be read, so the disable is refused
+                // rather than attempted blind.
+                res = etpc.getDisableOptions(ref disableAllowed, ref isEntitlementEnforced, ref isDisableForever);
+                if(res == 0)
+                {
+                    if(!disableAllowed)
+                    {
+                        PrintLog.Print.Error("Disabling client not allowed for user.");
+                        return -1;
+                    }
+
+                    if(isEntitlementEnforced)
+                    {
+                        PrintLog.Print.Error("Disable with entitlement code is enforced, and it is not supported using SendCmd.");
+                        return -1;
+                    }
+
+                    // SetEnableOnOff below is always called with a zero duration and no
+                    // entitlement code, so only a permanent disable can be requested.
+                    if (!isDisableForever)
+                    {
+                        PrintLog.Print.Error("SendCmd supports only disabling client forever, but it is not allowed in configuration.");
+                        return -1;
+                    }
+                }
+                else
+                {
+                    PrintLog.Print.Error("Failed to connect to client.");
+                    return -1;
+                }
+            }
+            res = etpc.SetEnableOnOff(disable, 0u, ""); 
+            string resultPrefix = "Attempt to " + (disable ? "disable" : "enable") + " client ";
+            string resultText = resultPrefix + (res == 0 ? "Succeeded" : "Failed");
+            if (res == 0)
+            {
+                PrintLog.Print.Info(resultText);
+            }
+            else
+            {
+                PrintLog.Print.Error(resultText);
+            }
+            return res;
+        }
+
+        /// <summary>
+        /// Maps the listed disabled and blocked statuses to false; every other status, including
+        /// ones added later, counts as enabled.
+        /// </summary>
+        static bool isEnabled(SynetorIpcLib.SynetorIpc.ClientUIStatus enabledState)
+        {
+            bool enabled = true;
+            switch (enabledState)
+            {
+                case SynetorIpc.ClientUIStatus.DISABLED:
+                case SynetorIpc.ClientUIStatus.DISABLED_ADMIN:
+                case SynetorIpc.ClientUIStatus.DISABLED_WRONG_TOKEN:
+                case SynetorIpc.ClientUIStatus.DISABLED_NAME_RESOLVING:
+                case SynetorIpc.ClientUIStatus.DISABLED_UNKNOWN:
+                case SynetorIpc.ClientUIStatus.DISABLED_INVALID_CLIENT:
+                case SynetorIpc.ClientUIStatus.INCOMPATIBLE_BASE_FF:
+                case SynetorIpc.ClientUIStatus.BLOCKED_EXTENSION:
+                case SynetorIpc.ClientUIStatus.DISABLED_NEW_VERSION_AVAILABLE:
+                case SynetorIpc.ClientUIStatus.DISABLED_CENTRALLY:
+                case SynetorIpc.ClientUIStatus.DISABLED_MISSING_SETTINGS_PEER_NO_RESPONSE:
+                    enabled = false;
+                    break;
+                default:
+                    enabled = true;
+                    break;
+            }
+            return enabled;
+        }
+        internal static int GetEnabled()
+        {
+            SynetorIpcLib.SynetorIpc.ClientUIStatus ret = getServiceInstance().GetEnabled();
+            string isEnabledStr = isEnabled(ret) ? "enabled" : "disabled";
+            PrintLog.Print.Info("Client Enabled state: " + isEnabledStr);
+            return (int)ret;
+        }
+        /// <summary>
+        /// Formats a result as "OK" for 0, otherwise as the code and, when a message is present, ",
+        /// message", e.g. "-1, Invalid Option".
+        /// </summary>
+        internal static string GetSynetorResultTextMessage(SynetorResult synetorResult)
+        {
+            // Zero stands for OK in inner communication
+            if (synetorResult.res == 0)
+            {
+                return "OK";
+            }
+            string textMsg = synetorResult.res.ToString();
+            if(synetorResult.msg.Length > 0)
+            {
+                textMsg = textMsg + ", " + synetorResult.msg.ToString();
+            }
+            return textMsg;
+        }
+        /// <summary>
+        /// Sends one message with a text parameter and always logs the outcome; quiet is passed to
+        /// the logger. A connection failure returns -1 with the exception message instead of
+        /// throwing.
+        /// </summary>
+        internal static SynetorResult SendMessage(SynetorIpc.IpcMessage msg, string param = "", bool quiet = false)
+        {
+            SynetorIpc etpc;
+            try
+            {
+                etpc = new SynetorIpc(6005, true);
+            }
+            catch(Exception exc)
+            {
+                PrintLog.Print.Error("Exception: " + exc.Message);
+                return new SynetorResult(-1,exc.Message);
+            }
+            SynetorResult result = etpc.ExternalSocketMessageWithTextResult(msg, true, param);
+            PrintLog.Print.Info($"message({msg}, {(int)msg}) result = {GetSynetorResultTextMessage(result)}", quiet); ;
+            return result;
+        }
+        /// <summary>
+        /// Only signal numbers 1 to 31 are forwarded; the original string is sent unchanged.
+        /// </summary>
+        internal static SynetorResult SignalSynetor(string sigStr)
+        {
+            SynetorResult result;
+            int iSigVal = Convert.ToInt32(sigStr);
+            if ((iSigVal > 0) && (iSigVal < 32))
+            {
+                result = SendMessage(SynetorIpc.IpcMessage.id_signalToSYNETOR, sigStr);
+            }
+            else
+            {
+                Console.WriteLine("Signal value should be between 1 and 31");
+                result = new SynetorResult(-1, "Invalid Signal");
+            }
+            return result;
+        }
+        internal static SynetorResult SetProxyOnOff(string option)
+        {
+            SynetorResult result;
+            int proxyRegularOption= Convert.ToInt32(option);
+            // -1, 0 and 1 are the only accepted values.
+            if ((proxyRegularOption >= -1)&&(proxyRegularOption <= 1))
+            {
+                result = SendMessage(SynetorIpc.IpcMessage.id_set_proxy_regular, option);
+            }
+            else
+            {
+                Console.WriteLine("Policy value should be -1, 0 or 1");
+                result = new SynetorResult(-1,"Invalid Option");
+            }
+            return result;
+        }
+        internal static SynetorResult SetProxyOverride(string option)
+        {
+            SynetorResult result;
+            int proxyOverrideOption = Convert.ToInt32(option);
+            // This handler and SetDoTOverride each accept -1 to 2.
+            if ((proxyOverrideOption >= -1) && (proxyOverrideOption <= 2))
+            {
+                result = SendMessage(SynetorIpc.IpcMessage.id_set_proxy_override, option);
+            }
+            else
+            {
+                Console.WriteLine("Signal value should be between -1 and 2");
+                result = new SynetorResult(-1,"Invalid Option");
+            }
+            return result;
+        }
+        internal static SynetorResult SetDoTOverride(string option)
+        {
+            SynetorResult result;
+            int DoTOverrideOption = Convert.ToInt32(option);
+            if ((DoTOverrideOption >= -1) && (DoTOverrideOption <= 2))
+            {
+                result = SendMessage(SynetorIpc.IpcMessage.id_set_dot_override, option);
+            }
+            else
+            {
+                Console.WriteLine("Signal value should be between -1 and 2");
+                result = new SynetorResult(-1,"Invalid Option");
+            }
+            return result;
+        }
+		/// <summary>
+		/// In mode "0" the data part is left out, e.g. "0|x"; any other mode always sends three
+		/// fields, e.g. "1|x|", even when data is empty.
+		/// </summary>
+		internal static SynetorResult setGtmOverrideMode(string mode,string answers_type ,string data = "")
+        {
+            string option;
+            if (mode == "0")
+            {
+                option = mode + "|" + answers_type;
+            }
+            else
+            {
+                option = mode + "|" + answers_type + "|" + data;
+            }
+            return SendMessage(SynetorIpc.IpcMessage.id_set_gtm_override, option);
+        }
+        internal static SynetorResult SetFWaaSOverride(string option)
+        {
+            SynetorResult result;
+            int FWaaSOption = Convert.ToInt32(option);
+            if ((FWaaSOption >= -1) && (FWaaSOption <= 1))
+            {
+                result = SendMessage(SynetorIpc.IpcMessage.id_set_fwaas_override, option);
+            }
+            else
+            {
+                Console.WriteLine("FWaaS value should be -1, 0 or 1");
+                result = new SynetorResult(-1, "Invalid Option");
+            }
+            return result;
+        }
+        internal static SynetorResult SetTransparentCapture(string option)
+        {
+            SynetorResult result;
+            int TransparentCapture = Convert.ToInt32(option);
+            if ((TransparentCapture >= -1) && (TransparentCapture <= 1))
+            {
+                result = SendMessage(SynetorIpc.IpcMessage.id_set_trasparent_capture, option);
+            }
+            else
+            {
+                Console.WriteLine("Transparent Capture value should be -1, 0 or 1");
+                result = new SynetorResult(-1, "Invalid Option");
+            }
+            return result;
+        }
+        /// <summary>
+        /// "-1" is sent as "[-1]" without checks. Otherwise every comma-separated part must parse
+        /// as an integer, e.g. "80,443" becomes "[80,443]". Range is not checked.
+        /// </summary>
+        internal static SynetorResult SetWebPorts(string portsStr)
+        {
+            SynetorResult result;
+            bool portsValid = true;
+            if (portsStr != "-1")
+            {
+                string[] parts = portsStr.Split(PORTS_PARTS_DELIMITER);
+                // Split always returns at least one element, so this branch always runs, and an
+                // empty part such as in "80," fails TryParse.
+                if(parts.Length > 0)
+                {
+                    foreach(string curPortStr in parts)
+                    {
+                        int curPort;
+                        if (!Int32.TryParse(curPortStr, out curPort))
+                        {
+                            // On failure this usage line is printed here and again below, so the
+                            // user sees it twice.
+                            Console.WriteLine("Web Ports should be -1 or port_1,port2,port3...");
+                            portsValid = false;
+                            break;
+                        }
+                    }
+                }
+                else
+                {
+                    Console.WriteLine("Web Ports should contain at least 1 value");
+                    portsValid = false;
+                }
+            }
+            if (portsValid)
+            {
+                portsStr = "[" + portsStr + "]";
+                result = SendMessage(SynetorIpc.IpcMessage.id_set_webPorts, portsStr);
+            }
+            else
+            {
+                Console.WriteLine("Web Ports should be -1 or port_1,port2,port3...");
+                result = new SynetorResult(-1, "Invalid Input");
+            }
+            return result;
+        }
+        internal static SynetorResult SetServerPoll(string option)
+        {
+            SynetorResult result;
+            int serverPool = Convert.ToInt32(option);
+            // 1 selects active polling and 0 offline polling; both send an empty parameter.
+            if (serverPool == 1)
+            {
+                result = SendMessage(SynetorIpc.IpcMessage.id_activeServerPool, "");
+            }
+            else if (serverPool == 0)
+            {
+                result = SendMessage(SynetorIpc.IpcMessage.id_offlineServerPool, "");
+            }
+            else
+            {
+                Console.WriteLine("Server Polling value should be 0 or 1");
+                result = new SynetorResult(-1, "Invalid Option");
+            }
+            return result;
+        }
+        
+        internal static SynetorResult ConDumpStart(string dirPath)
+        {
+            return SendMessage(SynetorIpc.IpcMessage.id_start_trace_capture, dirPath);
+        }
+
+        internal static SynetorResult ConDumpStop()
+        {
+            return SendMessage(SynetorIpc.IpcMessage.id_stop_trace_capture, "");
+        }
+
+        internal static SynetorResult ConDumpCancle()
+        {
+            return SendMessage(SynetorIpc.IpcMessage.id_cancle_trace_capture, "");
+        }
+
+        internal static SynetorResult SetLocalCidrs(string cidrv4, string cidrv6)
+        {
+            // Both ranges are joined as "v4,v6" with no validation; an empty side still leaves the
+            // comma.
+            string param = cidrv4 + "," + cidrv6;
+            return SendMessage(SynetorIpc.IpcMessage.id_set_local_cidrs, param);
+        }
+
+    }
+}

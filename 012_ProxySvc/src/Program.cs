@@ -1,0 +1,44 @@
+using System;
+using System.ServiceProcess;
+using ProxyCtrl;
+using LoggerLib;
+
+namespace ProxySvc
+{
+    static class Program
+    {
+        /// <summary>
+        /// The main entry point for the application.
+        /// </summary>
+        static void Main()
+        {
+            Logger.Init("synetor_Proxy.log", null, Logger.LogLevel.INFO,
+                Logger.LogFormat.TEXT, null, true, false);
+            AppDomain.CurrentDomain.UnhandledException +=
+                new UnhandledExceptionEventHandler(CurrentDomain_UnhandledException);
+            Logger.LOG("******* NEW PROXY SERVICE INSTANCE STARTED *******");
+            ServiceBase[] ServicesToRun = new ServiceBase[]
+            {
+                new Service1()
+            };
+            try
+            {
+                ServiceBase.Run(ServicesToRun);
+            }
+            catch (Exception gex)
+            {
+                Logger.LOG("Unhandled exception " + gex.Message +
+                    "\n" + gex.StackTrace);
+                Environment.Exit(-1);
+            }
+        }
+
+        private static void CurrentDomain_UnhandledException(
+            object sender, UnhandledExceptionEventArgs args)
+        {
+            Exception ex = args.ExceptionObject as Exception;
+            Logger.LOG("Unhandled exception: " + ex.Message + "\n" + ex.StackTrace);
+            Environment.Exit(-1);
+        }
+    }
+}

@@ -1,0 +1,53 @@
+using System;
+using System.ComponentModel;
+using System.Diagnostics;
+using System.ServiceProcess;
+using ProxyCtrl;
+using LoggerLib;
+
+namespace ProxySvc
+{
+    public class Service1 : ServiceBase
+    {
+        private ProxyController controller;
+        private IContainer components;
+
+        public Service1()
+        {
+            InitializeComponent();
+        }
+
+        protected override void OnStart(string[] args)
+        {
+            try
+            {
+                controller = new ProxyController();
+                controller.StartProxy();
+            }
+            catch(Exception ex)
+            {
+                Logger.LOG("Unhandled exception: " + ex.Message + "\n" + ex.StackTrace);
+            }
+        }
+
+        protected override void OnStop()
+        {
+            if (controller != null) controller.Stop();
+        }
+
+        protected override void Dispose(bool disposing)
+        {
+            if (disposing && components != null)
+            {
+                components.Dispose();
+            }
+            base.Dispose(disposing);
+        }
+
+        private void InitializeComponent()
+        {
+            components = new Container();
+            ServiceName = "Service1";
+        }
+    }
+}
