@@ -635,7 +635,7 @@ namespace SynetorIpcLib
                 int received = s.Receive(bytes);
                 if (!skipLog)
                 {
-                    Logger.LOG("actually read: " + received.ToString(), Logger.LogLevel.Testing);
+                    Logger.LOG("actually read: " + received.ToString(), Logger.LogLevel.Debug);
                 }
                 Array.Resize(ref bytes, received); //remove all 0
             }

@@ -43,7 +43,7 @@ namespace ConfigLib
             // Root reads "data/<adminConfig>" under the executable's folder; anyone else reads
             // <userConfig> directly beside it.
             var fileToRead = IsRunningAsAdmin() ? Path.Combine(executableFolder??string.Empty, "data", adminConfig) : Path.Combine(executableFolder??string.Empty, userConfig);
-            Logger.LOG("Config file path: " + fileToRead, Logger.LogLevel.DEBUG);
+            Logger.LOG("Config file path: " + fileToRead, Logger.LogLevel.Debug);
             return fileToRead;
         }
     }

@@ -67,15 +67,15 @@ namespace ConfigLib
             var val = ReadValueFromJson("ex_LocalProxyIpV4")?.ToString();
             if (string.IsNullOrWhiteSpace(val))
             {
-                Logger.LOG("IP value is empty, returning default IP: 100.96.0.1", Logger.LogLevel.DEBUG);
+                Logger.LOG("IP value is empty, returning default IP: 100.96.0.1", Logger.LogLevel.Debug);
                 return "100.96.0.1";
             }
             if (!IPAddress.TryParse(val, out var ip))
             {
-                Logger.LOG("IP value is invalid, returning default IP: 100.96.0.1", Logger.LogLevel.DEBUG);
+                Logger.LOG("IP value is invalid, returning default IP: 100.96.0.1", Logger.LogLevel.Debug);
                 return "100.96.0.1";
             }
-            Logger.LOG("Returning parsed IP: " + ip.ToString(), Logger.LogLevel.DEBUG);
+            Logger.LOG("Returning parsed IP: " + ip.ToString(), Logger.LogLevel.Debug);
             return ip.ToString();
         }
 

@@ -57,7 +57,7 @@ namespace SynetorIpcLib
         /// </summary>
         public void RestartIpc()
         {
-            Logger.LOG("RestartIpc", Logger.LogLevel.LOG_INFO);
+            Logger.LOG("RestartIpc", Logger.LogLevel.Info);
             m_SynetorIpc.ExternalSocketMessage(SynetorIpc.IpcMessage.DAEMON_MSG_RESTART_IPC, false, "");
             m_SynetorIpcUpdater.ExternalSocketMessage(SynetorIpc.IpcMessage.DAEMON_MSG_RESTART_IPC, false, "");
 
@@ -99,7 +99,7 @@ namespace SynetorIpcLib
                 }
                 catch (Exception ex)
                 {
-                    Logger.LOG(string.Format("ParseMsg - exception at parsing status: {0} error msg: {1}", statusStr, ex.Message), Logger.LogLevel.LOG_ERROR);
+                    Logger.LOG(string.Format("ParseMsg - exception at parsing status: {0} error msg: {1}", statusStr, ex.Message), Logger.LogLevel.Error);
                     return status;
                 }
                 // Only the fields after the status go to extraData. A reply with no separator
@@ -111,12 +111,12 @@ namespace SynetorIpcLib
                 }
                 else
                 {
-                    Logger.LOG(string.Format("GetStatus - received invalid parts length:{0}", parts.Length), Logger.LogLevel.LOG_ERROR);
+                    Logger.LOG(string.Format("GetStatus - received invalid parts length:{0}", parts.Length), Logger.LogLevel.Error);
                 }
             }
             else
             {
-                Logger.LOG(string.Format("GetStatus - not operational"), Logger.LogLevel.LOG_ERROR);
+                Logger.LOG(string.Format("GetStatus - not operational"), Logger.LogLevel.Error);
             }
             return status;
         }
@@ -217,7 +217,7 @@ namespace SynetorIpcLib
             }
             catch (Exception e)
             {
-                Logger.LOG(string.Format("Got exception when parsing disable options {0}", e), Logger.LogLevel.LOG_ERROR);
+                Logger.LOG(string.Format("Got exception when parsing disable options {0}", e), Logger.LogLevel.Error);
                 result = -1;
             }
             return result;
@@ -280,7 +280,7 @@ namespace SynetorIpcLib
         {
             if (m_Operational)
             {
-                SynetorIpc.IpcMessage message = res ? SynetorIpc.IpcMessage.DAEMON_SIGN_SUCCESS : SynetorIpc.IpcMessage.DAEMON_SIGN_FAILED;
+                SynetorIpc.IpcMessage message = res ? SynetorIpc.IpcMessage.DAEMON_UPD_NEWVER_SIGN_OK : SynetorIpc.IpcMessage.DAEMON_UPD_NEWVER_SIGN_FAIL;
                 m_SynetorIpcUpdater.ExternalSocketMessageString(message, false, "");
             }
         }

@@ -315,7 +315,7 @@ namespace SynetorIpcLib
             }
             catch (Exception exp)
             {
-                LoggerLib.Logger.LOG("Exception at Restart: " + exp.Message, LoggerLib.Logger.LogLevel.LOG_ERROR);
+                LoggerLib.Logger.LOG("Exception at Restart: " + exp.Message, LoggerLib.Logger.LogLevel.Error);
             }
         }
         private void CreateClient(string ip, int port)
@@ -357,11 +357,11 @@ namespace SynetorIpcLib
                 // must start where those files are.
                 SynetorConfig synetorConfig = new SynetorConfig("config.json", "user.json");
                 m_Ip = synetorConfig.ReadLocalProxyIpV4();
-                LoggerLib.Logger.LOG("LocalProxyIpV4: " + m_Ip, LoggerLib.Logger.LogLevel.LOG_DEBUG);
+                LoggerLib.Logger.LOG("LocalProxyIpV4: " + m_Ip, LoggerLib.Logger.LogLevel.Trace);
             }
             catch (Exception exp)
             {
-                LoggerLib.Logger.LOG("Exception reading config file: " + exp.Message, LoggerLib.Logger.LogLevel.LOG_DEBUG);
+                LoggerLib.Logger.LOG("Exception reading config file: " + exp.Message, LoggerLib.Logger.LogLevel.Trace);
                 // Fallback address used when the config cannot be read. Client and server must
                 // resolve the same address or the messages never meet.
                 m_Ip = "100.96.0.1";
@@ -402,7 +402,7 @@ namespace SynetorIpcLib
                 }
                 catch (Exception exp)
                 {
-                    LoggerLib.Logger.LOG("Error at receive: " + exp.Message, LoggerLib.Logger.LogLevel.LOG_ERROR);
+                    LoggerLib.Logger.LOG("Error at receive: " + exp.Message, LoggerLib.Logger.LogLevel.Error);
                 }
             }
             return strRecv;
@@ -427,7 +427,7 @@ namespace SynetorIpcLib
             }
             catch (Exception exp)
             {
-                LoggerLib.Logger.LOG("Error at send: " + exp.Message, LoggerLib.Logger.LogLevel.LOG_ERROR);
+                LoggerLib.Logger.LOG("Error at send: " + exp.Message, LoggerLib.Logger.LogLevel.Error);
             }
         }
 
@@ -450,7 +450,7 @@ namespace SynetorIpcLib
 
         /// <summary>
         /// Returns -1 on no reply or on an exception, and 0 when the echoed number matches but the
-        /// result field does not parse. A mismatched echo also stays -1, while the text is still
+        /// result before '*' does not parse. A mismatched echo also stays -1, while the text is still
         /// extracted from that reply.
         /// </summary>
         private int ExternalSocketMessageHelper(IpcMessage msg, bool skipLog, string param, out string textResult)
@@ -487,15 +487,15 @@ namespace SynetorIpcLib
                     {
                         if (!skipLog)
                         {
-                            LoggerLib.Logger.LOG("Got incorrect response " + msgReceived + " for message " + str, LoggerLib.Logger.LogLevel.LOG_DEBUG); //should be dev
+                            LoggerLib.Logger.LOG("Got incorrect response " + msgReceived + " for message " + str, LoggerLib.Logger.LogLevel.Trace); //should be dev
                         }
                     }
                     else
                     {
-                        // strings[1] still holds the "*text" suffix, e.g. "3*Invalid JSON", which
-                        // fails TryParse and yields 0. A reply without '|' throws IndexOutOfRange
-                        // here, and the catch block turns that into -1.
-                        int.TryParse(strings[1], out ret);
+                        // The result is the part before the "*text" suffix, e.g. 3 for
+                        // "3*Invalid JSON". A reply without '|' throws IndexOutOfRange here, and
+                        // the catch block turns that into -1.
+                        int.TryParse(strings[1].Split(MSG_TEXT_DELIMITER)[0], out ret);
                     }
 
                     textResult = GetTextResult(receivedStr);
@@ -505,7 +505,7 @@ namespace SynetorIpcLib
                     string errorMsg = "Failed to Send and Recieve message from Synetor";
                     if (!skipLog)
                     {
-                        LoggerLib.Logger.LOG(errorMsg, LoggerLib.Logger.LogLevel.LOG_DEBUG); //should be dev
+                        LoggerLib.Logger.LOG(errorMsg, LoggerLib.Logger.LogLevel.Trace); //should be dev
                     }
                     textResult = errorMsg;
                 }
@@ -515,7 +515,7 @@ namespace SynetorIpcLib
                 string errorMsg = "Exception while SendAndReceive: " + exp.Message;
                 if (!skipLog)
                 {
-                    LoggerLib.Logger.LOG(errorMsg, LoggerLib.Logger.LogLevel.LOG_DEBUG); //should be dev
+                    LoggerLib.Logger.LOG(errorMsg, LoggerLib.Logger.LogLevel.Trace); //should be dev
                 }
                 textResult = errorMsg;
 
@@ -577,7 +577,7 @@ namespace SynetorIpcLib
                     {
                         if (!skipLog)
                         {
-                            LoggerLib.Logger.LOG("Got incorrect response " + parsedAnswer + " for message " + str, LoggerLib.Logger.LogLevel.LOG_ERROR); //should be dev
+                            LoggerLib.Logger.LOG("Got incorrect response " + parsedAnswer + " for message " + str, LoggerLib.Logger.LogLevel.Error); //should be dev
                         }
                     }
                     else if (strings.Length == 2)
@@ -596,7 +596,7 @@ namespace SynetorIpcLib
                 {
                     if (!skipLog)
                     {
-                        LoggerLib.Logger.LOG("got null message", LoggerLib.Logger.LogLevel.LOG_ERROR); //should be dev
+                        LoggerLib.Logger.LOG("got null message", LoggerLib.Logger.LogLevel.Error); //should be dev
                     }
                     if (errorOnFailure)
                     {
@@ -608,7 +608,7 @@ namespace SynetorIpcLib
             {
                 if (!skipLog)
                 {
-                    LoggerLib.Logger.LOG("Exception at ExternalSocketMessageString: " + exp.Message, LoggerLib.Logger.LogLevel.LOG_ERROR); //should be dev
+                    LoggerLib.Logger.LOG("Exception at ExternalSocketMessageString: " + exp.Message, LoggerLib.Logger.LogLevel.Error); //should be dev
                 }
                 if (errorOnFailure)
                 {
@@ -638,7 +638,7 @@ namespace SynetorIpcLib
             {
                 if (!skipLog)
                 {
-                    LoggerLib.Logger.LOG("IPC send exception for '" + str + "': " + exp.Message + " code: " + exp.ErrorCode, LoggerLib.Logger.LogLevel.LOG_ERROR); //should be dev
+                    LoggerLib.Logger.LOG("IPC send exception for '" + str + "': " + exp.Message + " code: " + exp.ErrorCode, LoggerLib.Logger.LogLevel.Error); //should be dev
                 }
                 return null;
             }
@@ -652,7 +652,7 @@ namespace SynetorIpcLib
                 int ret = s.Receive(bytesReceived);
                 if (!skipLog)
                 {
-                    LoggerLib.Logger.LOG("actually read: " + ret, LoggerLib.Logger.LogLevel.LOG_TESTING); //should be dev
+                    LoggerLib.Logger.LOG("actually read: " + ret, LoggerLib.Logger.LogLevel.Debug); //should be dev
                 }
                 Array.Resize(ref bytesReceived, ret);
             }
@@ -664,20 +664,20 @@ namespace SynetorIpcLib
                 {
                     if (!skipLog)
                     {
-                        LoggerLib.Logger.LOG("IPC received NOTHING", LoggerLib.Logger.LogLevel.LOG_ERROR); //should be trace
+                        LoggerLib.Logger.LOG("IPC received NOTHING", LoggerLib.Logger.LogLevel.Error); //should be trace
                     }
                 }
                 else if (exp.ErrorCode == WSAECONNRESET)
                 {
                     if (!skipLog)
                     {
-                        LoggerLib.Logger.LOG("IPC connection was closed by the remote host, SYNETOR probably not running", LoggerLib.Logger.LogLevel.LOG_ERROR); //should be trace
+                        LoggerLib.Logger.LOG("IPC connection was closed by the remote host, SYNETOR probably not running", LoggerLib.Logger.LogLevel.Error); //should be trace
                     }
                 }
 
                 if (!skipLog)
                 {
-                    LoggerLib.Logger.LOG("Got Socket exception- error code: " + exp.ErrorCode, LoggerLib.Logger.LogLevel.LOG_ERROR); //should be dev
+                    LoggerLib.Logger.LOG("Got Socket exception- error code: " + exp.ErrorCode, LoggerLib.Logger.LogLevel.Error); //should be dev
                 }
                 return null;
             }

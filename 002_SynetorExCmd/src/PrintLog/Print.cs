@@ -16,14 +16,14 @@ namespace PrintLog
             // Throws when SystemDrive is unset rather than logging to a relative folder; the
             // second argument is rooted, so Path.Combine keeps only it.
             string logLocation = Path.Combine(Environment.GetEnvironmentVariable("SystemDrive") ?? throw new InvalidOperationException(), @"\Temp\1");
-            Logger.Init(fileName, logLocation, Logger.LogLevel.LogLevelInfo, Logger.LogFormat.Raw, null, false, false);
+            Logger.Init(fileName, logLocation, Logger.LogLevel.Info, Logger.LogFormat.Unspecified, null, false, false);
         }
 
         /// <summary>
         /// Caller info is passed on explicitly so the log names the original caller, not this
         /// helper or the level wrappers.
         /// </summary>
-        static void PrintMessage(string err, bool quiet=false, Logger.LogLevel level = Logger.LogLevel.LogLevelError, [CallerMemberName] string callerMemberName = "", [CallerFilePath] string callerFilePath = "", [CallerLineNumber] int callerFileLineNumber = 0)
+        static void PrintMessage(string err, bool quiet=false, Logger.LogLevel level = Logger.LogLevel.Error, [CallerMemberName] string callerMemberName = "", [CallerFilePath] string callerFilePath = "", [CallerLineNumber] int callerFileLineNumber = 0)
         {
             // Logging failures are swallowed and reported on the console, so a log problem never
             // stops the command.
@@ -45,22 +45,22 @@ namespace PrintLog
 
         public static void Info(string err, bool quiet = false, [CallerMemberName] string callerMemberName = "", [CallerFilePath] string callerFilePath = "", [CallerLineNumber] int callerFileLineNumber = 0)
         {
-            PrintMessage(err, quiet, Logger.LogLevel.LogLevelInfo, callerMemberName, callerFilePath, callerFileLineNumber);
+            PrintMessage(err, quiet, Logger.LogLevel.Info, callerMemberName, callerFilePath, callerFileLineNumber);
         }
 
         public static void Warning(string err, bool quiet = false, [CallerMemberName] string callerMemberName = "", [CallerFilePath] string callerFilePath = "", [CallerLineNumber] int callerFileLineNumber = 0)
         {
-            PrintMessage(err, quiet, Logger.LogLevel.LogLevelWarning, callerMemberName, callerFilePath, callerFileLineNumber);
+            PrintMessage(err, quiet, Logger.LogLevel.Warning, callerMemberName, callerFilePath, callerFileLineNumber);
         }
 
         public static void Error(string err, bool quiet = false, [CallerMemberName] string callerMemberName = "", [CallerFilePath] string callerFilePath = "", [CallerLineNumber] int callerFileLineNumber = 0)
         {
-            PrintMessage(err, quiet, Logger.LogLevel.LogLevelError, callerMemberName, callerFilePath, callerFileLineNumber);
+            PrintMessage(err, quiet, Logger.LogLevel.Error, callerMemberName, callerFilePath, callerFileLineNumber);
         }
 
         public static void Debug(string err, bool quiet = false, [CallerMemberName] string callerMemberName = "", [CallerFilePath] string callerFilePath = "", [CallerLineNumber] int callerFileLineNumber = 0)
         {
-            PrintMessage(err, quiet, Logger.LogLevel.LogLevelDebug, callerMemberName, callerFilePath, callerFileLineNumber);
+            PrintMessage(err, quiet, Logger.LogLevel.Debug, callerMemberName, callerFilePath, callerFileLineNumber);
         }
     }
 }

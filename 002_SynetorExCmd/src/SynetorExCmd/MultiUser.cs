@@ -13,7 +13,7 @@ namespace SynetorExCmd
             string urlBody = "";
             int resUri = SendMultiUserRequest("ex_LogoutUri", ref urlBody, url);
             string commandBody = resUri.ToString() + "*" + urlBody;
-            int res = SendMessage(SynetorIpc.IpcMessage.sMsgUserStatus, commandBody).res;
+            int res = SendMessage(SynetorIpc.IpcMessage.DAEMON_MSG_SEND_USER_LOGOUT_RESPONSE, commandBody).res;
             return res;
         }
 
@@ -22,7 +22,7 @@ namespace SynetorExCmd
             string urlBody = "";
             int resUri = SendMultiUserRequest("ex_UserstatusUri", ref urlBody, url);
             string commandBody = resUri.ToString() + "*" + urlBody;
-            int res = SendMessage(SynetorIpc.IpcMessage.sMsgUserActivity, commandBody).res;
+            int res = SendMessage(SynetorIpc.IpcMessage.DAEMON_MSG_SEND_USER_STATUS_RESPONSE, commandBody).res;
             return res;
         }
 

@@ -1,4 +1,4 @@
-using Logger;
+using LoggerLib;
 
 namespace SynetorExCmd
 {

@@ -42,7 +42,7 @@ namespace SynetorExCmd
         
         static string ResolveHost(string url)
         {
-            DnsClient.LookupClientOptions loadBalancingStrategy = new DnsClient.LookupClientOptions(true)
+            DnsClient.LookupClientOptions loadBalancingStrategy = new DnsClient.LookupClientOptions()
             {
                 UseRandomNameServer = false, //Disabled by default. When true - choose a random name server from the NameServers collection
                 UseCache = false,            //Disabled by default. When true - use internal cache. When false - add a header indicating that caching is disabled

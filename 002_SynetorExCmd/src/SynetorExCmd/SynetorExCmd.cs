@@ -10,7 +10,7 @@ using System.Runtime.CompilerServices;
 
 namespace SynetorExCmd
 {
-    class SynetorExCmd
+    class SendCmdHelperFunctions
     {
         /// <summary>
         /// Returns a probe result code, or an SynetorExCmdResCodeEnum value when settings are missing
@@ -41,7 +41,7 @@ namespace SynetorExCmd
                 else
                 {
                     Print.Error("ProbeURL is missing from config");
-                    return (int)SynetorExCmdResCodeEnum.ExCmdResBadUrl;
+                    return (int)FailureCodesToClient.NoProbeUrl;
                 }
 
                 if (probeType == ProbeType.ProbeTypeHttpNExt)
@@ -54,7 +54,7 @@ namespace SynetorExCmd
                     else
                     {
                         Print.Error("ex_TransparentCaptureProbeAddress is missing from config");
-                        return (int)SynetorExCmdResCodeEnum.ExCmdResBadTransparentCaptureProbeAddr;
+                        return (int)FailureCodesToClient.NoTransparentCaptureProbeAddress;
                     }
                 }
 
@@ -72,7 +72,7 @@ namespace SynetorExCmd
                     else
                     {
                         Print.Error("httpProxyPort is missing from config");
-                        return (int)SynetorExCmdResCodeEnum.ExCmdResBadProxyPort;
+                        return (int)FailureCodesToClient.NoProxyPort;
                     }
                 }
 
@@ -80,7 +80,7 @@ namespace SynetorExCmd
                 // when dns_hosts_v4 is absent.
                 if (probeType != ProbeType.ProbeTypeDns)
                 {
-                    var nsTemp = synetorConfig.ReadValueFromJson("dns_hosts_v4");
+                    dynamic nsTemp = synetorConfig.ReadValueFromJson("dns_hosts_v4");
                     if (nsTemp != null)
                     {
                         // Only the first listed server is used; an empty list throws and ends as
@@ -94,12 +94,12 @@ namespace SynetorExCmd
                 if (probeUrl == "")
                 {
                     Print.Error("Empty ProbeURL in config");
-                    return (int)SynetorExCmdResCodeEnum.ExCmdResEmptyUrl;
+                    return (int)FailureCodesToClient.EmptyProbeUrl;
                 }
                 else if (probeType == ProbeType.ProbeTypeHttpNExt && transparentProbeAddress == "")
                 {
                     Print.Error("Empty Transparent Probe Address in config");
-                    return (int)SynetorExCmdResCodeEnum.ExCmdResEmptyTransparentCaptureProbeAddr;
+                    return (int)FailureCodesToClient.EmptyTransparentCaptureProbeAddress;
                 }
                 else if (probeType == ProbeType.ProbeTypeHttpSynetor)
                 {
@@ -107,7 +107,7 @@ namespace SynetorExCmd
                     if (proxyPort < 1 || proxyPort > 65535)
                     {
                         Print.Error(String.Format("Bad proxy port: {0}", (proxyPort)));
-                        return (int)SynetorExCmdResCodeEnum.ExCmdResInvalidProxyPort;
+                        return (int)FailureCodesToClient.BadProxyPort;
                     }
                 }
 
@@ -138,7 +138,7 @@ namespace SynetorExCmd
             catch (Exception ex)
             {
                 Print.Error("Exception reading config file: " + ex.Message);
-                return (int)SynetorExCmdResCodeEnum.ExCmdResInvalidSettingFile;
+                return (int)FailureCodesToClient.ExceptionReadingConfig;
             }
 
             return ret;

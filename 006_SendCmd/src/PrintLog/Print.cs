@@ -52,7 +52,7 @@ namespace PrintLog
         {
             string log_path = @"/tmp";
 
-            Logger.Init(fileName, log_path, Logger.LogLevel.info);
+            Logger.Init(fileName, log_path, Logger.LogLevel.Info);
 
             // The chmod runs after Logger.Init, so the file is expected to exist by then; the path
             // must match the one given to Logger.Init.
@@ -64,7 +64,7 @@ namespace PrintLog
         /// The caller attributes are filled at the public wrappers and passed on explicitly, so the
         /// log shows the wrapper's caller, not PrintMessage.
         /// </summary>
-        private static void PrintMessage(string err, bool quiet = false, Logger.LogLevel level = Logger.LogLevel.error, [CallerMemberName] string callerMemberName = "", [CallerFilePath] string callerFilePath = "", [CallerLineNumber] int callerFileLineNumber = 0)
+        private static void PrintMessage(string err, bool quiet = false, Logger.LogLevel level = Logger.LogLevel.Error, [CallerMemberName] string callerMemberName = "", [CallerFilePath] string callerFilePath = "", [CallerLineNumber] int callerFileLineNumber = 0)
         {
             // A logging failure never escapes to the caller; it is echoed to the console together
             // with the message that could not be written.
@@ -84,22 +84,22 @@ namespace PrintLog
 
         public static void Info(string err, bool quiet = false, [CallerMemberName] string callerMemberName = "", [CallerFilePath] string callerFilePath = "", [CallerLineNumber] int callerFileLineNumber = 0)
         {
-            PrintMessage(err, quiet, Logger.LogLevel.info, callerMemberName, callerFilePath, callerFileLineNumber);
+            PrintMessage(err, quiet, Logger.LogLevel.Info, callerMemberName, callerFilePath, callerFileLineNumber);
         }
 
         public static void Warning(string err, bool quiet = false, [CallerMemberName] string callerMemberName = "", [CallerFilePath] string callerFilePath = "", [CallerLineNumber] int callerFileLineNumber = 0)
         {
-            PrintMessage(err, quiet, Logger.LogLevel.warning, callerMemberName, callerFilePath, callerFileLineNumber);
+            PrintMessage(err, quiet, Logger.LogLevel.Warning, callerMemberName, callerFilePath, callerFileLineNumber);
         }
 
         public static void Error(string err, bool quiet = false, [CallerMemberName] string callerMemberName = "", [CallerFilePath] string callerFilePath = "", [CallerLineNumber] int callerFileLineNumber = 0)
         {
-            PrintMessage(err, quiet, Logger.LogLevel.error, callerMemberName, callerFilePath, callerFileLineNumber);
+            PrintMessage(err, quiet, Logger.LogLevel.Error, callerMemberName, callerFilePath, callerFileLineNumber);
         }
 
         public static void Debug(string err, bool quiet = false, [CallerMemberName] string callerMemberName = "", [CallerFilePath] string callerFilePath = "", [CallerLineNumber] int callerFileLineNumber = 0)
         {
-            PrintMessage(err, quiet, Logger.LogLevel.debug, callerMemberName, callerFilePath, callerFileLineNumber);
+            PrintMessage(err, quiet, Logger.LogLevel.Debug, callerMemberName, callerFilePath, callerFileLineNumber);
         }
     }
 }

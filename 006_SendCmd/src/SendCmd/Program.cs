@@ -121,7 +121,7 @@ namespace SendCmd
                             synetorResult = createAndPrintErrorSynetorResult("Topic name missing");
                             break;
                         }
-                        synetorResult = SendCmd.SendMessage(SynetorIpc.IpcMessage.IPC_CMD_ENABLETOPIC, args[1]);
+                        synetorResult = SendCmd.SendMessage(SynetorIpc.IpcMessage.DAEMON_MSG_ENABLE_TOPIC, args[1]);
                         break;
                     case "-ld":
                         if (args.Length == 1)
@@ -129,7 +129,7 @@ namespace SendCmd
                             synetorResult = createAndPrintErrorSynetorResult("Topic name missing");
                             break;
                         }
-                        synetorResult = SendCmd.SendMessage(SynetorIpc.IpcMessage.IPC_CMD_DISABLETOPIC, args[1]);
+                        synetorResult = SendCmd.SendMessage(SynetorIpc.IpcMessage.DAEMON_MSG_DISABLE_TOPIC, args[1]);
                         break;
                     case "-g":
                         if (args.Length == 1)
@@ -262,7 +262,7 @@ namespace SendCmd
                             synetorResult = createAndPrintErrorSynetorResult("Enable \\ Disable value missing");
                             break;
                         }
-                        synetorResult = SendCmd.SendMessage(SynetorIpc.IpcMessage.IPC_CMD_ETPONLY, args[1]);
+                        synetorResult = SendCmd.SendMessage(SynetorIpc.IpcMessage.DAEMON_MSG_SYNETOR_ONLY_CHANGE, args[1]);
                         break;
 
                     case "-muEvent":
@@ -279,26 +279,26 @@ namespace SendCmd
                             synetorResult = createAndPrintErrorSynetorResult("Only login \\ logout value allowed");
                             break;
                         }
-                        synetorResult = SendCmd.SendMessage(SynetorIpc.IpcMessage.IPC_CMD_MULTI_USER_EVENT, args[1]);
+                        synetorResult = SendCmd.SendMessage(SynetorIpc.IpcMessage.DAEMON_MSG_SEND_MULTI_USER_EVENT, args[1]);
                         break;
 
                     case "-r":
-                        synetorResult = SendCmd.SendMessage(SynetorIpc.IpcMessage.IPC_CMD_GET_CONFIG, "");
+                        synetorResult = SendCmd.SendMessage(SynetorIpc.IpcMessage.DAEMON_MSG_READ_CONFIG_FILE, "");
                         break;
                     case "-R":
-                        synetorResult = SendCmd.SendMessage(SynetorIpc.IpcMessage.IPC_CMD_GET_POLICY, "");
+                        synetorResult = SendCmd.SendMessage(SynetorIpc.IpcMessage.DAEMON_MSG_READ_POLICY_AND_AUTH_FILE, "");
                         break;
                     case "-t":
-                        synetorResult = SendCmd.SendMessage(SynetorIpc.IpcMessage.IPC_CMD_DEBUG_DISABLE_KILL_GENTLY_SWITCH, "");
+                        synetorResult = SendCmd.SendMessage(SynetorIpc.IpcMessage.DAEMON_MSG_DISABLE_KILL_GENTLY, "");
                         break;
                     case "-H":
-                        synetorResult = SendCmd.SendMessage(SynetorIpc.IpcMessage.IPC_CMD_DEBUG_CREATE_HANG_THREAD, "");
+                        synetorResult = SendCmd.SendMessage(SynetorIpc.IpcMessage.DAEMON_MSG_GEN_HANG_THREAD, "");
                         break;
                     case "-K":
-                        synetorResult = SendCmd.SendMessage(SynetorIpc.IpcMessage.IPC_CMD_DEBUG_SIMULATE_KILL_GENTLY, "");
+                        synetorResult = SendCmd.SendMessage(SynetorIpc.IpcMessage.DAEMON_MSG_SIMULATE_KILL_GENTLY, "");
                         break;
                     case "-D":
-                        synetorResult = SendCmd.SendMessage(SynetorIpc.IpcMessage.IPC_CMD_DEACTIVATE, "");
+                        synetorResult = SendCmd.SendMessage(SynetorIpc.IpcMessage.DAEMON_MSG_DEACTIVATE_CLIENT, "");
                         break;
                     case "-conDumpStart":
                         if (args.Length == 1)

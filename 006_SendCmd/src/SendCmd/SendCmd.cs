@@ -19,13 +19,13 @@ namespace SendCmd
         /// </summary>
         private static readonly Dictionary<LogLevel, SynetorIpc.IpcMessage> LogLevelToIpcMessageDict = new Dictionary<LogLevel, SynetorIpc.IpcMessage>
         {
-            { LogLevel.NoLogs, SynetorIpc.IpcMessage.od_clientServerLog_NoLogs },
-            { LogLevel.Error, SynetorIpc.IpcMessage.od_clientServerLog_Error },
-            { LogLevel.Warning, SynetorIpc.IpcMessage.od_clientServerLog_Warning },
-            { LogLevel.Info, SynetorIpc.IpcMessage.od_clientServerLog_Info },
-            { LogLevel.Verbose, SynetorIpc.IpcMessage.od_clientServerLog_Verbose },
-            { LogLevel.Debug, SynetorIpc.IpcMessage.od_clientServerLog_Debug },
-            { LogLevel.Testing1, SynetorIpc.IpcMessage.od_clientServerLog_Testing1 }
+            { LogLevel.NoLogs, SynetorIpc.IpcMessage.DAEMON_MSG_LOG_NO_LOG },
+            { LogLevel.Error, SynetorIpc.IpcMessage.DAEMON_MSG_LOG_ERROR },
+            { LogLevel.Warning, SynetorIpc.IpcMessage.DAEMON_MSG_LOG_WARNING },
+            { LogLevel.Info, SynetorIpc.IpcMessage.DAEMON_MSG_LOG_INFO },
+            { LogLevel.Verbose, SynetorIpc.IpcMessage.DAEMON_MSG_LOG_TRACE },
+            { LogLevel.Debug, SynetorIpc.IpcMessage.DAEMON_MSG_LOG_DEBUG },
+            { LogLevel.Testing1, SynetorIpc.IpcMessage.DAEMON_MSG_LOG_TESTING1 }
         };
 
         static private TestingConfig testConfig = new TestingConfig("testing.json", "user.json");
@@ -117,7 +117,7 @@ namespace SendCmd
                     case 1:
                         ProgressCursor.Print();
                         break;
-                    case 0:
+                    case SynetorIpc.DIAGNOSTIC_ENDED:
                         string fn = synetorCommunication.GetDiagnosticFileName();
                         PrintLog.Print.Info("diagnostic finished, Zip file placed at " + fn);
                         keepRunning = false;
@@ -165,7 +165,7 @@ namespace SendCmd
             // throw.
             string[] fields = null;
 
-            SynetorIpcLib.SynetorIpc.ClientUIStatus synetorStatus = getServiceInstance().GetStatus(ref fields);
+            SynetorIpcLib.SynetorIpc.ClientUIStatus synetorStatus = getServiceInstance().GetStatus(out fields);
             // fields[0] is the degraded flag and fields[1] the transparent flag; a missing entry
             // counts as "not set".
             string degradedStr = (fields.Length >= 1) && fields[0].Equals("1") ? "DEGRADED " : "";
@@ -204,7 +204,7 @@ namespace SendCmd
             {
                 // A nonzero result means the options could not be read, so the disable is refused
                 // rather than attempted blind.
-                res = etpc.getDisableOptions(ref disableAllowed, ref isEntitlementEnforced, ref isDisableForever);
+                res = etpc.getDisableOptions(out disableAllowed, out isEntitlementEnforced, out isDisableForever);
                 if(res == 0)
                 {
                     if(!disableAllowed)
@@ -256,17 +256,17 @@ namespace SendCmd
             bool enabled = true;
             switch (enabledState)
             {
-                case SynetorIpc.ClientUIStatus.DISABLED:
-                case SynetorIpc.ClientUIStatus.DISABLED_ADMIN:
-                case SynetorIpc.ClientUIStatus.DISABLED_WRONG_TOKEN:
-                case SynetorIpc.ClientUIStatus.DISABLED_NAME_RESOLVING:
-                case SynetorIpc.ClientUIStatus.DISABLED_UNKNOWN:
-                case SynetorIpc.ClientUIStatus.DISABLED_INVALID_CLIENT:
-                case SynetorIpc.ClientUIStatus.INCOMPATIBLE_BASE_FF:
-                case SynetorIpc.ClientUIStatus.BLOCKED_EXTENSION:
-                case SynetorIpc.ClientUIStatus.DISABLED_NEW_VERSION_AVAILABLE:
-                case SynetorIpc.ClientUIStatus.DISABLED_CENTRALLY:
-                case SynetorIpc.ClientUIStatus.DISABLED_MISSING_SETTINGS_PEER_NO_RESPONSE:
+                case SynetorIpc.ClientUIStatus.CLIENT_UI_NOT_PROTECTED_DISABLED:
+                case SynetorIpc.ClientUIStatus.CLIENT_UI_NOT_PROTECTED_DISABLED_BY_ADMIN:
+                case SynetorIpc.ClientUIStatus.CLIENT_UI_NOT_PROTECTED_FAILED_AUTHENTICATE:
+                case SynetorIpc.ClientUIStatus.CLIENT_UI_NOT_PROTECTED_FAILED_CONNECT:
+                case SynetorIpc.ClientUIStatus.CLIENT_UI_NOT_PROTECTED:
+                case SynetorIpc.ClientUIStatus.CLIENT_UI_NOT_PROTECTED_REGISTERING:
+                case SynetorIpc.ClientUIStatus.CLIENT_UI_NOT_PROTECTED_FAILED_TO_START:
+                case SynetorIpc.ClientUIStatus.CLIENT_UI_NOT_PROTECTED_DISABLED_BY_AGENT:
+                case SynetorIpc.ClientUIStatus.CLIENT_UI_NOT_PROTECTED_OUT_OF_DATE:
+                case SynetorIpc.ClientUIStatus.CLIENT_UI_NOT_PROTECTED_DISABLED_BY_USER:
+                case SynetorIpc.ClientUIStatus.CLIENT_UI_NOT_PROTECTED_NO_SERVICE:
                     enabled = false;
                     break;
                 default:
@@ -330,7 +330,7 @@ namespace SendCmd
             int iSigVal = Convert.ToInt32(sigStr);
             if ((iSigVal > 0) && (iSigVal < 32))
             {
-                result = SendMessage(SynetorIpc.IpcMessage.id_signalToSYNETOR, sigStr);
+                result = SendMessage(SynetorIpc.IpcMessage.DAEMON_MSG_FIRE_SIGNAL, sigStr);
             }
             else
             {
@@ -346,7 +346,7 @@ namespace SendCmd
             // -1, 0 and 1 are the only accepted values.
             if ((proxyRegularOption >= -1)&&(proxyRegularOption <= 1))
             {
-                result = SendMessage(SynetorIpc.IpcMessage.id_set_proxy_regular, option);
+                result = SendMessage(SynetorIpc.IpcMessage.DAEMON_MSG_PROXY_ON_OFF, option);
             }
             else
             {
@@ -362,7 +362,7 @@ namespace SendCmd
             // This handler and SetDoTOverride each accept -1 to 2.
             if ((proxyOverrideOption >= -1) && (proxyOverrideOption <= 2))
             {
-                result = SendMessage(SynetorIpc.IpcMessage.id_set_proxy_override, option);
+                result = SendMessage(SynetorIpc.IpcMessage.DAEMON_MSG_SET_OVERRIDE, option);
             }
             else
             {
@@ -377,7 +377,7 @@ namespace SendCmd
             int DoTOverrideOption = Convert.ToInt32(option);
             if ((DoTOverrideOption >= -1) && (DoTOverrideOption <= 2))
             {
-                result = SendMessage(SynetorIpc.IpcMessage.id_set_dot_override, option);
+                result = SendMessage(SynetorIpc.IpcMessage.DAEMON_MSG_SET_DOTMODE, option);
             }
             else
             {
@@ -401,7 +401,7 @@ namespace SendCmd
             {
                 option = mode + "|" + answers_type + "|" + data;
             }
-            return SendMessage(SynetorIpc.IpcMessage.id_set_gtm_override, option);
+            return SendMessage(SynetorIpc.IpcMessage.DAEMON_MSG_SET_GTM_OVERRRIDE, option);
         }
         internal static SynetorResult SetFWaaSOverride(string option)
         {
@@ -409,7 +409,7 @@ namespace SendCmd
             int FWaaSOption = Convert.ToInt32(option);
             if ((FWaaSOption >= -1) && (FWaaSOption <= 1))
             {
-                result = SendMessage(SynetorIpc.IpcMessage.id_set_fwaas_override, option);
+                result = SendMessage(SynetorIpc.IpcMessage.DAEMON_MSG_FWaaS_ON_OFF, option);
             }
             else
             {
@@ -424,7 +424,7 @@ namespace SendCmd
             int TransparentCapture = Convert.ToInt32(option);
             if ((TransparentCapture >= -1) && (TransparentCapture <= 1))
             {
-                result = SendMessage(SynetorIpc.IpcMessage.id_set_trasparent_capture, option);
+                result = SendMessage(SynetorIpc.IpcMessage.DAEMON_MSG_TRANSPARENT_MODE_ON_OFF, option);
             }
             else
             {
@@ -470,7 +470,7 @@ namespace SendCmd
             if (portsValid)
             {
                 portsStr = "[" + portsStr + "]";
-                result = SendMessage(SynetorIpc.IpcMessage.id_set_webPorts, portsStr);
+                result = SendMessage(SynetorIpc.IpcMessage.DAEMON_MSG_WEB_PORTS, portsStr);
             }
             else
             {
@@ -486,11 +486,11 @@ namespace SendCmd
             // 1 selects active polling and 0 offline polling; both send an empty parameter.
             if (serverPool == 1)
             {
-                result = SendMessage(SynetorIpc.IpcMessage.id_activeServerPool, "");
+                result = SendMessage(SynetorIpc.IpcMessage.DAEMON_MSG_ENABLE_SERVER_POLL, "");
             }
             else if (serverPool == 0)
             {
-                result = SendMessage(SynetorIpc.IpcMessage.id_offlineServerPool, "");
+                result = SendMessage(SynetorIpc.IpcMessage.DAEMON_MSG_DISABLE_SERVER_POLL, "");
             }
             else
             {
@@ -502,17 +502,17 @@ namespace SendCmd
         
         internal static SynetorResult ConDumpStart(string dirPath)
         {
-            return SendMessage(SynetorIpc.IpcMessage.id_start_trace_capture, dirPath);
+            return SendMessage(SynetorIpc.IpcMessage.DAEMON_MSG_CONDUMP_START, dirPath);
         }
 
         internal static SynetorResult ConDumpStop()
         {
-            return SendMessage(SynetorIpc.IpcMessage.id_stop_trace_capture, "");
+            return SendMessage(SynetorIpc.IpcMessage.DAEMON_MSG_CONDUMP_STOP_AND_SEND_PCAPS_FILE_NAMES, "");
         }
 
         internal static SynetorResult ConDumpCancle()
         {
-            return SendMessage(SynetorIpc.IpcMessage.id_cancle_trace_capture, "");
+            return SendMessage(SynetorIpc.IpcMessage.DAEMON_MSG_CONDUMP_CANCEL, "");
         }
 
         internal static SynetorResult SetLocalCidrs(string cidrv4, string cidrv6)
@@ -520,7 +520,7 @@ namespace SendCmd
             // Both ranges are joined as "v4,v6" with no validation; an empty side still leaves the
             // comma.
             string param = cidrv4 + "," + cidrv6;
-            return SendMessage(SynetorIpc.IpcMessage.id_set_local_cidrs, param);
+            return SendMessage(SynetorIpc.IpcMessage.DAEMON_MSG_SET_CIDRS_CONFIG, param);
         }
 
     }

@@ -49,12 +49,12 @@ namespace PrintLog
             String dir = "/tmp";
             // Logger.Init must run before any Print call, since every level writes through
             // Logger.LOG.
-            Logger.Init(fileName, dir, Logger.LogLevel.INFO, Logger.LogFormat.TEXT, null, false, false);
+            Logger.Init(fileName, dir, Logger.LogLevel.Info, Logger.LogFormat.Default, null, false, false);
             if(setFilePermissions)
                 SetFilePermissions(Path.Combine(dir, fileName));
         }
 
-        static void PrintMessage(String err, Boolean quiet = false, Logger.LogLevel level = Logger.LogLevel.ERR, [CallerMemberName] string callerMemberName = "",
+        static void PrintMessage(String err, Boolean quiet = false, Logger.LogLevel level = Logger.LogLevel.Error, [CallerMemberName] string callerMemberName = "",
             [CallerFilePath] string callerFilePath = "", [CallerLineNumber] int callerFileLineNumber = 0)
         {
             // A logging failure is caught and echoed with the message so the probe can still
@@ -76,25 +76,25 @@ namespace PrintLog
         public static void Info(String err, Boolean quiet = false, [CallerMemberName] string callerMemberName = "",
             [CallerFilePath] string callerFilePath = "", [CallerLineNumber] int callerFileLineNumber = 0)
         {
-            PrintMessage(err, quiet, Logger.LogLevel.INFO, callerMemberName, callerFilePath, callerFileLineNumber);   
+            PrintMessage(err, quiet, Logger.LogLevel.Info, callerMemberName, callerFilePath, callerFileLineNumber);   
         }
 
         public static void Warning(String err, Boolean quiet = false, [CallerMemberName] string callerMemberName = "",
             [CallerFilePath] string callerFilePath = "", [CallerLineNumber] int callerFileLineNumber = 0)
         {
-            PrintMessage(err, quiet, Logger.LogLevel.WARN, callerMemberName, callerFilePath, callerFileLineNumber);
+            PrintMessage(err, quiet, Logger.LogLevel.Warning, callerMemberName, callerFilePath, callerFileLineNumber);
         }
 
         public static void Error(String err, Boolean quiet = false, [CallerMemberName] string callerMemberName = "",
             [CallerFilePath] string callerFilePath = "", [CallerLineNumber] int callerFileLineNumber = 0)
         {
-            PrintMessage(err, quiet, Logger.LogLevel.ERR, callerMemberName, callerFilePath, callerFileLineNumber);
+            PrintMessage(err, quiet, Logger.LogLevel.Error, callerMemberName, callerFilePath, callerFileLineNumber);
         }
 
         public static void Debug(String err, Boolean quiet = false, [CallerMemberName] string callerMemberName = "",
             [CallerFilePath] string callerFilePath = "", [CallerLineNumber] int callerFileLineNumber = 0)
         {
-            PrintMessage(err, quiet, Logger.LogLevel.DEBUG, callerMemberName, callerFilePath, callerFileLineNumber);
+            PrintMessage(err, quiet, Logger.LogLevel.Debug, callerMemberName, callerFilePath, callerFileLineNumber);
         }
     }
 }

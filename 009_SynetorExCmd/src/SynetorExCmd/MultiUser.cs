@@ -19,7 +19,7 @@ namespace SynetorExCmd
             // or "3*" when the config could not be read. The body stays empty unless a response
             // stream was read.
             int urlOk = SendMultiUserRequest("ex_LogoutUri", ref emptyParam, url);
-            SynetorResult result = SendMessage(IpcMessage.IpcCmdMultiUserLogout, urlOk + "*" + emptyParam);
+            SynetorResult result = SendMessage(IpcMessage.DAEMON_MSG_SEND_USER_LOGOUT_RESPONSE, urlOk + "*" + emptyParam);
             return result.res;
         }
 
@@ -31,7 +31,7 @@ namespace SynetorExCmd
         {
             string emptyParam = "";
             int urlOk = SendMultiUserRequest("ex_UserstatusUri", ref emptyParam, url);
-            SynetorResult result = SendMessage(IpcMessage.IpcCmdMultiUserStatus, urlOk + "*" + emptyParam);
+            SynetorResult result = SendMessage(IpcMessage.DAEMON_MSG_SEND_USER_STATUS_RESPONSE, urlOk + "*" + emptyParam);
             return result.res;
         }
         /// <summary>

@@ -64,7 +64,7 @@ namespace SynetorExCmd
         {
             // Each name server is queried on its own, once, with a 1-second timeout and no cache,
             // so one dead server cannot stall the whole lookup.
-            var options = new DnsClient.LookupClientOptions(true);
+            var options = new DnsClient.LookupClientOptions();
 
             options.UseRandomNameServer = false;
 

@@ -67,7 +67,7 @@ namespace SynetorExCmd
                 // rather than failing.
                 if (probeType != ProbeType.ProbeTypeDns)
                 {
-                    var dynamicHostV4 = config.ReadValueFromJson("dns_hosts_v4");
+                    dynamic dynamicHostV4 = config.ReadValueFromJson("dns_hosts_v4");
                     if (dynamicHostV4 != null)
                         hostV4 = dynamicHostV4[0];
                 }

@@ -17,7 +17,7 @@ namespace PrintLog
             // is lost.
             string folderPath = System.IO.Path.Combine(Environment.GetEnvironmentVariable("SystemDrive") 
                 ?? throw new System.InvalidOperationException(), @"\Temp\1");
-            Logger.Init(fileName, folderPath, Logger.LogLevel.Info, Logger.LogFormat.DateAndTime, null, false, false);
+            Logger.Init(fileName, folderPath, Logger.LogLevel.Info, Logger.LogFormat.Default, null, false, false);
         }
 
         /// <summary>

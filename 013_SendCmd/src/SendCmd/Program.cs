@@ -1,7 +1,7 @@
 using System;
 using ConfigLib;
 using SynetorIpcLib;
-using SynetorIpcLib.SynetorIpc;
+using static SynetorIpcLib.SynetorIpc;
 using PrintLog;
 
 namespace SendCmd
@@ -131,7 +131,7 @@ namespace SendCmd
                             break;
                         }
 
-                        synetorResult = SendCmd.SendMessage(IpcMessage.IPCMessage_EnableLogTopic, args[1]);
+                        synetorResult = SendCmd.SendMessage(IpcMessage.DAEMON_MSG_ENABLE_TOPIC, args[1]);
                         break;
 
                     case "-ld":
@@ -141,7 +141,7 @@ namespace SendCmd
                             break;
                         }
 
-                        synetorResult = SendCmd.SendMessage(IpcMessage.IPCMessage_DisableLogTopic, args[1]);
+                        synetorResult = SendCmd.SendMessage(IpcMessage.DAEMON_MSG_DISABLE_TOPIC, args[1]);
                         break;
 
                     case "-g":
@@ -299,7 +299,7 @@ namespace SendCmd
                             break;
                         }
 
-                        synetorResult = SendCmd.SendMessage(IpcMessage.IPCMessage_EpOnlySetResult, args[1]);
+                        synetorResult = SendCmd.SendMessage(IpcMessage.DAEMON_MSG_SYNETOR_ONLY_CHANGE, args[1]);
                         break;
 
                     case "-muEvent":
@@ -319,31 +319,31 @@ namespace SendCmd
                             break;
                         }
 
-                        synetorResult = SendCmd.SendMessage(IpcMessage.IPCMessage_MultiUserButtonEvent, args[1]);
+                        synetorResult = SendCmd.SendMessage(IpcMessage.DAEMON_MSG_SEND_MULTI_USER_EVENT, args[1]);
                         break;
 
                     case "-r":
-                        synetorResult = SendCmd.SendMessage(IpcMessage.IPCMessage_ConfigRead, "");
+                        synetorResult = SendCmd.SendMessage(IpcMessage.DAEMON_MSG_READ_CONFIG_FILE, "");
                         break;
 
                     case "-R":
-                        synetorResult = SendCmd.SendMessage(IpcMessage.IPCMessage_PolicyRead);
+                        synetorResult = SendCmd.SendMessage(IpcMessage.DAEMON_MSG_READ_POLICY_AND_AUTH_FILE);
                         break;
 
                     case "-t":
-                        synetorResult = SendCmd.SendMessage(IpcMessage.IPCMessage_DisableKillgently);
+                        synetorResult = SendCmd.SendMessage(IpcMessage.DAEMON_MSG_DISABLE_KILL_GENTLY);
                         break;
 
                     case "-H":
-                        synetorResult = SendCmd.SendMessage(IpcMessage.IPCMessage_HandleHangingThread);
+                        synetorResult = SendCmd.SendMessage(IpcMessage.DAEMON_MSG_GEN_HANG_THREAD);
                         break;
 
                     case "-K":
-                        synetorResult = SendCmd.SendMessage(IpcMessage.IPCMessage_SimulateKillGently);
+                        synetorResult = SendCmd.SendMessage(IpcMessage.DAEMON_MSG_SIMULATE_KILL_GENTLY);
                         break;
 
                     case "-D":
-                        synetorResult = SendCmd.SendMessage(IpcMessage.IPCMessage_DeactivateClient);
+                        synetorResult = SendCmd.SendMessage(IpcMessage.DAEMON_MSG_DEACTIVATE_CLIENT);
                         break;
 
                     case "-conDumpStart":
@@ -433,7 +433,7 @@ namespace SendCmd
                 // Logging is initialised before any command runs, so that the invocation line and
                 // the exit line are both recorded.
                 Print.Init("synetor_SendCmd.log", true);
-                Print.Info($"Invoked with the following parameters {string.Join(" ", args)}", readRegistryConfig: true);
+                Print.Info($"Invoked with the following parameters {string.Join(" ", args)}", quiet: true);
 
                 // Testing options are tried first, so a testing flag never reaches the regular
                 // switch below. When testing is off, HandleSynetorTestingOptions returns false and the
@@ -502,7 +502,7 @@ namespace SendCmd
             }
             finally
             {
-                Print.Info($"Exiting with res: {returnValue}", readRegistryConfig: true);
+                Print.Info($"Exiting with res: {returnValue}", quiet: true);
             }
             return returnValue;
         }

@@ -9,6 +9,16 @@ using ConfigLib;
 namespace SendCmd
 {
     /// <summary>
+    /// Result codes of the commands, and the -e value that disables the client.
+    /// </summary>
+    internal enum APIConstants
+    {
+        RESULT_SUCCESS = 0,
+        RESULT_FAIL = -1,
+        CLIENT_DISABLE = 0
+    }
+
+    /// <summary>
     /// Numeric values are what SendLogLevel accepts from the command line, so reordering members
     /// changes which level a given number selects.
     /// </summary>
@@ -43,13 +53,13 @@ namespace SendCmd
         Dictionary<LogLevel, IpcMessage> LogLevelToIpcMessageDict =
         new Dictionary<LogLevel, IpcMessage>
         {
-            { LogLevel.NoLogs, IpcMessage.SET_LOG_LEVEL_NO_LOGS },
-            { LogLevel.Error, IpcMessage.SET_LOG_LEVEL_ERROR},
-            { LogLevel.Warning, IpcMessage.SET_LOG_LEVEL_WARNING },
-            { LogLevel.Info, IpcMessage.SET_LOG_LEVEL_INFO},
-            { LogLevel.Verbose, IpcMessage.SET_LOG_LEVEL_VERBOSE},
-            { LogLevel.Debug, IpcMessage.SET_LOG_LEVEL_DEBUG},
-            { LogLevel.Testing1, IpcMessage.SET_LOG_LEVEL_TESTING1}
+            { LogLevel.NoLogs, IpcMessage.DAEMON_MSG_LOG_NO_LOG },
+            { LogLevel.Error, IpcMessage.DAEMON_MSG_LOG_ERROR},
+            { LogLevel.Warning, IpcMessage.DAEMON_MSG_LOG_WARNING },
+            { LogLevel.Info, IpcMessage.DAEMON_MSG_LOG_INFO},
+            { LogLevel.Verbose, IpcMessage.DAEMON_MSG_LOG_TRACE},
+            { LogLevel.Debug, IpcMessage.DAEMON_MSG_LOG_DEBUG},
+            { LogLevel.Testing1, IpcMessage.DAEMON_MSG_LOG_TESTING1}
         };
 
         static TestingConfig testConfig = new TestingConfig("testing.json", "user.json");
@@ -273,17 +283,17 @@ namespace SendCmd
             bool enabled = true;
             switch (enabledState)
             {
-                case ClientUIStatus.CLIENT_UI_STATUS_INITIALIZING:
-                case ClientUIStatus.CLIENT_UI_STATUS_STOPPED:
-                case ClientUIStatus.CLIENT_UI_STATUS_STARTING:
-                case ClientUIStatus.CLIENT_UI_STATUS_CLEAN_START:
-                case ClientUIStatus.CLIENT_UI_STATUS_WAITING_FOR_PROCESS:
-                case ClientUIStatus.CLIENT_UI_STATUS_PROCESS_DONE:
-                case ClientUIStatus.CLIENT_UI_STATUS_PAUSED:
-                case ClientUIStatus.CLIENT_UI_STATUS_DISABLED:
-                case ClientUIStatus.CLIENT_UI_STATUS_DISABLED_FOR_USER:
-                case ClientUIStatus.CLIENT_UI_STATUS_DISABLED_FOR_ADMIN:
-                case ClientUIStatus.CLIENT_UI_STATUS_NOT_RUNNING:
+                case ClientUIStatus.CLIENT_UI_NOT_PROTECTED_REGISTERING:
+                case ClientUIStatus.CLIENT_UI_NOT_PROTECTED:
+                case ClientUIStatus.CLIENT_UI_NOT_PROTECTED_FAILED_CONNECT:
+                case ClientUIStatus.CLIENT_UI_NOT_PROTECTED_FAILED_TO_START:
+                case ClientUIStatus.CLIENT_UI_NOT_PROTECTED_FAILED_AUTHENTICATE:
+                case ClientUIStatus.CLIENT_UI_NOT_PROTECTED_OUT_OF_DATE:
+                case ClientUIStatus.CLIENT_UI_NOT_PROTECTED_DISABLED_BY_AGENT:
+                case ClientUIStatus.CLIENT_UI_NOT_PROTECTED_DISABLED:
+                case ClientUIStatus.CLIENT_UI_NOT_PROTECTED_DISABLED_BY_USER:
+                case ClientUIStatus.CLIENT_UI_NOT_PROTECTED_DISABLED_BY_ADMIN:
+                case ClientUIStatus.CLIENT_UI_NOT_PROTECTED_NO_SERVICE:
                     enabled = false;
                     break;
                 default:
@@ -330,7 +340,7 @@ namespace SendCmd
 
             try
             {
-                synetorIpc = new SynetorIpc(port: 6005, extorntalAppFlag: true);
+                synetorIpc = new SynetorIpc(port: 6005, isClient: true);
             }
             catch (Exception e)
             {
@@ -338,7 +348,7 @@ namespace SendCmd
                 return new SynetorResult((int)APIConstants.RESULT_FAIL, e.Message);
             }
 
-            SynetorResult synetorResult = synetorIpc.ExternalSocketMessageWithTextResult(msg: msg, textResult: true, param: param);
+            SynetorResult synetorResult = synetorIpc.ExternalSocketMessageWithTextResult(msg: msg, skipLog: true, param: param);
             // The result is always written to the log, and quiet only hides the console output.
             Print.Info(String.Format("message({0}, {1}) result = {2}", msg, (int)msg, GetSynetorResultTextMessage(synetorResult)), quiet: quiet);
             return synetorResult;
@@ -353,7 +363,7 @@ namespace SendCmd
             // value, is sent on.
             if (sigval > 0 && sigval < 32)
             {
-                ret = SendMessage(msg: IpcMessage.SIGNAL, param: sigStr);
+                ret = SendMessage(msg: IpcMessage.DAEMON_MSG_FIRE_SIGNAL, param: sigStr);
             }
             else
             {
@@ -372,7 +382,7 @@ namespace SendCmd
             // check.
             if (val >= -1 && val <= 1)
             {
-                ret = SendMessage(msg: IpcMessage.SET_PROXY_POLICY, param: option);
+                ret = SendMessage(msg: IpcMessage.DAEMON_MSG_PROXY_ON_OFF, param: option);
             }
             else
             {
@@ -390,7 +400,7 @@ namespace SendCmd
 
             if (val >= -1 && val <= 2)
             {
-                ret = SendMessage(msg: IpcMessage.SET_PROXY_OVERRIDE, param: option);
+                ret = SendMessage(msg: IpcMessage.DAEMON_MSG_SET_OVERRIDE, param: option);
             }
             else
             {
@@ -407,7 +417,7 @@ namespace SendCmd
 
             if (val >= -1 && val <= 2)
             {
-                ret = SendMessage(msg: IpcMessage.SET_DOT_OVERRIDE, param: option);
+                ret = SendMessage(msg: IpcMessage.DAEMON_MSG_SET_DOTMODE, param: option);
             }
             else
             {
@@ -433,7 +443,7 @@ namespace SendCmd
                 param = mode + "|" + answers_type + "|" + data;
             }
 
-            res = SendMessage(msg: IpcMessage.SET_GTM_OVERRIDE, param: param);
+            res = SendMessage(msg: IpcMessage.DAEMON_MSG_SET_GTM_OVERRRIDE, param: param);
             return res;
         }
 
@@ -444,7 +454,7 @@ namespace SendCmd
 
             if (val >= -1 && val <= 1)
             {
-                ret = SendMessage(msg: IpcMessage.SET_FWAAS_POLICY, param: option);
+                ret = SendMessage(msg: IpcMessage.DAEMON_MSG_FWaaS_ON_OFF, param: option);
             }
             else
             {
@@ -462,7 +472,7 @@ namespace SendCmd
 
             if (val >= -1 && val <= 1)
             {
-                ret = SendMessage(msg: IpcMessage.SET_TRANSPARENT_CAPTURE_POLICY, param: option);
+                ret = SendMessage(msg: IpcMessage.DAEMON_MSG_TRANSPARENT_MODE_ON_OFF, param: option);
             }
             else
             {
@@ -512,7 +522,7 @@ namespace SendCmd
             {
                 // For example, "80,443" is sent as "[80,443]".
                 portsStr = "[" + portsStr + "]";
-                ret = SendMessage(msg: IpcMessage.SET_NON_CONTINIOUS_WEB_PORT_POLICY, param: portsStr);
+                ret = SendMessage(msg: IpcMessage.DAEMON_MSG_WEB_PORTS, param: portsStr);
             }
             else
             {
@@ -531,11 +541,11 @@ namespace SendCmd
             // "1" starts polling and "0" stops it; neither message carries a parameter.
             if (val == 1)
             {
-                ret = SendMessage(msg: IpcMessage.START_SERVER_POLLING);
+                ret = SendMessage(msg: IpcMessage.DAEMON_MSG_ENABLE_SERVER_POLL);
             }
             else if (val == 0)
             {
-                ret = SendMessage(msg: IpcMessage.STOP_SERVER_POLLING);
+                ret = SendMessage(msg: IpcMessage.DAEMON_MSG_DISABLE_SERVER_POLL);
             }
             else
             {
@@ -547,17 +557,17 @@ namespace SendCmd
 
         internal static SynetorResult ConDumpStart(String dirPath)
         {
-            return SendMessage(msg: IpcMessage.START_CONDUMP, param: dirPath);
+            return SendMessage(msg: IpcMessage.DAEMON_MSG_CONDUMP_START, param: dirPath);
         }
 
         internal static SynetorResult ConDumpStop()
         {
-            return SendMessage(msg: IpcMessage.STOP_CONDUMP);
+            return SendMessage(msg: IpcMessage.DAEMON_MSG_CONDUMP_STOP_AND_SEND_PCAPS_FILE_NAMES);
         }
 
         internal static SynetorResult ConDumpCancle()
         {
-            return SendMessage(msg: IpcMessage.CANCLE_CONDUMP);
+            return SendMessage(msg: IpcMessage.DAEMON_MSG_CONDUMP_CANCEL);
         }
 
         internal static SynetorResult SetLocalCidrs(String cidrv4, String cidrv6)
@@ -565,7 +575,7 @@ namespace SendCmd
             // Both CIDR strings are joined with the port delimiter, so a comma inside either one
             // would split the value in the wrong place.
             string param = cidrv4 + PORTS_PARTS_DELIMITER + cidrv6;
-            return SendMessage(msg: IpcMessage.SET_LOCAL_CIDRS, param: param);
+            return SendMessage(msg: IpcMessage.DAEMON_MSG_SET_CIDRS_CONFIG, param: param);
         }
     }
 }
