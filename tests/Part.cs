@@ -12,17 +12,21 @@ namespace PartsTests
     /// A copy of one built program in a folder of its own, with its own settings, started the
     /// way the README starts it.
     /// </summary>
-    sealed class Part : IDisposable
+    public sealed class Part : IDisposable
     {
         public static readonly string Root = FindRoot();
         public readonly string Dir;
         readonly string program;
+        /// <summary>A command the program is started under, such as ip netns exec.</summary>
+        public string[] Prefix = Array.Empty<string>();
 
         public Part(string folder, string program)
         {
             this.program = program;
             Dir = Path.Combine(Path.GetTempPath(), "parts-" + Guid.NewGuid().ToString("N"));
             Copy(Path.Combine(Root, "out", folder), Dir);
+            foreach (var left in Directory.GetFiles(Dir, "testing.json", SearchOption.AllDirectories))
+                File.Delete(left);
         }
 
         public JObject Config
@@ -33,21 +37,25 @@ namespace PartsTests
 
         public void Settings(string file, string json) => File.WriteAllText(Path.Combine(Dir, "data", file), json);
 
-        public (int Code, string Output) Run(params string[] args)
+        public Process Start(params string[] args)
         {
             var mono = program.EndsWith(".exe");
-            var start = new ProcessStartInfo(Path.Combine(Dir, mono ? "mono-sgen" : program))
+            var command = Prefix.Append(Path.Combine(Dir, mono ? "mono-sgen" : program)).Concat(mono ? new[] { Path.Combine(Dir, program) } : new string[0]).Concat(args).ToArray();
+            var start = new ProcessStartInfo(command[0])
             {
                 RedirectStandardOutput = true,
                 RedirectStandardError = true,
             };
-            if (mono)
-                start.ArgumentList.Add(Path.Combine(Dir, program));
-            foreach (var a in args)
+            foreach (var a in command.Skip(1))
                 start.ArgumentList.Add(a);
             start.Environment["SystemDrive"] = "C:";
             start.Environment["MONO_IOMAP"] = "all";
-            using var p = Process.Start(start);
+            return Process.Start(start);
+        }
+
+        public (int Code, string Output) Run(params string[] args)
+        {
+            using var p = Start(args);
             var error = p.StandardError.ReadToEndAsync();
             var output = p.StandardOutput.ReadToEnd();
             p.WaitForExit();

@@ -1,0 +1,46 @@
+// Calls each public call of SynetorIpcLib's ServiceCommunication once against the agent and prints
+// what came back. Start the agent (or its stand-in) first.
+using System;
+using SynetorIpcLib;
+
+var service = new ServiceCommunication(SynetorIpc.SENDCMD_SYNETOR_CLIENT_PORT);
+Console.WriteLine($"IsOperational: {service.IsOperational()}");
+Console.WriteLine($"GetEnabled: {service.GetEnabled()}");
+var status = service.GetStatus(out var extraData);
+Console.WriteLine($"GetStatus: {status} [{string.Join(",", extraData)}]");
+Console.WriteLine($"GetVersion: {service.GetVersion()}");
+Console.WriteLine($"GetDriverVersion: {service.GetDriverVersion()}");
+var options = service.getDisableOptions(out var allowed, out var forceEntitlement, out var allowForever);
+Console.WriteLine($"getDisableOptions: {options} allowed={allowed} forceEntitlement={forceEntitlement} allowForever={allowForever}");
+Console.WriteLine($"IsAllowToDisable: {service.IsAllowToDisable()}");
+Console.WriteLine($"IsForceEntitlement: {service.IsForceEntitlement()}");
+Console.WriteLine($"SetEnableOnOff(disable): {service.SetEnableOnOff(true, 0)}");
+Console.WriteLine($"SetEnableOnOff(enable): {service.SetEnableOnOff(false, 0)}");
+Console.WriteLine($"SetLogLevel(DAEMON_MSG_LOG_TRACE): {service.SetLogLevel(SynetorIpc.IpcMessage.DAEMON_MSG_LOG_TRACE)}");
+Console.WriteLine($"GetLogLevel: {service.GetLogLevel()}");
+Console.WriteLine($"RunDiagnostic: {service.RunDiagnostic()}");
+Console.WriteLine($"GetDiagnostic: {service.GetDiagnostic()}");
+Console.WriteLine($"StopDiagnostic: {service.StopDiagnostic()}");
+Console.WriteLine($"GetDiagnostic: {service.GetDiagnostic()}");
+Console.WriteLine($"GetDiagnosticFileName: {service.GetDiagnosticFileName()}");
+Console.WriteLine($"GetErrorCode: {service.GetErrorCode()}");
+Console.WriteLine($"GetBrowserUpdate: {service.GetBrowserUpdate()}");
+Console.WriteLine($"SendCode(000000): {service.SendCode("000000")}");
+Console.WriteLine($"SendInvitation(user@example.test): {service.SendInvitation("user@example.test")}");
+Console.WriteLine($"IsMultiUserEnabled: {service.IsMultiUserEnabled()}");
+string uri = "";
+int interval = 0;
+Console.WriteLine($"GetUserStatusData: {service.GetUserStatusData(ref uri, ref interval)} {uri} every {interval}");
+Console.WriteLine($"GetLoginUri: {service.GetLoginUri()}");
+Console.WriteLine($"GetLogoutUri: {service.GetLogoutUri()}");
+service.SendSignStatus(true);
+Console.WriteLine("SendSignStatus(true): sent");
+service.UpdateNow();
+Console.WriteLine("UpdateNow: sent");
+service.PostponeUpdate(2);
+Console.WriteLine("PostponeUpdate(2): sent");
+Console.WriteLine($"UpdaterComm(DAEMON_UPD_UI_POSTPONE_1WEEK): {service.UpdaterComm(SynetorIpc.IpcMessage.DAEMON_UPD_UI_POSTPONE_1WEEK)}");
+service.RestartIpc();
+Console.WriteLine($"RestartIpc: IsOperational {service.IsOperational()}, GetVersion \"{service.GetVersion()}\"");
+service.ReConnect();
+Console.WriteLine($"ReConnect: IsOperational {service.IsOperational()}, GetVersion \"{service.GetVersion()}\"");
