@@ -30,7 +30,7 @@ namespace ProxyCtrl
         private static int timer2_counter_mult = 15;
         static ConfigLib.TestingConfig testConfig = new ConfigLib.TestingConfig("testing.json", "user.json");
         private SynetorIpcLib.SynetorIpc m_SynetorIpc;
-        private LoggerLib.Logger.LogLevel m_logLevel = Logger.LogLevel.STATUS;
+        private LoggerLib.Logger.LogLevel m_logLevel = Logger.LogLevel.Info;
         private int m_NotRunningCounter;
         private bool m_IpcConnected;
         private bool m_IpcDisabled;
@@ -125,7 +125,7 @@ namespace ProxyCtrl
         {
             m_IpcDisabled = true;
             m_IpcConnected = false;
-            m_logLevel = LoggerLib.Logger.LogLevel.DETAILED_DEBUG;
+            m_logLevel = LoggerLib.Logger.LogLevel.Debug;
         }
         public ProxyController()
         {
@@ -134,7 +134,7 @@ namespace ProxyCtrl
             m_StubDnsResolver = STUB_DNS_ADDRESS;
             try
             {
-                m_SynetorIpc = new SynetorIpcLib.SynetorIpc(6500, server: true);
+                m_SynetorIpc = new SynetorIpcLib.SynetorIpc(6500, isClient: true);
             }
             catch (Exception e)
             {
@@ -164,10 +164,10 @@ namespace ProxyCtrl
             // StartProxy, so the IPC object may be null if its constructor threw.
             proxyServer.ExceptionFunc = async exception =>
             {
-                await writeToLog(Logger.LogLevel.ERROR, $"{exception.GetType().Name}: {exception.Message} {exception.InnerException?.Message}");
+                await writeToLog(Logger.LogLevel.Error, $"{exception.GetType().Name}: {exception.Message} {exception.InnerException?.Message}");
                 if (exception is RedirectContextException)
                 {
-                    m_SynetorIpc.ExternalSocketMessageString(IpcMessage.NEGOTIATION_FAILED_EVENT, false, "", false);
+                    m_SynetorIpc.ExternalSocketMessageString(IpcMessage.DAEMON_MSG_REDIRECT_CONTEXT_FAIL, false, "", false);
                 }
             };
             m_RequestId = 0;
@@ -227,7 +227,7 @@ namespace ProxyCtrl
         }
         private async void logHTTPMap(string str)
         {
-            await writeToLog(LoggerLib.Logger.LogLevel.DETAILED_DEBUG, str);
+            await writeToLog(LoggerLib.Logger.LogLevel.Debug, str);
         }
         /// <summary>
         /// async void runs the steps without waiting for them. ResetEndPoint starts listening
@@ -350,17 +350,17 @@ namespace ProxyCtrl
                 // seconds (UTC).
                 if (auth_next_updated > 0 && cur_time_sec > auth_next_updated)
                 {
-                    await writeToLog(Logger.LogLevel.STATUS,
+                    await writeToLog(Logger.LogLevel.Info,
                         String.Format("<<<< HTTP Proxy Token has expired:cur_time_sec {0} auth_next_updated {1}", cur_time_sec, auth_next_updated));
                 }
                 else
                 {
-                    await writeToLog(Logger.LogLevel.STATUS, "<<<< HTTP Proxy Token is valid");
+                    await writeToLog(Logger.LogLevel.Info, "<<<< HTTP Proxy Token is valid");
                 }
             }
             catch (Exception ex)
             {
-                await writeToLog(Logger.LogLevel.ERROR, "Exception reading next_updated field in authorize.json : " + ex.Message);
+                await writeToLog(Logger.LogLevel.Error, "Exception reading next_updated field in authorize.json : " + ex.Message);
             }
             try
             {
@@ -368,12 +368,12 @@ namespace ProxyCtrl
                 token_json = (String)ReadValueFromJson("authorize.json", "auth_token_proxy");
                 if ((token_json != null) && (token_json != proxyServer.Token))
                 {
-                    await writeToLog(Logger.LogLevel.STATUS, "<<<< The in-memory token and token in authorize.json are different.");
+                    await writeToLog(Logger.LogLevel.Info, "<<<< The in-memory token and token in authorize.json are different.");
                 }
             }
             catch (Exception ex)
             {
-                await writeToLog(Logger.LogLevel.ERROR, "Exception reading auth_token_proxy from authorize.json : " + ex.Message);
+                await writeToLog(Logger.LogLevel.Error, "Exception reading auth_token_proxy from authorize.json : " + ex.Message);
             }
         }
         /// <summary>
@@ -388,7 +388,7 @@ namespace ProxyCtrl
                 //remove request id from map since we are done with it
                 httpRequestMap.RemoveId(e.getClientConnectionInternalRequestId());
             }
-            await writeToLog(LoggerLib.Logger.LogLevel.STATUS,
+            await writeToLog(LoggerLib.Logger.LogLevel.Info,
                 String.Format("<<<< onResponse [h:{0}] status: {1}", e.getClientConnectionInternalRequestId(), e.HttpClient.Response.StatusCode));
             // A 403 from upstream may mean the token is stale, so the token's expiry and the
             // on-disk token are checked and logged.
@@ -426,7 +426,7 @@ namespace ProxyCtrl
 
             httpRequestMap.addId(e.getClientConnectionInternalRequestId(), domain, requestId);
             proxyServer.addId(e.getClientConnectionInternalRequestId(), domain, requestId);
-            await writeToLog(Logger.LogLevel.STATUS,
+            await writeToLog(Logger.LogLevel.Info,
                         String.Format("onRequest [h:{0}] [{1}:{2}] Request Id: {3}", e.getClientConnectionInternalRequestId().ToString(),
                         logged_domain, e.HttpClient.Request.RequestUri.Port, requestId));
 
@@ -434,7 +434,7 @@ namespace ProxyCtrl
             {
                 var action = await getDomainAction(e.getClientConnectionInternalRequestId(), domain);
                 e.HttpClient.UserData = action != null ? SynetorTxtRecordToString(action) : null;
-                await writeToLog(Logger.LogLevel.STATUS,
+                await writeToLog(Logger.LogLevel.Info,
                     String.Format("onRequest [h:{0}] Set action {1} to {2}", e.getClientConnectionInternalRequestId(), SynetorTxtRecordToString(action), logged_domain));
 
                 // Block answers with a 401 status and an HTML body, and the request is not
@@ -467,7 +467,7 @@ namespace ProxyCtrl
             }
             catch (Exception ex)
             {
-                await writeToLog(Logger.LogLevel.ERROR,
+                await writeToLog(Logger.LogLevel.Error,
                     String.Format("onRequest [h:{0}] Exception in getDomainAction for {1}: {2}", e.getClientConnectionInternalRequestId(), logged_domain, ex.ToString()));
             }
         }
@@ -490,14 +490,14 @@ namespace ProxyCtrl
             proxyServer.GetData(e.getClientConnectionInternalRequestId(), out m_data);
             m_data.m_remotePort = e.ClientRemoteEndPoint.Port;
 
-            await writeToLog(Logger.LogLevel.STATUS,
+            await writeToLog(Logger.LogLevel.Info,
                         String.Format("onBeforeTunnelConnectRequest [h:{0}] [{1}:{2}] Request Id: {3}", e.getClientConnectionInternalRequestId(),
                         logged_domain, e.HttpClient.Request.RequestUri.Port, requestId));
             try
             {
                 var action = await getDomainAction(e.getClientConnectionInternalRequestId(), domain);
                 e.HttpClient.UserData = action != null ? SynetorTxtRecordToString(action) : null;
-                await writeToLog(Logger.LogLevel.STATUS,
+                await writeToLog(Logger.LogLevel.Info,
                     String.Format("onBeforeTunnelConnectRequest [h:{0}] Set action {1} to {2}", e.getClientConnectionInternalRequestId(), SynetorTxtRecordToString(action), logged_domain));
 
                 if (action == SynetorTxtRecord.ETPB)
@@ -507,7 +507,7 @@ namespace ProxyCtrl
             }
             catch (Exception ex)
             {
-                await writeToLog(Logger.LogLevel.ERROR,
+                await writeToLog(Logger.LogLevel.Error,
                     String.Format("onBeforeTunnelConnectRequest [h:{0}] Exception in getDomainAction for {1}: {2}", e.getClientConnectionInternalRequestId(), logged_domain, ex.ToString()));
                 // Fail Safe: Internal error in agent parsing policies. Deny connection if policy ETPB, or doubt: default ETPB.
                 e.DenyConnect = true;
@@ -531,7 +531,7 @@ namespace ProxyCtrl
             string requestId = generateRequestId();
             proxyServer.addId(e.RequestId, e.SniHostName, requestId);
             e.DecryptSsl = false;
-            await writeToLog(Logger.LogLevel.STATUS,
+            await writeToLog(Logger.LogLevel.Info,
                 String.Format("onBeforeSslAuthenticate [h:{0}] [{1}] Request Id: {2}",
                 e.RequestId,
                 proxyServer.GetHostNameForLog(e.SniHostName),
@@ -554,7 +554,7 @@ namespace ProxyCtrl
                 e.ClientUserData = action;
             }
 
-            await writeToLog(Logger.LogLevel.STATUS, String.Format("onBeforeSslAuthenticate[h:{0}] Set action {1} to {2}", e.RequestId, SynetorTxtRecordToString(action), proxyServer.GetHostNameForLog(e.SniHostName)));
+            await writeToLog(Logger.LogLevel.Info, String.Format("onBeforeSslAuthenticate[h:{0}] Set action {1} to {2}", e.RequestId, SynetorTxtRecordToString(action), proxyServer.GetHostNameForLog(e.SniHostName)));
         }
         /// <summary>
         /// Decides the action for a domain. Internal domains are always ETPI. External domains are
@@ -570,7 +570,7 @@ namespace ProxyCtrl
             {
                 if (proxyServer.IsInternalDomain(domain))
                 {
-                    await writeToLog(Logger.LogLevel.DEBUG,
+                    await writeToLog(Logger.LogLevel.Trace,
                         String.Format("getDomainAction [h:{0}] Got internal domain {1} - set ETPI action", requestId, logged_domain));
 
                     action = SynetorTxtRecord.ETPI;
@@ -579,11 +579,11 @@ namespace ProxyCtrl
                 {
                     if (m_CheckDnsRecord)
                     {
-                        string ret = m_SynetorIpc.ExternalSocketMessageString(IpcMessage.GET_HOSTNAME_FOR_DNS_QUERY, false, domain, false);
+                        string ret = m_SynetorIpc.ExternalSocketMessageString(IpcMessage.DAEMON_MSG_GET_DNS_POLICY, false, domain, false);
                         action = SynetorTxtRecordFromString(ret);
                         if (action != null)
                         {
-                            await writeToLog(Logger.LogLevel.DEBUG,
+                            await writeToLog(Logger.LogLevel.Trace,
                                 String.Format("getDomainAction [h:{0}] received cached DNS response TXT record for {1}: {2}", requestId, logged_domain, ret));
                         }
                         else
@@ -596,7 +596,7 @@ namespace ProxyCtrl
                             // service cache is returned unchanged.
                             if (action == SynetorTxtRecord.ETPA_E)
                             {
-                                await writeToLog(Logger.LogLevel.WARNING,
+                                await writeToLog(Logger.LogLevel.Warning,
                                     String.Format("GetPolicyFromDnsRequest [h:{0}] received DNS response TXT record ETPA-E for domain{1}, transforming to ETPB", requestId, logged_domain));
                                 action = SynetorTxtRecord.ETPB;
                             }
@@ -763,14 +763,14 @@ namespace ProxyCtrl
             }
             else
             {
-                await writeToLog(LoggerLib.Logger.LogLevel.STATUS, "OnCertificateValidation FAILED: " + e.SslPolicyErrors.ToString());
+                await writeToLog(LoggerLib.Logger.LogLevel.Info, "OnCertificateValidation FAILED: " + e.SslPolicyErrors.ToString());
             }
 
         }
         public async Task OnCertificateSelection(object sender, CertificateSelectionEventArgs e)
         {
             // set e.clientCertificate to override
-            await writeToLog(LoggerLib.Logger.LogLevel.STATUS, "OnCertificateSelection: " + e.TargetHost);
+            await writeToLog(LoggerLib.Logger.LogLevel.Info, "OnCertificateSelection: " + e.TargetHost);
         }
         /// <summary>
         /// Takes the same lock as writeToLog so a level change never interleaves with a log write.
@@ -797,7 +797,7 @@ namespace ProxyCtrl
         /// -1 means the IPC is not connected, the same sign the caller uses for "service not
         /// answering".
         /// </summary>
-        public int GetStatus(IpcMessage msg = IpcMessage.MSG_GET_STATUS)
+        public int GetStatus(IpcMessage msg = IpcMessage.DAEMON_MSG_STATUS)
         {
             if (!m_IpcConnected)
             {
@@ -808,7 +808,7 @@ namespace ProxyCtrl
         /// <summary>
         /// Without IPC a fixed version string is reported to the proxy server.
         /// </summary>
-        public string GetVersion(IpcMessage msg = IpcMessage.MSG_GET_VERSION)
+        public string GetVersion(IpcMessage msg = IpcMessage.DAEMON_MSG_UI_VERSION)
         {
             if (!m_IpcConnected)
             {
@@ -818,7 +818,7 @@ namespace ProxyCtrl
         }
         private async Task<bool> GetTestingFlag()
         {
-            await writeToLog(Logger.LogLevel.STATUS, "\n\n\n*********************** TESTING FLAG IS ON!!! ***********************\n");
+            await writeToLog(Logger.LogLevel.Info, "\n\n\n*********************** TESTING FLAG IS ON!!! ***********************\n");
             return await ReadTestingFileAsync();
         }
         /// <summary>
@@ -829,9 +829,9 @@ namespace ProxyCtrl
         {
             if (m_IpcConnected)
             {
-                await writeToLog(Logger.LogLevel.DEBUG, "Restarting IPC");
+                await writeToLog(Logger.LogLevel.Trace, "Restarting IPC");
             }
-            m_SynetorIpc.ExternalSocketMessage(IpcMessage.MSG_RESET, true, "");
+            m_SynetorIpc.ExternalSocketMessage(IpcMessage.DAEMON_MSG_RESTART_IPC, true, "");
             m_SynetorIpc.Close();
             m_IpcConnected = false;
         }
@@ -843,38 +843,38 @@ namespace ProxyCtrl
         {
             if (!testConfig.IsTestingOnly())
             {
-                await writeToLog(Logger.LogLevel.ERROR, "function should be called in testing mode only");
+                await writeToLog(Logger.LogLevel.Error, "function should be called in testing mode only");
                 return false;
             }
             m_SendAll2Nevada = false;
             if (!File.Exists(Path.Combine(m_ConfigDataDirName, "testing.json")))
             {
-                await writeToLog(LoggerLib.Logger.LogLevel.STATUS, "testing.json not found");
+                await writeToLog(LoggerLib.Logger.LogLevel.Info, "testing.json not found");
                 return false;
             }
             var ob = ReadValueFromJson("testing.json", "SendAll2Nevada");
             m_SendAll2Nevada = (ob != null) ? (bool)ob : false;
             if (m_SendAll2Nevada)
             {
-                await writeToLog(LoggerLib.Logger.LogLevel.STATUS, "Testing mode: send all traffic to Nevada");
+                await writeToLog(LoggerLib.Logger.LogLevel.Info, "Testing mode: send all traffic to Nevada");
             }
             ob = ReadValueFromJson("testing.json", "SkipProxyCertValidation");
             m_SkipCertValidation = (ob != null) ? (bool)ob : false;
             if (m_SkipCertValidation)
             {
-                await writeToLog(LoggerLib.Logger.LogLevel.STATUS, "Testing mode - skip Certificate validation");
+                await writeToLog(LoggerLib.Logger.LogLevel.Info, "Testing mode - skip Certificate validation");
             }
 
             ob = ReadValueFromJson("testing.json", "transparentCaptureOverride");
             if (ob != null)
             {
                 m_TransparentCaptureOverride = (int)(long)ob;
-                await writeToLog(LoggerLib.Logger.LogLevel.STATUS, "Got transparent capture override: " + m_TransparentCaptureOverride);
+                await writeToLog(LoggerLib.Logger.LogLevel.Info, "Got transparent capture override: " + m_TransparentCaptureOverride);
             }
 
             ob = ReadValueFromJson("testing.json", "ProxyResolveNevadaFromOs");
             proxyServer.resolveNevadaThroughOs = (ob != null) ? (bool)ob : false;
-            await writeToLog(LoggerLib.Logger.LogLevel.STATUS, "Got ProxyResolveNevadaFromOs: " + proxyServer.resolveNevadaThroughOs);
+            await writeToLog(LoggerLib.Logger.LogLevel.Info, "Got ProxyResolveNevadaFromOs: " + proxyServer.resolveNevadaThroughOs);
 
             return true;
         }
@@ -889,17 +889,17 @@ namespace ProxyCtrl
             {
                 await GetTestingFlag();
             }
-            await writeToLog(LoggerLib.Logger.LogLevel.STATUS, "Read Config File");
+            await writeToLog(LoggerLib.Logger.LogLevel.Info, "Read Config File");
             if (!File.Exists(Path.Combine(m_ConfigDataDirName, "config.json")))
             {
-                await writeToLog(LoggerLib.Logger.LogLevel.ERROR, "config.json not Found");
+                await writeToLog(LoggerLib.Logger.LogLevel.Error, "config.json not Found");
                 return new Tuple<bool, bool>(false, false);
             }
             bool Need2Reset = false;
             Dictionary<string, object> config = ReadJsonFromFile("config.json");
             if (config == null)
             {
-                await writeToLog(LoggerLib.Logger.LogLevel.ERROR, "Could not get json from file");
+                await writeToLog(LoggerLib.Logger.LogLevel.Error, "Could not get json from file");
                 return new Tuple<bool, bool>(false, false);
             }
 
@@ -907,11 +907,11 @@ namespace ProxyCtrl
             if (domain_name != null)
             {
                 proxyServer.proxyHost = domain_name;
-                await writeToLog(LoggerLib.Logger.LogLevel.STATUS, "Got proxy domain: " + proxyServer.proxyHost);
+                await writeToLog(LoggerLib.Logger.LogLevel.Info, "Got proxy domain: " + proxyServer.proxyHost);
             }
             else
             {
-                await writeToLog(LoggerLib.Logger.LogLevel.ERROR, "Failed to get proxy domain from configuration");
+                await writeToLog(LoggerLib.Logger.LogLevel.Error, "Failed to get proxy domain from configuration");
             }
 
             // If the local addresses cannot be read, fixed fallback addresses are used so the
@@ -931,7 +931,7 @@ namespace ProxyCtrl
                 m_proxyIpV6 = "fc00::1";
             }
             proxyServer.localProxyIpv4 = m_proxyIpV4;
-            await writeToLog(LoggerLib.Logger.LogLevel.STATUS, "Local proxy address - Ipv4: " + m_proxyIpV4 + ", IpV6: " + m_proxyIpV6);
+            await writeToLog(LoggerLib.Logger.LogLevel.Info, "Local proxy address - Ipv4: " + m_proxyIpV4 + ", IpV6: " + m_proxyIpV6);
 
             int httpProxyPort = 0;
             var ob = GetValueFromJson(config, "httpProxyPort");
@@ -939,7 +939,7 @@ namespace ProxyCtrl
             {
                 httpProxyPort = (int)(long)ob;
             }
-            await writeToLog(LoggerLib.Logger.LogLevel.STATUS, "Got proxy port: " + httpProxyPort);
+            await writeToLog(LoggerLib.Logger.LogLevel.Info, "Got proxy port: " + httpProxyPort);
             // On the first read (not from IPC) a port change is just stored. ResetEndPoint is then
             // run by the caller's own start path.
             if (httpProxyPort != 0)
@@ -959,33 +959,33 @@ namespace ProxyCtrl
             if (proxyProbeUrl != null)
             {
                 proxyServer.proxyProbeUrl = proxyProbeUrl;
-                await writeToLog(LoggerLib.Logger.LogLevel.STATUS, "Got probe Url: " + proxyServer.proxyProbeUrl);
+                await writeToLog(LoggerLib.Logger.LogLevel.Info, "Got probe Url: " + proxyServer.proxyProbeUrl);
             }
             else
             {
-                await writeToLog(LoggerLib.Logger.LogLevel.ERROR, "Failed to get probe url from configuration");
+                await writeToLog(LoggerLib.Logger.LogLevel.Error, "Failed to get probe url from configuration");
             }
 
             string transparentCaptureProbeAddress = (string)GetValueFromJson(config, "ex_TransparentCaptureProbeAddress");
             if (transparentCaptureProbeAddress != null)
             {
                 proxyServer.transparentCaptureProbeAddress = transparentCaptureProbeAddress;
-                await writeToLog(LoggerLib.Logger.LogLevel.STATUS, "Got transparent capture probe address: " + proxyServer.transparentCaptureProbeAddress);
+                await writeToLog(LoggerLib.Logger.LogLevel.Info, "Got transparent capture probe address: " + proxyServer.transparentCaptureProbeAddress);
             }
             else
             {
-                await writeToLog(LoggerLib.Logger.LogLevel.ERROR, "Failed transparent capture probe address from configuration");
+                await writeToLog(LoggerLib.Logger.LogLevel.Error, "Failed transparent capture probe address from configuration");
             }
 
             var stub_address = (string)GetValueFromJson(config, "ex_StubDnsAddressForPolicy");
             if (!string.IsNullOrEmpty(stub_address))
             {
                 m_StubDnsResolver = stub_address;
-                await writeToLog(LoggerLib.Logger.LogLevel.STATUS, "Got stub DNS: " + m_StubDnsResolver);
+                await writeToLog(LoggerLib.Logger.LogLevel.Info, "Got stub DNS: " + m_StubDnsResolver);
             }
             else
             {
-                await writeToLog(LoggerLib.Logger.LogLevel.ERROR, "Failed to stub DNS from configuration - using default");
+                await writeToLog(LoggerLib.Logger.LogLevel.Error, "Failed to stub DNS from configuration - using default");
             }
 
             int success_threshold = 0;
@@ -995,7 +995,7 @@ namespace ProxyCtrl
                 // int.Parse throws on non-numeric text. This aborts the whole read, and in
                 // StartProxy it is caught by the outer catch.
                 success_threshold = int.Parse(ob1);
-                await writeToLog(LoggerLib.Logger.LogLevel.STATUS, "Got Http Threshold: " + success_threshold);
+                await writeToLog(LoggerLib.Logger.LogLevel.Info, "Got Http Threshold: " + success_threshold);
                 httpRequestMap.SetThreshold(success_threshold);
                 proxyServer.SetRequestMapThreshold(success_threshold);
             }
@@ -1004,28 +1004,28 @@ namespace ProxyCtrl
             if (!string.IsNullOrEmpty(ob1))
             {
                 m_ProxyDirect = bool.Parse(ob1);
-                await writeToLog(LoggerLib.Logger.LogLevel.STATUS, "Got Http proxyDirect: " + m_ProxyDirect);
+                await writeToLog(LoggerLib.Logger.LogLevel.Info, "Got Http proxyDirect: " + m_ProxyDirect);
             }
 
             // The cast throws when the key holds a non-boolean value. Missing keys default to
             // false.
             m_ForceBypassNonHttpTraffic = (bool)GetValueFromJson(config, "forceBypassNonHttpTraffic", false);
-            await writeToLog(LoggerLib.Logger.LogLevel.STATUS, "Got force bypass non-http: " + m_ForceBypassNonHttpTraffic);
+            await writeToLog(LoggerLib.Logger.LogLevel.Info, "Got force bypass non-http: " + m_ForceBypassNonHttpTraffic);
 
             ob1 = (string)GetValueFromJson(config, "accessLog");
             // The access log is on unless the key says something other than "enable". The same
             // pattern makes FallbackIpOnFailure default to true.
             bool isAccessLogEnabled = string.IsNullOrEmpty(ob1) || ob1 == "enable";
-            await writeToLog(LoggerLib.Logger.LogLevel.STATUS, "Got access log enabled: " + isAccessLogEnabled);
+            await writeToLog(LoggerLib.Logger.LogLevel.Info, "Got access log enabled: " + isAccessLogEnabled);
             ob1 = (string)GetValueFromJson(config, "ex_FallbackIpOnFailure");
             proxyServer.FallbackIpOnFailure = string.IsNullOrEmpty(ob1) || ob1 == "true";
-            await writeToLog(LoggerLib.Logger.LogLevel.STATUS, "Got FallbackIpOnFailure: " + proxyServer.FallbackIpOnFailure);
+            await writeToLog(LoggerLib.Logger.LogLevel.Info, "Got FallbackIpOnFailure: " + proxyServer.FallbackIpOnFailure);
 
             int accessLogSchemaVersion = 0;
             var recovery_config = ReadJsonFromFile("recovery.json");
             if (recovery_config == null)
             {
-                await writeToLog(LoggerLib.Logger.LogLevel.ERROR, "could not load recovery.json");
+                await writeToLog(LoggerLib.Logger.LogLevel.Error, "could not load recovery.json");
             }
             else
             {
@@ -1033,7 +1033,7 @@ namespace ProxyCtrl
                 if (ob != null)
                 {
                     accessLogSchemaVersion = (int)(long)ob;
-                    await writeToLog(LoggerLib.Logger.LogLevel.STATUS, "Got access log schema version: " + accessLogSchemaVersion);
+                    await writeToLog(LoggerLib.Logger.LogLevel.Info, "Got access log schema version: " + accessLogSchemaVersion);
                 }
             }
 
@@ -1050,11 +1050,11 @@ namespace ProxyCtrl
                     ((string.IsNullOrEmpty(mta) || (mta != "true")) && (tc))
                     )
                 {
-                    await writeToLog(LoggerLib.Logger.LogLevel.WARNING, "Overriding : transparentCapture to false as not allowed by config to false");
+                    await writeToLog(LoggerLib.Logger.LogLevel.Warning, "Overriding : transparentCapture to false as not allowed by config to false");
                     tc = false;
                 }
 
-                await writeToLog(LoggerLib.Logger.LogLevel.STATUS, "Got transparent capture mode: " + tc);
+                await writeToLog(LoggerLib.Logger.LogLevel.Info, "Got transparent capture mode: " + tc);
             }
             else
             {
@@ -1074,7 +1074,7 @@ namespace ProxyCtrl
             m_AccessLogEnabled = isAccessLogEnabled;
             if (m_AccessLogWriter is null)
             {
-                m_AccessLogWriter = LoggerLib.Logger.CreateWriterStandAlone("synetor_Proxy_Access.csv", null,
+                m_AccessLogWriter = LoggerLib.Logger.CreateWriterStandAlone("synetor_Proxy_Access.csv", LoggerLib.Logger.GetDefaultDirPath(),
                                         "log_time,req_time,app_port,req_id,domain,ssl_proto,resp_txt,route,connect_ms,tunnel_ms,user_agent,xff_ip,status_code,status_text",
                                         true, (accessLogSchemaVersion != 1));
             }
@@ -1091,7 +1091,7 @@ namespace ProxyCtrl
         {
             if (proxyServer.ProxyRunning)
             {
-                await writeToLog(LoggerLib.Logger.LogLevel.STATUS, "Stopping proxy");
+                await writeToLog(LoggerLib.Logger.LogLevel.Info, "Stopping proxy");
                 proxyServer.Stop();
             }
             IPAddress ipv4Address = IPAddress.Parse(m_proxyIpV4);
@@ -1148,20 +1148,20 @@ namespace ProxyCtrl
             // defaults.
             QueryOptions.Timeout = TimeSpan.FromSeconds(7);
             QueryOptions.Retries = 3;
-            await writeToLog(LoggerLib.Logger.LogLevel.STATUS, "Starting proxy");
+            await writeToLog(LoggerLib.Logger.LogLevel.Info, "Starting proxy");
             try
             {
                 proxyServer.Start();
                 foreach (var endPoint in proxyServer.ProxyEndPoints)
                 {
-                    await writeToLog(LoggerLib.Logger.LogLevel.STATUS,
+                    await writeToLog(LoggerLib.Logger.LogLevel.Info,
                         String.Format("Listening on '{0}' endpoint at Ip {1} and port: {2} ",
                         endPoint.GetType().Name, endPoint.IpAddress, endPoint.Port));
                 }
             }
             catch (Exception e)
             {
-                await writeToLog(Logger.LogLevel.ERROR,
+                await writeToLog(Logger.LogLevel.Error,
                     String.Format("Got exception starting Proxy Server : {0} isRunning: {1}", e.Message, proxyServer.ProxyRunning));
                 if (proxyServer.ProxyRunning)
                 {
@@ -1174,18 +1174,18 @@ namespace ProxyCtrl
         {
             if (!File.Exists(Path.Combine(m_ConfigDataDirName, "register.json")))
             {
-                await writeToLog(LoggerLib.Logger.LogLevel.ERROR, "register File not Found");
+                await writeToLog(LoggerLib.Logger.LogLevel.Error, "register File not Found");
                 return;
             }
             var ob = (string)ReadValueFromJson("register.json", "device_id");
             if (ob != null)
             {
                 m_device_id = ob;
-                await writeToLog(LoggerLib.Logger.LogLevel.STATUS, String.Format("Got device_id from file: {0}", ob));
+                await writeToLog(LoggerLib.Logger.LogLevel.Info, String.Format("Got device_id from file: {0}", ob));
             }
             else
             {
-                await writeToLog(LoggerLib.Logger.LogLevel.ERROR, "Get device_id Failed ");
+                await writeToLog(LoggerLib.Logger.LogLevel.Error, "Get device_id Failed ");
             }
         }
         /// <summary>
@@ -1200,18 +1200,18 @@ namespace ProxyCtrl
             }
             if (!File.Exists(Path.Combine(m_ConfigDataDirName, "authorize.json")))
             {
-                await writeToLog(LoggerLib.Logger.LogLevel.ERROR, "authorize File not Found");
+                await writeToLog(LoggerLib.Logger.LogLevel.Error, "authorize File not Found");
                 return;
             }
             string token = (string)ReadValueFromJson("authorize.json", "auth_token_proxy");
             if (token != null)
             {
                 proxyServer.Token = token;
-                await writeToLog(LoggerLib.Logger.LogLevel.STATUS, "Got Token from file");
+                await writeToLog(LoggerLib.Logger.LogLevel.Info, "Got Token from file");
             }
             else
             {
-                await writeToLog(LoggerLib.Logger.LogLevel.ERROR, "Get Token Failed ");
+                await writeToLog(LoggerLib.Logger.LogLevel.Error, "Get Token Failed ");
             }
         }
         /// <summary>
@@ -1222,17 +1222,17 @@ namespace ProxyCtrl
         {
             if (!File.Exists(Path.Combine(m_ConfigDataDirName, "policy.json")))
             {
-                await writeToLog(LoggerLib.Logger.LogLevel.ERROR, "policy File not Found");
+                await writeToLog(LoggerLib.Logger.LogLevel.Error, "policy File not Found");
                 return false;
             }
             string policy = (string)ReadValueFromJson("policy.json", "nevada_policy");
             if (policy == null)
             {
-                await writeToLog(LoggerLib.Logger.LogLevel.ERROR, "Get nevada_policy Failed");
+                await writeToLog(LoggerLib.Logger.LogLevel.Error, "Get nevada_policy Failed");
                 return false;
             }
             proxyServer.ProxyPolicy = policy;
-            await writeToLog(LoggerLib.Logger.LogLevel.STATUS, "Got nevada_policy from file " + policy);
+            await writeToLog(LoggerLib.Logger.LogLevel.Info, "Got nevada_policy from file " + policy);
             return true;
         }
         private Dictionary<string, object> ReadJsonFromFile(string FileName)
@@ -1254,7 +1254,7 @@ namespace ProxyCtrl
             }
             else
             {
-                Logger.LOG("File not found: " + file, Logger.LogLevel.ERROR);
+                Logger.LOG("File not found: " + file, Logger.LogLevel.Error);
             }
             return null;
         }
@@ -1273,7 +1273,7 @@ namespace ProxyCtrl
             }
             catch (Exception e)
             {
-                Logger.LOG($"exception getting value {ValName} from json :{e.Message} ", Logger.LogLevel.ERROR);
+                Logger.LOG($"exception getting value {ValName} from json :{e.Message} ", Logger.LogLevel.Error);
             }
             return defaultValue;
         }
@@ -1306,7 +1306,7 @@ namespace ProxyCtrl
             }
             else
             {
-                Logger.LOG("File not found: " + file, Logger.LogLevel.ERROR);
+                Logger.LOG("File not found: " + file, Logger.LogLevel.Error);
             }
             return null;
         }
@@ -1371,8 +1371,8 @@ namespace ProxyCtrl
             {
                 if (m_IpcConnected)
                 {
-                    LoggerLib.Logger.LOG("scan failed - disable http proxy", LoggerLib.Logger.LogLevel.ERROR);
-                    if (GetStatus(IpcMessage.MSG_SCAN_FAILED) < 0) //service is not running or can't connect
+                    LoggerLib.Logger.LOG("scan failed - disable http proxy", LoggerLib.Logger.LogLevel.Error);
+                    if (GetStatus(IpcMessage.DAEMON_MSG_DISABLE_HTTP_PROXY) < 0) //service is not running or can't connect
                     {
                         RestartIpc();
                     }
@@ -1404,7 +1404,7 @@ namespace ProxyCtrl
             {
                 m_SynetorIpc.Restart();
                 m_IpcConnected = true;
-                await writeToLog(Logger.LogLevel.DEBUG, "IPC is connected");
+                await writeToLog(Logger.LogLevel.Trace, "IPC is connected");
             }
 
             // Port 0 means the proxy is not listening, either because config has no port yet or
@@ -1426,12 +1426,12 @@ namespace ProxyCtrl
                     {
                         ResetEndPoint();
                     }
-                    GetStatus(IpcMessage.MSG_NO_PROXY_PORT);
+                    GetStatus(IpcMessage.DAEMON_MSG_INITIALIZING);
                     return;
                 }
             }
 
-            var res = GetStatus(IpcMessage.MSG_GET_STATUS);
+            var res = GetStatus(IpcMessage.DAEMON_MSG_STATUS);
             bool prevCheckDnsRecord = m_CheckDnsRecord;
             // A negative status means the service did not answer. DNS policy checks are switched
             // off at once, but the IPC is restarted only after more than MAX_TIME_NO_ANSWER (10)
@@ -1442,7 +1442,7 @@ namespace ProxyCtrl
                 m_NotRunningCounter++;
                 if (m_NotRunningCounter > MAX_TIME_NO_ANSWER)
                 {
-                    await writeToLog(Logger.LogLevel.ERROR, "Got wrong status from Service: " + res);
+                    await writeToLog(Logger.LogLevel.Error, "Got wrong status from Service: " + res);
                     RestartIpc();
                 }
             }
@@ -1455,7 +1455,7 @@ namespace ProxyCtrl
                 {
                     if (m_CheckDnsRecord)
                     {
-                        await writeToLog(LoggerLib.Logger.LogLevel.WARNING, "DNS record will not be checked - client is disabled");
+                        await writeToLog(LoggerLib.Logger.LogLevel.Warning, "DNS record will not be checked - client is disabled");
                     }
                     m_CheckDnsRecord = false;
                 }
@@ -1463,12 +1463,12 @@ namespace ProxyCtrl
                 {
                     if (!m_CheckDnsRecord)
                     {
-                        await writeToLog(LoggerLib.Logger.LogLevel.DEBUG, "DNS record will be checked");
+                        await writeToLog(LoggerLib.Logger.LogLevel.Trace, "DNS record will be checked");
                     }
                     m_CheckDnsRecord = true;
                 }
-                await writeToLog(LoggerLib.Logger.LogLevel.DETAILED_DEBUG, "Got Status from Service: " + res);
-                int logLevel = GetStatus(IpcMessage.MSG_GET_LOG_LEVEL);
+                await writeToLog(LoggerLib.Logger.LogLevel.Debug, "Got Status from Service: " + res);
+                int logLevel = GetStatus(IpcMessage.DAEMON_MSG_UI_GET_LOG_LEVEL);
                 // The baseline is read back from the logger, so a level set by OnGeneralEvent is
                 // compared against and not overwritten.
                 m_logLevel = LoggerLib.Logger.GetLogLevel();
@@ -1477,24 +1477,24 @@ namespace ProxyCtrl
                 // Any other code keeps the current logger level.
                 if (logLevel == 3)
                 {
-                    m_logLevel = LoggerLib.Logger.LogLevel.STATUS;
+                    m_logLevel = LoggerLib.Logger.LogLevel.Info;
                 }
                 else if (logLevel == 4)
                 {
-                    m_logLevel = LoggerLib.Logger.LogLevel.DEBUG;
+                    m_logLevel = LoggerLib.Logger.LogLevel.Trace;
                 }
                 else if (logLevel == 5)
                 {
-                    m_logLevel = LoggerLib.Logger.LogLevel.DETAILED_DEBUG;
+                    m_logLevel = LoggerLib.Logger.LogLevel.Debug;
                 }
                 if (m_logLevel != prev_log_level)
                 {
-                    await writeToLog(Logger.LogLevel.DEBUG, "Got log level from service: " + logLevel);
+                    await writeToLog(Logger.LogLevel.Trace, "Got log level from service: " + logLevel);
                     await setLogLevel(m_logLevel);
-                    await writeToLog(LoggerLib.Logger.LogLevel.STATUS, "Changed proxy log_level: " + m_logLevel);
+                    await writeToLog(LoggerLib.Logger.LogLevel.Info, "Changed proxy log_level: " + m_logLevel);
                 }
 
-                String conDumpPath = m_SynetorIpc.ExternalSocketMessageString(IpcMessage.GET_CON_DUMP_PATH_REQUEST, false, "", false);
+                String conDumpPath = m_SynetorIpc.ExternalSocketMessageString(IpcMessage.DAEMON_MSG_CONDUMP_GET_PROXY_PCAP_PATH, false, "", false);
                 if (!string.IsNullOrEmpty(conDumpPath) && !conDumpPath.Equals("-1"))
                 {
                     // No '*' in the reply means stop the dump. A non-empty second slice is the
@@ -1505,37 +1505,37 @@ namespace ProxyCtrl
                         bool isStarted = proxyServer.isConDumpStart;
                         if (proxyServer.isConDumpStart)
                         {
-                            await writeToLog(LoggerLib.Logger.LogLevel.STATUS, "CONDUMP_STOP");
+                            await writeToLog(LoggerLib.Logger.LogLevel.Info, "CONDUMP_STOP");
                         }
                         proxyServer.conDumpStop();
                         // The service is told the dump status changed only when a dump was
                         // actually running before the stop.
                         if (isStarted)
                         {
-                            m_SynetorIpc.ExternalSocketMessageString(IpcMessage.UPDATE_CON_DUMP_STATUS, false, "", false);
+                            m_SynetorIpc.ExternalSocketMessageString(IpcMessage.DAEMON_MSG_CONDUMP_STOP_DONE, false, "", false);
                         }
                     }
                     else if (resAndPcapPath.Length >= 2 && !string.IsNullOrEmpty(resAndPcapPath[1]))
                     {
                         if (!proxyServer.isConDumpStart)
                         {
-                            await writeToLog(LoggerLib.Logger.LogLevel.STATUS, "CONDUMP_START: " + resAndPcapPath[1]);
+                            await writeToLog(LoggerLib.Logger.LogLevel.Info, "CONDUMP_START: " + resAndPcapPath[1]);
                         }
                         proxyServer.conDumpStart(resAndPcapPath[1]);
                     }
                 }
 
-                String externalProxyResult = m_SynetorIpc.ExternalSocketMessageString(IpcMessage.GET_EXTERNAL_PROXY_CONFIG_REQUEST, false, "", false);
-                await writeToLog(LoggerLib.Logger.LogLevel.DEBUG, "Got external proxy result:" + externalProxyResult);
+                String externalProxyResult = m_SynetorIpc.ExternalSocketMessageString(IpcMessage.DAEMON_MSG_GET_EXTERNAL_PROXY, false, "", false);
+                await writeToLog(LoggerLib.Logger.LogLevel.Trace, "Got external proxy result:" + externalProxyResult);
                 bool bNeedReset = false;
 
                 if (string.IsNullOrEmpty(externalProxyResult) || externalProxyResult.Equals("-1"))
                 {
-                    await writeToLog(LoggerLib.Logger.LogLevel.DEBUG, "Failed to get external proxy configuration. Ignoring");
+                    await writeToLog(LoggerLib.Logger.LogLevel.Trace, "Failed to get external proxy configuration. Ignoring");
                 }
                 else
                 {
-                    await writeToLog(LoggerLib.Logger.LogLevel.DEBUG, "m_externalHttpProxy is " + (m_externalHttpProxy)?.ToString());
+                    await writeToLog(LoggerLib.Logger.LogLevel.Trace, "m_externalHttpProxy is " + (m_externalHttpProxy)?.ToString());
                     var externalProxyResultSlices = externalProxyResult.Split('*');
                     // A first slice of "0" means the external proxy is off. Clearing a configured
                     // proxy needs a reset so the explicit or transparent endpoints come back.
@@ -1583,7 +1583,7 @@ namespace ProxyCtrl
                 // resets m_StopSend to 0 and polling continues.
                 if (m_StopSend < MAX_TIME_NO_ANSWER)
                 {
-                    int res2 = GetStatus(IpcMessage.MSG_GET_READ);
+                    int res2 = GetStatus(IpcMessage.DAEMON_MSG_GET_READ);
                     if (res2 == 1) //config
                     {
                         var res1 = await ReadConfigFile(true);
@@ -1591,25 +1591,25 @@ namespace ProxyCtrl
                         bNeedReset = (bNeedReset || res1.Item2);
                         if (status1)
                         {
-                            GetStatus(IpcMessage.MSG_ACK);
+                            GetStatus(IpcMessage.DAEMON_MSG_CONFIG_DONE);
                         }
                     }
                     else if (res2 == 2) //auth
                     {
                         ReadAuthFile();
-                        GetStatus(IpcMessage.MSG_AUTH);
+                        GetStatus(IpcMessage.DAEMON_MSG_TOKEN_DONE);
                     }
                     else if (res2 == 3) //policy
                     {
                         var status1 = await ReadPolicyFile();
                         if (status1)
                         {
-                            GetStatus(IpcMessage.MSG_POLICY);
+                            GetStatus(IpcMessage.DAEMON_MSG_POLICY_DONE);
                         }
                     }
                     else
                     {
-                        await writeToLog(Logger.LogLevel.DETAILED_DEBUG, "MSG_GET_READ got: " + res2);
+                        await writeToLog(Logger.LogLevel.Debug, "MSG_GET_READ got: " + res2);
                         // Replies other than 1, 2 or 3 are treated as a counter from the client.
                         // m_CounterFromClient starts at 108, so only values above it count as
                         // progress.
@@ -1644,7 +1644,7 @@ namespace ProxyCtrl
             // real transitions within this tick.
             if (prevCheckDnsRecord != m_CheckDnsRecord)
             {
-                await writeToLog(Logger.LogLevel.STATUS, string.Format("Client state changed. Text record {0}", m_CheckDnsRecord ? "will be checked" : "check will be skipped"));
+                await writeToLog(Logger.LogLevel.Info, string.Format("Client state changed. Text record {0}", m_CheckDnsRecord ? "will be checked" : "check will be skipped"));
             }
         }
         /// <summary>

@@ -12,8 +12,8 @@ namespace ProxySvc
         /// </summary>
         static void Main()
         {
-            Logger.Init("synetor_Proxy.log", null, Logger.LogLevel.INFO,
-                Logger.LogFormat.TEXT, null, true, false);
+            Logger.Init("synetor_Proxy.log", null, Logger.LogLevel.Info,
+                Logger.LogFormat.Default, null, true, false);
             AppDomain.CurrentDomain.UnhandledException +=
                 new UnhandledExceptionEventHandler(CurrentDomain_UnhandledException);
             Logger.LOG("******* NEW PROXY SERVICE INSTANCE STARTED *******");
