@@ -28,9 +28,9 @@ namespace PartsTests
         public string Log => File.Exists(Path.Combine(Part.Dir, "agent.log")) ? File.ReadAllText(Path.Combine(Part.Dir, "agent.log")) : "";
         public JObject State => JObject.Parse(File.ReadAllText(Path.Combine(Part.Dir, "state.json")));
 
-        void WaitFor(string text, int count)
+        public void WaitFor(string text, int count = 1, int seconds = 15)
         {
-            for (int i = 0; i < 300 && Count(text) < count; i++)
+            for (int i = 0; i < seconds * 20 && Count(text) < count; i++)
             {
                 if (process.HasExited)
                     throw new Exception("the agent stand-in stopped: " + Log);
@@ -40,7 +40,7 @@ namespace PartsTests
                 throw new TimeoutException("the agent stand-in did not log " + text);
         }
 
-        int Count(string text) => Log.Split(text).Length - 1;
+        public int Count(string text) => Log.Split(text).Length - 1;
 
         /// <summary>Changes its settings file and waits until it has read them again.</summary>
         public void Settings(Action<JObject> change)

@@ -45,6 +45,7 @@ namespace PartsTests
             {
                 RedirectStandardOutput = true,
                 RedirectStandardError = true,
+                WorkingDirectory = Dir,
             };
             foreach (var a in command.Skip(1))
                 start.ArgumentList.Add(a);

@@ -127,8 +127,15 @@ namespace AgentStandIn
 
         // ---- The web server: the probe URL and the user's sign-in session.
 
-        public Task ServeWeb(IPEndPoint at) => Listen(at, async (s, from) =>
+        public Task ServeWeb(IPEndPoint at, bool tls = false) => Listen(at, async (plain, from) =>
         {
+            var s = plain;
+            if (tls)
+            {
+                var secure = new SslStream(plain);
+                await secure.AuthenticateAsServerAsync(Certificate());
+                s = secure;
+            }
             var head = await ReadHead(s);
             if (head == null)
                 return;
@@ -216,7 +223,8 @@ namespace AgentStandIn
             using var key = RSA.Create(2048);
             var request = new CertificateRequest("CN=nevada.test", key, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
             var names = new SubjectAlternativeNameBuilder();
-            names.AddDnsName("nevada.test");
+            foreach (var name in settings.Zone.Keys)
+                names.AddDnsName(name);
             names.AddIpAddress(settings.Address);
             request.CertificateExtensions.Add(names.Build());
             using var made = request.CreateSelfSigned(DateTimeOffset.Now.AddDays(-1), DateTimeOffset.Now.AddYears(1));

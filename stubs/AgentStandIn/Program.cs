@@ -32,9 +32,10 @@ namespace AgentStandIn
                 cloud.ServeDns(new IPEndPoint(address, settings.DnsPort)),
                 cloud.ServeGateway(new IPEndPoint(address, settings.GatewayPort)),
                 cloud.ServeExternalProxy(new IPEndPoint(address, settings.ExternalProxyPort)),
-            }.Concat(webAddresses.Select(a => cloud.ServeWeb(new IPEndPoint(a, settings.WebPort)))).ToList();
+            }.Concat(webAddresses.Select(a => cloud.ServeWeb(new IPEndPoint(a, settings.WebPort))))
+             .Concat(webAddresses.Where(a => !a.Equals(address)).Select(a => cloud.ServeWeb(new IPEndPoint(a, settings.GatewayPort), tls: true))).ToList();
 
-            agent.Log($"listening on {address} (UDP 6005, 6500, 6000; DNS {settings.DnsPort}), web {string.Join(",", webAddresses.Select(a => a.ToString()))}:{settings.WebPort}, gateway {settings.GatewayPort}, external proxy {settings.ExternalProxyPort}");
+            agent.Log($"listening on {address} (UDP 6005, 6500, 6000; DNS {settings.DnsPort}), web {string.Join(",", webAddresses.Select(a => a.ToString()))}:{settings.WebPort} (and {settings.GatewayPort} over TLS but on {address}), gateway {settings.GatewayPort}, external proxy {settings.ExternalProxyPort}");
             using var reload = new Timer(_ => settings.ReloadIfChanged(agent.Log), null, 500, 500);
             var failed = await Task.WhenAny(tasks);
             await failed;

@@ -274,11 +274,12 @@ namespace Titanium.Web.Proxy
             }
         }
 
-        /// <summary>Gives the tunnel's final status to the client (when it still waits for it) and to the handlers.</summary>
+        /// <summary>Gives the tunnel's final status to the handlers, then to the client when it still waits for it.</summary>
         async Task Finish(TunnelConnectSessionEventArgs e, ExplicitProxyEndPoint endPoint, Stream client, int status)
         {
             e.HttpClient.Response.StatusCode = status;
             e.HttpClient.Response.StatusDescription = status == 200 ? "Connection Established" : HttpHead.Reason(status);
+            await Fire(endPoint.TunnelResponseHandlers, e);
             if (client != null)
             {
                 if (status == 200)
@@ -286,7 +287,6 @@ namespace Titanium.Web.Proxy
                 else
                     await HttpHead.Answer(client, status, e.HttpClient.Response.StatusDescription, "");
             }
-            await Fire(endPoint.TunnelResponseHandlers, e);
         }
 
         async Task Plain(int id, IPEndPoint from, Stream s, List<string> head)

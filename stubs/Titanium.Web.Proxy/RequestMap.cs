@@ -35,7 +35,7 @@ namespace Titanium.Web.Proxy
         public void addId(int id, string domain, string requestId)
         {
             lock (map)
-                map[id] = new RequestData { m_requestId = requestId, m_ts = Now, m_url = domain };
+                map[id] = new RequestData { m_requestId = requestId, m_ts = Now, m_url = domain, m_remotePort = map.TryGetValue(id, out var was) ? was.m_remotePort : 0 };
             log?.Invoke($"RequestMap add [h:{id}] {domain} {requestId}");
         }
 
