@@ -79,6 +79,18 @@ namespace AgentStandIn
             }
         }
 
+        /// <summary>Starts or ends the user's sign-in session; gives whether it was active.</summary>
+        public bool Session(bool active)
+        {
+            lock (gate)
+            {
+                var was = Now.SessionActive;
+                Now.SessionActive = active;
+                Save();
+                return was;
+            }
+        }
+
         /// <summary>The action the agent's DNS gave a name, which the proxy asks for with GET_DNS_POLICY.</summary>
         public void Cache(string name, string action)
         {
@@ -197,7 +209,7 @@ namespace AgentStandIn
                     Now.Applied["transparentCapture"] = param;
                     return Done("transparent capture " + param);
                 case IpcMessage.DAEMON_MSG_SEND_MULTI_USER_EVENT:
-                    Now.SessionActive = param == "0";
+                    Session(param == "0");
                     return Done(param == "0" ? "login event" : "logout event");
                 case IpcMessage.DAEMON_MSG_READ_CONFIG_FILE:
                     Queue(READ_CONFIG);

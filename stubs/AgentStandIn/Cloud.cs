@@ -149,12 +149,11 @@ namespace AgentStandIn
                     await Answer(s, 200, "OK", "probe ok " + head["Host"]);
                     break;
                 case "/login":
-                    agent.Now.SessionActive = true;
+                    agent.Session(true);
                     await Answer(s, 200, "OK", $"{{\"user\":\"{user}\",\"session\":\"active\"}}", "application/json");
                     break;
                 case "/logout":
-                    var wasActive = agent.Now.SessionActive;
-                    agent.Now.SessionActive = false;
+                    var wasActive = agent.Session(false);
                     await Answer(s, 200, "OK", $"{{\"user\":\"{user}\",\"session\":\"ended\",\"wasActive\":{wasActive.ToString().ToLowerInvariant()}}}", "application/json");
                     break;
                 case "/userstatus":

@@ -88,6 +88,13 @@ namespace Titanium.Web.Proxy.Http
             }
         }
 
+        /// <summary>The status code and reason of a response head; 0 when there is none.</summary>
+        internal static (int Code, string Reason) Status(List<string> head)
+        {
+            var parts = head?[0].Split(new[] { ' ' }, 3);
+            return (parts != null && parts.Length > 1 && int.TryParse(parts[1], out var code) ? code : 0, parts != null && parts.Length > 2 ? parts[2] : "");
+        }
+
         internal static void Headers(List<string> lines, HeaderCollection into)
         {
             for (int i = 1; i < lines.Count; i++)

@@ -326,9 +326,7 @@ namespace Titanium.Web.Proxy
             using (upstream)
             {
                 var answer = await HttpHead.Read(upstream);
-                var parts = answer?[0].Split(new[] { ' ' }, 3);
-                e.HttpClient.Response.StatusCode = parts != null && parts.Length > 1 && int.TryParse(parts[1], out var c) ? c : 0;
-                e.HttpClient.Response.StatusDescription = parts != null && parts.Length > 2 ? parts[2] : "";
+                (e.HttpClient.Response.StatusCode, e.HttpClient.Response.StatusDescription) = HttpHead.Status(answer);
                 var status = e.HttpClient.Response.StatusCode;
                 if (status == 0 || (status >= 200 && status < 400))
                     httpsRequestMap.RemoveId(id);
@@ -441,8 +439,8 @@ namespace Titanium.Web.Proxy
                     return (stream, 200);
                 await HttpHead.Write(stream, $"CONNECT {host}:{port} HTTP/1.1\r\nHost: {host}:{port}\r\n{proxyHeaders}\r\n");
                 var answer = await HttpHead.Read(stream);
-                var parts = answer?[0].Split(' ');
-                return (stream, parts != null && parts.Length > 1 && int.TryParse(parts[1], out var status) ? status : 502);
+                var status = HttpHead.Status(answer).Code;
+                return (stream, status == 0 ? 502 : status);
             }
 
             var request = e.HttpClient.Request;
