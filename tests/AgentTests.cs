@@ -245,6 +245,15 @@ namespace PartsTests
             Assert.Equal(200, (byte)code);
             Assert.Contains("Got response : OK", output);
             Assert.Contains("GET /probe host localhost", agent.Log);
+
+            // A system proxy that the probe host bypasses is no proxy: the probe goes to dns_hosts_v4 under the host's name.
+            Environment.SetEnvironmentVariable("http_proxy", "http://127.0.0.1:9");
+            Environment.SetEnvironmentVariable("no_proxy", "localhost,127.0.0.1");
+            try { (code, output) = part.Run("-hs"); }
+            finally { Environment.SetEnvironmentVariable("http_proxy", null); Environment.SetEnvironmentVariable("no_proxy", null); }
+            Assert.Equal(200, (byte)code);
+            Assert.Contains("Sent test to Nevada: without proxy", output);
+            Assert.Contains("Setting host header to localhost", output);
         }
 
         [Theory, MemberData(nameof(ExCmds))]

@@ -40,6 +40,13 @@ namespace PartsTests
                 Assert.Equal(0, code);
                 Assert.Contains("URL resolution for localhost resolved to: 127.0.0.1", output);
                 Assert.Contains("dns A localhost -> 127.0.0.1 ETPA", agent.Log);
+
+                // A name server that cannot be reached (::1 taken off) fails its queries before the agent answers.
+                Ip("-n", ns, "addr", "del", "::1/128", "dev", "lo");
+                File.WriteAllText(Path.Combine(etc, "resolv.conf"), "nameserver ::1\nnameserver 127.0.0.1\n");
+                (code, output) = part.Run("-dns");
+                Assert.Equal(0, code);
+                Assert.Contains("URL resolution for localhost resolved to: 127.0.0.1", output);
             }
             finally
             {

@@ -27,7 +27,7 @@ namespace SynetorExCmd
         {
             bool ret = false;
             Uri proxyUrl = proxy.GetProxy(probe);
-            if (proxyUrl != null)
+            if (proxyUrl != null && !proxy.IsBypassed(probe))
             {
                 Print.Info(string.Format("Sent test to Nevada: proxy set to {0}:{1} ", proxyUrl.Host, proxyUrl.Port) +
                             (((proxyUrl.Host == localProxyIpV4)) ? "(Synetor proxy)" : ""));
@@ -68,7 +68,9 @@ namespace SynetorExCmd
             {
                 var x = tasks.ToList();
                 int finishedTask = System.Threading.Tasks.Task.WaitAny(tasks);
-                foreach (var answer in tasks[finishedTask].Result.Answers)
+                // A failed query is passed over while others may still answer; the last one's own exception reaches the caller.
+                if (!tasks[finishedTask].IsFaulted || i + 1 == lastTask)
+                foreach (var answer in tasks[finishedTask].GetAwaiter().GetResult().Answers)
                 {
                     if (answer is DnsClient.Protocol.AddressRecord)
                     {

@@ -44,10 +44,10 @@ namespace SendCmd
         {
             bool ret = false;
 
-            // A null result is treated as a direct connection with no proxy.
+            // A null result or a bypassed probe is treated as a direct connection with no proxy.
             Uri proxy_rv = proxy.GetProxy(probe);
 
-            if (proxy_rv != null)
+            if (proxy_rv != null && !proxy.IsBypassed(probe))
             {
                 printError(string.Format("Sent test to Nevada: proxy set to {0}:{1} ", proxy_rv.Host, proxy_rv.Port) +
                                     (proxy_rv.Host == localProxyIpV4 ? "(Synetor proxy)" : ""),
@@ -98,8 +98,9 @@ namespace SendCmd
                 List<Task<IDnsQueryResponse>> lTask = tasks.ToList();
                 int ii;
                 ii = Task.WaitAny(tasks);
-                //Collect Resolutions
-                foreach (DnsResourceRecord RR in tasks[ii].Result.Answers)
+                //Collect Resolutions; a failed query is passed over unless it is the last one, whose exception reaches the caller
+                if (!tasks[ii].IsFaulted || idx + 1 == i)
+                foreach (DnsResourceRecord RR in tasks[ii].GetAwaiter().GetResult().Answers)
                 {
                     if (RR is AddressRecord)
                     {

@@ -45,8 +45,9 @@ namespace SynetorExCmd
 
             Uri proxyUri = proxy.GetProxy(probe);
 
-            // if there is no proxy uri which means the request will go without proxy
-            if (proxyUri != null)
+            // no proxy uri, or a bypassed probe (GetProxy then returns the destination or the
+            // proxy itself), means the request will go without proxy
+            if (proxyUri != null && !proxy.IsBypassed(probe))
             {
                 PrintLog.Print.Info($"Sent test to Nevada: proxy set to {proxyUri.Host}:{proxyUri.Port} " + (proxyUri.Host == localProxyIpV4 ? "(Synetor proxy)" : ""));
                 ret = true;
@@ -108,8 +109,10 @@ namespace SynetorExCmd
 
                 int index = Task.WaitAny(tasks);
 
-                // A faulted task throws here through Result, and the exception reaches the caller.
-                foreach (var record in tasks[index].Result.Answers)
+                // A faulted task is passed over while others may still answer; the last one's own
+                // exception reaches the caller.
+                if (!tasks[index].IsFaulted || task_ctr + 1 == total_tasks)
+                foreach (var record in tasks[index].GetAwaiter().GetResult().Answers)
                 {
                     if (record is AddressRecord)
                     {

@@ -37,10 +37,10 @@ namespace SendCmd
         {
             bool returnValue = false;
 
-            // GetProxy returns null when the proxy does not apply to this address. Only then does
-            // the caller fall back to the alternative IP.
+            // When the proxy does not apply to this address (GetProxy then returns null or the
+            // address itself), the caller falls back to the alternative IP.
             Uri nevadaViaProxy = proxy.GetProxy(probe);
-            if (nevadaViaProxy != null)
+            if (nevadaViaProxy != null && !proxy.IsBypassed(probe))
             {
                 SendCmd.printError(string.Format("Sent test to Nevada: proxy set to {0}:{1} ", nevadaViaProxy.Host, nevadaViaProxy.Port)
                     + (nevadaViaProxy.Host == localProxyIpV4 ? "(Synetor proxy)" : ""));
@@ -94,11 +94,11 @@ namespace SendCmd
                 // WaitAny returns an index into the current array, which matches the list because
                 // both are rebuilt together after each removal.
                 int index = Task.WaitAny(tasks);
-                // Result rethrows a faulted query wrapped in an AggregateException, which ends the
-                // loop and reaches the caller's general catch.
-                var result = tasks[index].Result;
+                // A faulted query is passed over while others may still answer; the last one's own
+                // exception reaches the caller's catches.
+                var result = tasks[index].IsFaulted && numTasksCreated + 1 < numTasks ? null : tasks[index].GetAwaiter().GetResult();
 
-                foreach (var answerResult in result.Answers)
+                foreach (var answerResult in result?.Answers ?? new DnsClient.Protocol.DnsResourceRecord[0])
                 {
                     if (answerResult is DnsClient.Protocol.AddressRecord)
                     {
