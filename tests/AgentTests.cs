@@ -213,7 +213,7 @@ namespace PartsTests
             using var part = Testing(folder, program);
             Assert.Equal(0, part.Run("-localCidrs", "cidrv4", "", "cidrv6", "fd00::/8").Code);
             Assert.Equal(",fd00::/8", (string)Applied("localCidrs"));
-            var (code, output) = part.Run("-localCidrs", "cidrv4", "10.0.0.0/8", "cidrv6");
+            var (code, output) = part.Run("-localCidrs", "cidrv4");
             Assert.Equal(-1, code);
             Assert.Contains("Not enough arguments for local cidrs", output);
             Assert.Contains("No valid cidrs provided", part.Run("-localCidrs", "cidrv5", "a", "b", "c").Output);

@@ -26,6 +26,12 @@ namespace PartsTests
             Assert.Contains("Testing Flags", output);
             Assert.Contains("-localCidrs", output);
 
+            // A testing.json of only whitespace is no testing.json.
+            part.Settings("testing.json", " \n");
+            (code, output) = part.Run("-h");
+            Assert.Equal(0, code);
+            Assert.DoesNotContain("Testing Flags", output);
+
             // A testing flag is a wrong argument when testing is off.
             part.Settings("testing.json", "{\"IsTestingOnly\": false}");
             (code, output) = part.Run("-r");
@@ -57,6 +63,18 @@ namespace PartsTests
             }
             part.Settings("config.json", "{ \"ex_proxyProbeUrl\": ");
             Assert.Equal(3, part.Run("-hs").Code);
+            // Only whitespace reads as an empty file: no settings at all.
+            part.Settings("config.json", " \n");
+            Assert.Equal(2, part.Run("-hs").Code);
+        }
+
+        [Fact]
+        public void SynetorExCmd_restart_takes_the_force_flag_without_the_wait_seconds()
+        {
+            using var part = new Part("002_SynetorExCmd", "SynetorExCmd.exe");
+            var (_, output) = part.Run("-restart", "nosuchsvc", "-f");
+            Assert.Contains("restart nosuchsvc ...", output);
+            Assert.DoesNotContain("FormatException", output);
         }
 
         [Theory, MemberData(nameof(ExCmds))]

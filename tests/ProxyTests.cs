@@ -44,6 +44,18 @@ namespace PartsTests
         }
 
         [Fact]
+        public void ProxySvc_starts_listening_once_its_busy_port_is_free()
+        {
+            var busy = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 8080);
+            busy.Start();
+            using var proxy = new Proxy("004_ProxySvc");
+            proxy.WaitFor("Got exception starting Proxy Server");
+            busy.Stop();
+            proxy.WaitFor("Listening on 'ExplicitProxyEndPoint'");
+            Assert.Equal("200 probe ok allowed.test:8480", Proxy.Get("http://allowed.test:8480/probe"));
+        }
+
+        [Fact]
         public void ProxySvc_without_a_port_tells_the_agent_it_is_initializing_until_config_gives_one()
         {
             using var proxy = new Proxy("004_ProxySvc", c => c.Remove("httpProxyPort"));

@@ -228,7 +228,7 @@ class TLS : IDisposable
 
         TimeSpan elapsed = DateTime.Now - m_StartConnect;
         double left = m_CreateTimeout;
-        int authTimeout = (Int32)(left - elapsed.TotalMilliseconds);
+        int authTimeout = Math.Max(0, (Int32)(left - elapsed.TotalMilliseconds));
 
         bool ssl_timedout = false;
         try
@@ -337,7 +337,7 @@ class TLS : IDisposable
 
         TimeSpan elapsed = DateTime.Now - start;
         double left = create_timeout;
-        int authTimeout = (Int32)(left - elapsed.TotalMilliseconds);
+        int authTimeout = Math.Max(0, (Int32)(left - elapsed.TotalMilliseconds));
 
         try
         {
@@ -450,6 +450,7 @@ class TLS : IDisposable
             sslStream = null;
         }
 
+        client?.Close();
         client = null;
 
         GC.Collect(0, GCCollectionMode.Forced);

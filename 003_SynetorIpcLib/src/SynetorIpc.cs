@@ -281,6 +281,10 @@ namespace SynetorIpcLib
             {
                 _socket.Shutdown(SocketShutdown.Both);
             }
+            catch (SocketException)
+            {
+                // An unconnected UDP socket, such as a bound server, has nothing to shut down.
+            }
             finally
             {
                 _socket.Close();
@@ -344,6 +348,8 @@ namespace SynetorIpcLib
             }
             catch(Exception ex)
             {
+                _socket.Close();
+                _socket = null;
                 throw new Exception("Exception at CreateServer: ip: " + m_Ip + ", port: " + port + " exception: " + ex.Message);
             }
         }
@@ -395,8 +401,8 @@ namespace SynetorIpcLib
                     {
                         Byte[] bytes = new Byte[available];
 
-                        _socket.Receive(bytes);
-                        return System.Text.Encoding.UTF8.GetString(bytes);
+                        int read = _socket.Receive(bytes);
+                        return System.Text.Encoding.UTF8.GetString(bytes, 0, read);
                     }
                 }
                 catch (Exception e)
@@ -418,7 +424,7 @@ namespace SynetorIpcLib
             }
             try
             {
-                Socket s = CreateClientSock();
+                using Socket s = CreateClientSock();
                 s.SendTo(System.Text.Encoding.UTF8.GetBytes(str), m_remoteEndPoint);
             }
             catch (Exception e)
@@ -484,9 +490,10 @@ namespace SynetorIpcLib
                             Logger.LOG("Got incorrect response " + ResPrefix + " for message " + send_me, Logger.LogLevel.Info);
                         }
                     }
-                    else
+                    else if (!int.TryParse(parts[1].Split(MSG_TEXT_DELIMITER)[0], out res))
                     {
-                        int.TryParse(parts[1], out res);
+                        // The result is the part before the "*text" suffix; one that does not parse is a failure.
+                        res = -1;
                     }
 
                     textResult = GetTextResult(result);
@@ -551,9 +558,7 @@ namespace SynetorIpcLib
                 byte[] bytes_received = SendAndReceive(send_me, skipLog);
                 if (bytes_received != null)
                 {
-                    // This path decodes ASCII while Send and ExternalSocketMessageHelper use
-                    // UTF-8. Non-ASCII bytes in the reply come out as '?'.
-                    string result = System.Text.Encoding.ASCII.GetString(bytes_received);
+                    string result = System.Text.Encoding.UTF8.GetString(bytes_received);
                     string[] parts = result.Split(MSG_PARTS_DELIMITER);
                     int ResPrefix;
                     int.TryParse(parts[0], out ResPrefix);
@@ -643,7 +648,7 @@ namespace SynetorIpcLib
             {
                 // On Windows a UDP socket reports WSAECONNRESET when the earlier send drew an ICMP
                 // port-unreachable. That means no process was bound on the service port.
-                if (e.ErrorCode == WSAEWOULDBLOCK)
+                if (e.ErrorCode == WSAEWOULDBLOCK || e.SocketErrorCode == SocketError.TimedOut)
                 {
                     if (!skipLog)
                     {
@@ -669,7 +674,10 @@ namespace SynetorIpcLib
 
         private Byte[] SendAndReceive(string str, bool skipLog = false)
         {
-            return SendAndReceive(CreateClientSock(), str, skipLog); 
+            using (Socket s = CreateClientSock())
+            {
+                return SendAndReceive(s, str, skipLog);
+            }
         }
 
         /// <summary>

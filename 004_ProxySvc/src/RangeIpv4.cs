@@ -93,7 +93,8 @@ namespace ProxySvc
                     ipAddrMask = 0;
                 }
             }
-            ipAddrNet = (uint)IPAddress.NetworkToHostOrder(BitConverter.ToInt32(IPAddress.Parse(mask_args[0]).GetAddressBytes(), 0));
+            // The host bits are cleared, so that a host address given with a prefix names its network.
+            ipAddrNet = (uint)IPAddress.NetworkToHostOrder(BitConverter.ToInt32(IPAddress.Parse(mask_args[0]).GetAddressBytes(), 0)) & bitMaskIpv4[ipAddrMask];
             tuples.Add(Tuple.Create(ipAddrNet, ipAddrMask));
         }
 

@@ -680,8 +680,8 @@ namespace ProxyCtrl
                     {
                         // The column order must match the header given when the writer is created
                         // in ReadConfigFile. Only user_agent is quoted, since it may contain
-                        // commas. connect_ms and tunnel_ms use TimeSpan.Milliseconds, which is
-                        // only the 0-999 part: 1.25 s logs as 250.
+                        // commas. connect_ms and tunnel_ms are whole milliseconds: 1.25 s logs as
+                        // 1250.
                         m_AccessLogWriter.WriteLine(String.Format("{0},{1},{2},{3},{4},{5},{6},{7},{8},{9},{10},{11},{12},{13}",
                                 Logger.GetFormattedTime(DateTime.Now),
                                 e.TimeLine["Session Created"].ToLocalTime().ToString("HH:mm:ss.fff"),
@@ -691,8 +691,8 @@ namespace ProxyCtrl
                                 e.HttpClient.ConnectRequest.ClientHelloInfo != null ? e.HttpClient.ConnectRequest.ClientHelloInfo.SslProtocol.ToString() : "N/A",
                                 e.HttpClient.UserData != null ? e.HttpClient.UserData.ToString() : "N/A",
                                 getConnectionRouteName(e),
-                                getConnectionTimeElapsed(e).Milliseconds,
-                                getTunnelTimeElapsed(e).Milliseconds,
+                                (long)getConnectionTimeElapsed(e).TotalMilliseconds,
+                                (long)getTunnelTimeElapsed(e).TotalMilliseconds,
                                 string.IsNullOrEmpty(e.user_agent) ? "N/A" : "\"" + e.user_agent + "\"",
                                 string.IsNullOrEmpty(e.xff_ip) ? "N/A" : e.xff_ip,
                                 e.HttpClient.Response.StatusCode.ToString(),
@@ -1093,6 +1093,11 @@ namespace ProxyCtrl
             {
                 await writeToLog(LoggerLib.Logger.LogLevel.Info, "Stopping proxy");
                 proxyServer.Stop();
+            }
+            // Endpoints of an earlier reset that did not start are dropped, or adding them again throws.
+            foreach (var endPoint in proxyServer.ProxyEndPoints.ToList())
+            {
+                proxyServer.RemoveEndPoint(endPoint);
             }
             IPAddress ipv4Address = IPAddress.Parse(m_proxyIpV4);
             IPAddress ipv6Address = IPAddress.Parse(m_proxyIpV6);
@@ -1549,12 +1554,12 @@ namespace ProxyCtrl
                     }
                     else
                     {
-                        // Expects a reply like "1*host:port". If there is no port part, indexing
-                        // it throws. If the port does not parse, port is left at 0, not at -1.
+                        // Expects a reply like "1*host:port". Without a port part the port stays
+                        // -1. If the port does not parse, port is left at 0, not at -1.
                         string[] httpProxyConfigSlices = externalProxyResultSlices[1].Split(':');
                         string hostname = httpProxyConfigSlices[0];
                         int port = -1;
-                        if (!string.IsNullOrEmpty(httpProxyConfigSlices[1]))
+                        if (httpProxyConfigSlices.Length > 1 && !string.IsNullOrEmpty(httpProxyConfigSlices[1]))
                         {
                             int.TryParse(httpProxyConfigSlices[1], out port);
                         }

@@ -15,8 +15,8 @@ namespace ConfigLib
         private bool mIsInitialized;
 
         /// <summary>
-        /// A missing or empty file leaves the instance uninitialized instead of throwing, and every
-        /// read then yields null.
+        /// A missing or empty (or whitespace-only) file leaves the instance uninitialized instead of
+        /// throwing, and every read then yields null.
         /// </summary>
         public SynetorConfig(string adminConfig = "config.json", string userConfig = "user.json")
         {
@@ -38,8 +38,8 @@ namespace ConfigLib
             }
 
             // Set only after a successful parse; invalid JSON throws out of the constructor before
-            // this point.
-            mIsInitialized = true;
+            // this point, and a file of only whitespace parses to null and stays uninitialized.
+            mIsInitialized = _config != null;
         }
 
         /// <summary>

@@ -54,9 +54,8 @@ namespace ConfigLib
         }
         public object ReadValueFromJson(string ValName, object defaultValue)
         {
-            // Throws if called while config is null, which happens when the file is missing, empty
-            // or invalid.
-            return config.ContainsKey(ValName) ? config[ValName] : defaultValue;
+            // config is null when the file is missing, empty or invalid; the default is returned then.
+            return config != null && config.ContainsKey(ValName) ? config[ValName] : defaultValue;
         }
     }
 }

@@ -195,7 +195,10 @@ namespace SynetorIpcLib
             forceEntitlement = false;
             allowForever = false;
 
-            // Unlike the other queries, this one does not check m_Operational first.
+            if (!m_Operational)
+            {
+                return -1;
+            }
             try
             {
                 string response = m_SynetorIpc.ExternalSocketMessageString(SynetorIpc.IpcMessage.DAEMON_MSG_UI_DISABLE_OPTIONS, false, "");

@@ -277,9 +277,11 @@ namespace SynetorIpcLib
             }
             try
             {
-                // Shutdown can throw on an unconnected UDP socket; the finally block still
-                // releases the socket, but the exception propagates to the caller.
                 _socket.Shutdown(SocketShutdown.Both);
+            }
+            catch (SocketException)
+            {
+                // An unconnected UDP socket, such as a bound server, has nothing to shut down.
             }
             finally
             {
@@ -341,7 +343,9 @@ namespace SynetorIpcLib
             catch (Exception exp)
             {
                 // Rethrown as a plain Exception, so callers see only the message; the original
-                // SocketException type and code are lost.
+                // SocketException type and code are lost. The unbound socket is released first.
+                _socket.Close();
+                _socket = null;
                 throw new Exception("Exception at CreateServer: ip: " + m_Ip + ", port: " + port + " exception: " + exp.Message);
             }
         }
@@ -391,13 +395,13 @@ namespace SynetorIpcLib
                 {
                     int bytesAvailable = _socket.Available;
                     // Available is read once to size the buffer. It can report more than one
-                    // queued datagram, but Receive takes only the first, so the buffer may hold
-                    // trailing zero bytes that end up in the returned string.
+                    // queued datagram, but Receive takes only the first, so only the bytes it
+                    // read are decoded.
                     if (_socket.Available > 0)
                     {
                         Byte[] bytesReceived = new Byte[bytesAvailable];
-                        _socket.Receive(bytesReceived);
-                        return Encoding.UTF8.GetString(bytesReceived);
+                        int read = _socket.Receive(bytesReceived);
+                        return Encoding.UTF8.GetString(bytesReceived, 0, read);
                     }
                 }
                 catch (Exception exp)
@@ -566,9 +570,7 @@ namespace SynetorIpcLib
                 Byte[] bytesReceived = SendAndReceive(str, skipLog);
                 if (bytesReceived != null)
                 {
-                    // Decoded as ASCII rather than UTF-8 as elsewhere, so non-ASCII bytes come
-                    // back as '?'.
-                    string receivedStr = Encoding.ASCII.GetString(bytesReceived);
+                    string receivedStr = Encoding.UTF8.GetString(bytesReceived);
                     string[] strings = receivedStr.Split(MSG_PARTS_DELIMITER);
                     int parsedAnswer;
                     int.TryParse(strings[0], out parsedAnswer);
@@ -658,9 +660,9 @@ namespace SynetorIpcLib
             }
             catch (SocketException exp)
             {
-                // After a timeout, Windows reports WSAETIMEDOUT rather than 10035, so that case
-                // falls through to the generic log below.
-                if (exp.ErrorCode == WSAEWOULDBLOCK)
+                // After a timeout, Windows reports WSAETIMEDOUT rather than 10035; both mean no
+                // reply came.
+                if (exp.ErrorCode == WSAEWOULDBLOCK || exp.SocketErrorCode == SocketError.TimedOut)
                 {
                     if (!skipLog)
                     {

@@ -27,6 +27,7 @@ namespace ProxySvc
             catch(Exception ex)
             {
                 Logger.LOG("Unhandled exception: " + ex.Message + "\n" + ex.StackTrace);
+                throw;
             }
         }
 

@@ -72,7 +72,14 @@ namespace Titanium.Web.Proxy
         public bool ProxyRunning { get; private set; }
         public ReadOnlyCollection<ProxyEndPoint> ProxyEndPoints => endPoints.AsReadOnly();
 
-        public void AddEndPoint(ProxyEndPoint endPoint) => endPoints.Add(endPoint);
+        public void AddEndPoint(ProxyEndPoint endPoint)
+        {
+            if (endPoints.Any(e => e.IpAddress.Equals(endPoint.IpAddress) && e.Port == endPoint.Port))
+                throw new Exception("Cannot add another endpoint to same port & ip address");
+            endPoints.Add(endPoint);
+        }
+
+        public void RemoveEndPoint(ProxyEndPoint endPoint) => endPoints.Remove(endPoint);
 
         public void Start()
         {

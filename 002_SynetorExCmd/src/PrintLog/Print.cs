@@ -16,7 +16,7 @@ namespace PrintLog
             // Throws when SystemDrive is unset rather than logging to a relative folder; the
             // second argument is rooted, so Path.Combine keeps only it.
             string logLocation = Path.Combine(Environment.GetEnvironmentVariable("SystemDrive") ?? throw new InvalidOperationException(), @"\Temp\1");
-            Logger.Init(fileName, logLocation, Logger.LogLevel.Info, Logger.LogFormat.Unspecified, null, false, false);
+            Logger.Init(fileName, logLocation, Logger.LogLevel.Info, Logger.LogFormat.Unspecified, null, setFilePermissions, false);
         }
 
         /// <summary>

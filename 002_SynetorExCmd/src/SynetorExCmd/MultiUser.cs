@@ -61,7 +61,7 @@ namespace SynetorExCmd
 
                 request.Method = "GET";
 
-                WebResponse response = request.GetResponse(); //Blocking
+                using WebResponse response = request.GetResponse(); //Blocking
                 HttpWebResponse realResponse = (HttpWebResponse)response;
                 Print.Debug("Got response : " + realResponse.StatusCode.ToString());
                 res = (int)realResponse.StatusCode;
@@ -76,7 +76,7 @@ namespace SynetorExCmd
                     Print.Debug("Got response Body: " + responseBody);
                 }
             } catch (WebException ex) {
-                HttpWebResponse realResponse = ex.Response as HttpWebResponse;
+                using HttpWebResponse realResponse = ex.Response as HttpWebResponse;
                 string msg = ex.Status.ToString();
                 if (realResponse != null) {
                     msg = realResponse.StatusCode.ToString();

@@ -78,7 +78,10 @@ namespace SynetorExCmd
                             bool forceStop = false;
                             if (args.Length >= 3)
                             {
-                                waitForExit = Convert.ToInt32(args[2]);
+                                // waitForExitSec is optional, so "-f" may come right after the name
+                                forceStop = args[2] == "-f";
+                                if (!forceStop)
+                                    waitForExit = Convert.ToInt32(args[2]);
                                 if ((args.Length == 4) && (args[3] == "-f"))
                                     forceStop = true;
                             }

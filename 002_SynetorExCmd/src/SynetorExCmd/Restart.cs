@@ -90,7 +90,7 @@ namespace SynetorExCmd
             int stopTimeoutMsec = 5000;
             int startTimeoutMsec = 5000;
 
-            if ((status = restartService(svcName, stopTimeoutMsec, startTimeoutMsec, waitForExitOnStopSec, ref error_code, forceStop)) == RestartServiceStatus.FailOnStop &&
+            if ((status = restartService(svcName, stopTimeoutMsec, startTimeoutMsec, waitForExitOnStopSec, ref error_code, forceStop)) != RestartServiceStatus.Success &&
                 error_code != ERROR_SERVICE_DOES_NOT_EXIST)
             {
                 // 2nd retry

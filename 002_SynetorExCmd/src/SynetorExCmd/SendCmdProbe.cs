@@ -136,14 +136,14 @@ namespace SynetorExCmd
                     request.ServerCertificateValidationCallback += OnCertificateValidation;
                 }
 
-                HttpWebResponse response = (HttpWebResponse)request.GetResponse(); //Blocking
+                using HttpWebResponse response = (HttpWebResponse)request.GetResponse(); //Blocking
 
                 Print.Info("Got response : " + response.StatusCode.ToString());
                 ret = (int)response.StatusCode;
             }
             catch (WebException ex)
             {
-                HttpWebResponse realResponse = ex.Response as HttpWebResponse;
+                using HttpWebResponse realResponse = ex.Response as HttpWebResponse;
                 string msg = ex.Status.ToString();
                 if (realResponse != null)
                 {
@@ -181,10 +181,10 @@ namespace SynetorExCmd
         static internal int SendExternalProbe2NevadaDns(string probeUrl)
         {
             int ret = 10; // PROXY_TEST_RES_CODE::UNKNOWN_TEST_RESULT;
-            Uri probeUri = new Uri(probeUrl);
             Print.Info("sent test DNS query to Nevada");
             try
             {
+                Uri probeUri = new Uri(probeUrl);
                 string destAddress = ResolveHost(probeUri.Host);
                 Print.Info("URL resolution for "+probeUri.Host+" resolved to: "+destAddress);
                 ret = 0;

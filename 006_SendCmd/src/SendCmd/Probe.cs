@@ -37,7 +37,7 @@ namespace SendCmd
 
         private static bool OnCertificateValidationStub(object sender, X509Certificate certificate, X509Chain chain, System.Net.Security.SslPolicyErrors errors)
         {
-            return errors == SslPolicyErrors.None;
+            return true;
         }
 
         private static bool checkProxy(IWebProxy proxy, string localProxyIpV4, Uri probe)
@@ -162,7 +162,7 @@ namespace SendCmd
                 {
                     webRequest.ServerCertificateValidationCallback += OnCertificateValidation;
                 }
-                HttpWebResponse webResponse = (HttpWebResponse)webRequest.GetResponse();
+                using HttpWebResponse webResponse = (HttpWebResponse)webRequest.GetResponse();
                 printError("Got response : " + webResponse.StatusCode.ToString());
                 status = (int)webResponse.StatusCode;
             }
@@ -176,6 +176,7 @@ namespace SendCmd
                     // as a failure code.
                     status = (int)res.StatusCode;
                     message = res.StatusCode.ToString();
+                    res.Close();
                 }
                 else
                 {
@@ -210,11 +211,11 @@ namespace SendCmd
             // Every failure, whatever exception is caught, is reported as FailedToResolve, and
             // only a successful resolution changes it to OK.
             int rv = (int)FailureCodesToClient.FailedToResolve;
-            Uri nevadaUrl = new Uri(probeUrl);
 
             printError("sent test DNS query to Nevada");
             try
             {
+                Uri nevadaUrl = new Uri(probeUrl);
                 string ResHost = ResolveHost(nevadaUrl.Host);
                 printError("URL resolution for " + nevadaUrl.Host + " resolved to: " + ResHost);
                 rv = (int)FailureCodesToClient.OK;

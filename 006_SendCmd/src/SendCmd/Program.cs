@@ -316,10 +316,10 @@ namespace SendCmd
                         break;
                     case "-localCidrs":
                         {
-                            // Five arguments is the minimum for one pair, for example "-localCidrs
-                            // cidrv4 <cidr> cidrv6 <cidr>". A keyword at the end with no value is
+                            // Three arguments is the minimum, one family and its cidr, for example
+                            // "-localCidrs cidrv4 <cidr>". A keyword at the end with no value is
                             // ignored, and if a keyword repeats, the last value wins.
-                            if (args.Length < 5)
+                            if (args.Length < 3)
                             {
                                 synetorResult = createAndPrintErrorSynetorResult("Not enough arguments for local cidrs");
                                 break;

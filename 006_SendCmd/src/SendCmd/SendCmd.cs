@@ -93,7 +93,7 @@ namespace SendCmd
             }
             // The second call reuses the same instance, so the polling loop talks to the same
             // connection that started the run.
-            PrintLog.Print.Error("Run Diagnostic request sent");
+            PrintLog.Print.Info("Run Diagnostic request sent");
             Console.Write("Waiting: ");
             bool keepRunning = true;
             do

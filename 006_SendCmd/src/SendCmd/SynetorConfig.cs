@@ -23,8 +23,8 @@ namespace SendCmd
         {
             string path = getConfigPath(name);
 
-            // Missing and zero-length files are rejected before parsing, so an empty file is never
-            // parsed as a null dictionary.
+            // Missing and zero-length files are rejected before parsing, and a file of only
+            // whitespace after it, so an empty file never leaves a null dictionary.
             if (!File.Exists(path))
             {
                 throw new FileNotFoundException(null, path);
@@ -39,7 +39,7 @@ namespace SendCmd
             using (StreamReader sr = new StreamReader(path))
             {
                 string config_buf = sr.ReadToEnd();
-                this.config = JsonConvert.DeserializeObject<Dictionary<string, dynamic>>(config_buf);
+                this.config = JsonConvert.DeserializeObject<Dictionary<string, dynamic>>(config_buf) ?? throw new Exception(path + " is empty");
             }
         }
 

@@ -70,7 +70,7 @@ namespace SynetorExCmd
                     request.ServerCertificateValidationCallback += SendCmdProbe.OnCertificateValidation;
                 }
                 request.Method = "GET";
-                WebResponse response = request.GetResponse();
+                using WebResponse response = request.GetResponse();
                 var httpResponse = (HttpWebResponse)response;
                 PrintLog.Print.Debug("Got response : " + httpResponse.StatusCode.ToString());
                 ret = (int)(httpResponse.StatusCode);
@@ -89,7 +89,7 @@ namespace SynetorExCmd
             {
                 // A response on the exception means the server answered with an error status, so
                 // that status is reported.
-                var httpResponse = e.Response as HttpWebResponse;
+                using var httpResponse = e.Response as HttpWebResponse;
                 string responseString = e.Status.ToString();
                 if (httpResponse != null)
                 {

@@ -190,13 +190,13 @@ namespace SynetorExCmd
                 {
                     request.ServerCertificateValidationCallback += OnCertificateValidation;
                 }
-                var response = (HttpWebResponse)request.GetResponse();
+                using var response = (HttpWebResponse)request.GetResponse();
                 PrintLog.Print.Info("Got response : " + response.StatusCode.ToString());
                 ret = (int)(response.StatusCode);
             }
             catch (WebException e)
             {
-                var httpResponse = e.Response as HttpWebResponse;
+                using var httpResponse = e.Response as HttpWebResponse;
                 string responseString = e.Status.ToString();
                 if (httpResponse != null)
                 {
@@ -232,12 +232,12 @@ namespace SynetorExCmd
         internal static int SendExternalProbe2NevadaDns(String probeUrl)
         {
             int ret = 10;
-            Uri probeUri = new Uri(probeUrl);
 
             PrintLog.Print.Info("sent test DNS query to Nevada");
 
             try
             {
+                Uri probeUri = new Uri(probeUrl);
                 string ip = ResolveHost(probeUri.Host);
                 PrintLog.Print.Info("URL resolution for " + probeUri.Host + " resolved to: " + ip);
 

@@ -365,7 +365,7 @@ namespace SendCmd
                         break;
 
                     case "-localCidrs":
-                        if (args.Length < 5)
+                        if (args.Length < 3)
                         {
                             synetorResult = createAndPrintErrorSynetorResult("Not enough arguments for local cidrs");
                             break;

@@ -127,7 +127,7 @@ namespace SendCmd
                 Print.Error("Run Diagnostic request failed");
                 return ret;
             }
-            Print.Error("Run Diagnostic request sent");
+            Print.Info("Run Diagnostic request sent");
 
             // Status codes from GetDiagnostic; only IN_PROGRESS keeps the loop running.
             const int IN_PROGRESS = 1;

@@ -181,7 +181,7 @@ namespace SendCmd
                     probe.ServerCertificateValidationCallback += new RemoteCertificateValidationCallback(OnCertificateValidation);
                 }
 
-                HttpWebResponse response = (HttpWebResponse)probe.GetResponse();
+                using HttpWebResponse response = (HttpWebResponse)probe.GetResponse();
                 SendCmd.printError("Got response : " + response.StatusCode.ToString());
 
                 returnValue = (int)response.StatusCode;
@@ -189,7 +189,7 @@ namespace SendCmd
             }
             catch (WebException e)
             {
-                HttpWebResponse errResp = e.Response as HttpWebResponse;
+                using HttpWebResponse errResp = e.Response as HttpWebResponse;
 
                 string respRes = e.Status.ToString();
 
@@ -228,11 +228,11 @@ namespace SendCmd
         internal static int SendExternalProbe2NevadaDNS(string probeUrl)
         {
             int returnValue = (int)FailureCodesToClient.FailedToResolve;
-            Uri probe = new Uri(probeUrl);
 
             SendCmd.printError("sent test DNS query to Nevada");
             try
             {
+                Uri probe = new Uri(probeUrl);
                 string resolvedIP = ResolveHost(probe.Host);
                 SendCmd.printError("URL resolution for " + probe.Host + " resolved to: " + resolvedIP);
                 returnValue = (int)0;

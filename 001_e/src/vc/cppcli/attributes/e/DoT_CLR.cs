@@ -666,7 +666,7 @@ internal class SocketTimeoutSuppressedStream : System.IO.Stream {
     catch (IOException ioException) {
       // Only an IOException whose inner exception is a SocketException with TimedOut is absorbed.
       // Every other failure is rethrown with its original stack.
-      System.Net.Sockets.SocketException socketException = (System.Net.Sockets.SocketException)ioException.InnerException;
+      System.Net.Sockets.SocketException socketException = ioException.InnerException as System.Net.Sockets.SocketException;
       if ((socketException != null) &&
               (socketException.SocketErrorCode == System.Net.Sockets.SocketError.TimedOut)) {
         // IsClosed is left unchanged here, so a later read can still succeed once data arrives.
