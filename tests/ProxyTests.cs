@@ -46,7 +46,7 @@ namespace PartsTests
         [Fact]
         public void ProxySvc_starts_listening_once_its_busy_port_is_free()
         {
-            var busy = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 8080);
+            using var busy = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 8080);
             busy.Start();
             using var proxy = new Proxy("004_ProxySvc");
             proxy.WaitFor("Got exception starting Proxy Server");
