@@ -269,9 +269,7 @@ namespace SynetorIpcLib
         public const int READ_POLICY = 3;
 
         /// <summary>
-        /// Safe to call repeatedly, since a null socket returns at once. Shutdown may throw on a
-        /// connectionless socket. The finally block still releases and nulls the socket, but that
-        /// exception then reaches the caller.
+        /// Safe to call repeatedly, since a null socket returns at once.
         /// </summary>
         public void Close()
         {
@@ -299,7 +297,7 @@ namespace SynetorIpcLib
         /// </summary>
         public void Restart()
         {
-            if (m_isServer == false) return;
+            if (!m_isServer) return;
 
             // Close the existing socket
 
@@ -310,9 +308,7 @@ namespace SynetorIpcLib
 
             try
             {
-                _socket = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp);
-               
-                CreateServer(m_Ip, m_Port);            
+                CreateServer(m_Ip, m_Port);
             }
             catch (Exception ex)
             {
@@ -363,8 +359,8 @@ namespace SynetorIpcLib
             // SynetorIpc only work within the host (local ipc), so we bind to the local SYNETOR proxy ip - ONLY!!
             try
             {
-                SynetorConfig configer = new SynetorConfig(@"config.json", @"user.json");
-                m_Ip = configer.ReadLocalProxyIpV4();
+                SynetorConfig synetorConfig = new SynetorConfig("config.json", "user.json");
+                m_Ip = synetorConfig.ReadLocalProxyIpV4();
                 Logger.LOG("LocalProxyIpV4: " + m_Ip, Logger.LogLevel.Info);
             }
             catch (Exception e)// in case something is wrong with data from user.json.
@@ -374,7 +370,7 @@ namespace SynetorIpcLib
                 m_Ip = "100.96.0.1";
             }
 
-            if (isClient == true)
+            if (isClient)
             {
                 CreateClient(m_Ip, port);
             }
@@ -391,8 +387,7 @@ namespace SynetorIpcLib
         /// </summary>
         public string Receive()
         {
-            string str = string.Empty;
-            if (m_isServer == true)
+            if (m_isServer)
             {
                 try
                 {
@@ -410,7 +405,7 @@ namespace SynetorIpcLib
                     Logger.LOG("Error at receive: " + e.Message, Logger.LogLevel.Error);
                 }
             }
-            return str; 
+            return string.Empty;
         }
 
         /// <summary>
@@ -418,7 +413,7 @@ namespace SynetorIpcLib
         /// </summary>
         public void Send(string str)
         {
-            if (m_isServer == true)
+            if (m_isServer)
             {
                 return;
             }
@@ -460,13 +455,13 @@ namespace SynetorIpcLib
         private int ExternalSocketMessageHelper(SynetorIpc.IpcMessage msg, bool skipLog, string param, out string textResult)
         {
             textResult = "";
-            string str = Convert.ToInt32(msg).ToString();
-            string send_me = str;
+            string msgNumber = Convert.ToInt32(msg).ToString();
+            string request = msgNumber;
 
             // An empty param sends the bare number with no trailing delimiter.
             if (param.Length > 0)
             {
-                send_me = string.Format("{0}{1}{2}", str, MSG_PARTS_DELIMITER, param);
+                request = string.Format("{0}{1}{2}", msgNumber, MSG_PARTS_DELIMITER, param);
             }
 
             int res = -1;
@@ -475,19 +470,19 @@ namespace SynetorIpcLib
             {
                 // A null result means the send failed or no reply arrived before the receive
                 // timeout. Both are logged in SendAndReceive, so they are not told apart here.
-                byte[] bytes_received = SendAndReceive(send_me, skipLog);
+                byte[] bytes_received = SendAndReceive(request, skipLog);
                 if (bytes_received != null)
                 {
                     string result = System.Text.Encoding.UTF8.GetString(bytes_received);
                     string[] parts = result.Split(MSG_PARTS_DELIMITER);
-                    string ResPrefix = parts[0];
+                    string replyNumber = parts[0];
                     // Replies are matched by message number only. A reply whose number differs
                     // leaves res at -1.
-                    if (ResPrefix != str)
+                    if (replyNumber != msgNumber)
                     {
                         if (!skipLog)
                         {
-                            Logger.LOG("Got incorrect response " + ResPrefix + " for message " + send_me, Logger.LogLevel.Info);
+                            Logger.LOG("Got incorrect response " + replyNumber + " for message " + request, Logger.LogLevel.Info);
                         }
                     }
                     else if (!int.TryParse(parts[1].Split(MSG_TEXT_DELIMITER)[0], out res))
@@ -545,28 +540,28 @@ namespace SynetorIpcLib
         /// </summary>
         public string ExternalSocketMessageString(SynetorIpc.IpcMessage msg, bool skipLog = false, string param = "", bool errorOnFailure = false)
         {
-            string str = Convert.ToInt32(msg).ToString();
-            string send_me = str;
+            string msgNumber = Convert.ToInt32(msg).ToString();
+            string request = msgNumber;
             string result_str = "";
             if (param.Length > 0)
             {
-                send_me = string.Format("{0}{1}{2}", str, MSG_PARTS_DELIMITER, param);
+                request = string.Format("{0}{1}{2}", msgNumber, MSG_PARTS_DELIMITER, param);
             }
 
             try
             {
-                byte[] bytes_received = SendAndReceive(send_me, skipLog);
+                byte[] bytes_received = SendAndReceive(request, skipLog);
                 if (bytes_received != null)
                 {
                     string result = System.Text.Encoding.UTF8.GetString(bytes_received);
                     string[] parts = result.Split(MSG_PARTS_DELIMITER);
-                    int ResPrefix;
-                    int.TryParse(parts[0], out ResPrefix);
-                    if (ResPrefix != (int)msg)
+                    int replyNumber;
+                    int.TryParse(parts[0], out replyNumber);
+                    if (replyNumber != (int)msg)
                     {
                         if (!skipLog)
                         {
-                            Logger.LOG("Got incorrect response " + ResPrefix + " for message " + send_me, Logger.LogLevel.Error);
+                            Logger.LOG("Got incorrect response " + replyNumber + " for message " + request, Logger.LogLevel.Error);
                         }
                     }
                     else if (parts.Length == 2)
@@ -589,7 +584,7 @@ namespace SynetorIpcLib
                     }
                     if (errorOnFailure)
                     {
-                        throw new System.Exception("Received NULL");
+                        throw new Exception("Received NULL");
                     }
                 }
             }
@@ -626,7 +621,7 @@ namespace SynetorIpcLib
             {
                 if (!skipLog)
                 {
-                    Logger.LOG("IPC send exception for '" + str + "': " + e.Message + " code: " + e.ErrorCode.ToString(), Logger.LogLevel.Error); 
+                    Logger.LOG("IPC send exception for '" + str + "': " + e.Message + " code: " + e.ErrorCode, Logger.LogLevel.Error); 
                 }
                 return null;
             }
@@ -640,7 +635,7 @@ namespace SynetorIpcLib
                 int received = s.Receive(bytes);
                 if (!skipLog)
                 {
-                    Logger.LOG("actually read: " + received.ToString(), Logger.LogLevel.Debug);
+                    Logger.LOG("actually read: " + received, Logger.LogLevel.Debug);
                 }
                 Array.Resize(ref bytes, received); //remove all 0
             }
@@ -664,7 +659,7 @@ namespace SynetorIpcLib
                 }
                 if (!skipLog)
                 {
-                    Logger.LOG("Got Socket exception- error code: " + e.ErrorCode.ToString(), Logger.LogLevel.Error); 
+                    Logger.LOG("Got Socket exception- error code: " + e.ErrorCode, Logger.LogLevel.Error); 
                 }
                 return null;
             }
