@@ -26,14 +26,14 @@ namespace SynetorIpcLib
             m_SynetorIpc = new SynetorIpc(ipcPort, true);
             // The updater channel always uses port 6000, whatever port the service channel is
             // given.
-            m_SynetorIpcUpdater = new SynetorIpc(6000, true);
+            m_SynetorIpcUpdater = new SynetorIpc(SynetorIpc.UI_UPDATER_PORT, true);
             m_Operational = true;
             // The service port is also sent as the payload of the diagnostic messages.
             m_DiagPort = ipcPort;
         }
         #endregion Constructor
 
-        #region Members
+        #region Methods
         /// <summary>
         /// Restarts both channels and marks the link usable again. This is the only way back after
         /// RestartIpc.
@@ -116,7 +116,7 @@ namespace SynetorIpcLib
             }
             else
             {
-                Logger.LOG(string.Format("GetStatus - not operational"), Logger.LogLevel.Error);
+                Logger.LOG("GetStatus - not operational", Logger.LogLevel.Error);
             }
             return status;
         }
@@ -203,15 +203,15 @@ namespace SynetorIpcLib
             {
                 string response = m_SynetorIpc.ExternalSocketMessageString(SynetorIpc.IpcMessage.DAEMON_MSG_UI_DISABLE_OPTIONS, false, "");
                 Regex regEx = new Regex("^(\\d);(\\d);(\\d)$", RegexOptions.Compiled | RegexOptions.IgnoreCase);
-                Match urlMatch = regEx.Match(response);
+                Match optionsMatch = regEx.Match(response);
                 // A failed match still reports one group per pattern group, so this count check
                 // does not by itself reject a malformed reply; int.Parse on an empty group then
                 // throws, and the catch below sets -1.
-                if (urlMatch.Groups.Count == 4)
+                if (optionsMatch.Groups.Count == 4)
                 {
-                    allowed = (int.Parse(urlMatch.Groups[1].Value) == 1) ? true : false;
-                    forceEntitlement = (int.Parse(urlMatch.Groups[2].Value) == 1) ? true : false;
-                    allowForever = (int.Parse(urlMatch.Groups[3].Value) == 1) ? true : false;
+                    allowed = int.Parse(optionsMatch.Groups[1].Value) == 1;
+                    forceEntitlement = int.Parse(optionsMatch.Groups[2].Value) == 1;
+                    allowForever = int.Parse(optionsMatch.Groups[3].Value) == 1;
                 }
                 else
                 {
@@ -434,6 +434,6 @@ namespace SynetorIpcLib
             return m_SynetorIpc.ExternalSocketMessageString(SynetorIpc.IpcMessage.DAEMON_MSG_GET_LOGOUT_URI, false, "");
         }
 
-        #endregion Members
+        #endregion Methods
     }
 }

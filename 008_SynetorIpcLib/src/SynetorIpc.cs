@@ -308,9 +308,6 @@ namespace SynetorIpcLib
             }
             try
             {
-                // CreateServer replaces this socket with its own new one, so the one created here
-                // is never used.
-                _socket = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp);
                 // Reuses the address and port saved at construction. Failure is only logged,
                 // leaving _socket null until the next Restart.
                 CreateServer(m_Ip, m_Port);
@@ -354,7 +351,7 @@ namespace SynetorIpcLib
         /// </summary>
         public SynetorIpc(int port, bool isClient = true)
         {
-            // reading from the config file at the construectore
+            // reading from the config file at the constructor
             try
             {
                 // The address comes from the config files in the working directory, so the process
@@ -387,8 +384,6 @@ namespace SynetorIpcLib
         /// </summary>
         public string Receive()
         {
-            string strRecv = string.Empty;
-
             if (m_isServer)
             {
                 try
@@ -409,7 +404,7 @@ namespace SynetorIpcLib
                     LoggerLib.Logger.LOG("Error at receive: " + exp.Message, LoggerLib.Logger.LogLevel.Error);
                 }
             }
-            return strRecv;
+            return string.Empty;
         }
 
         /// <summary>
