@@ -37,8 +37,8 @@ namespace ConfigLib
         {
             // MainModule can be null, so the folder may end up null; the fallbacks below then give
             // a path relative to the working directory.
-            var executableKey = Process.GetCurrentProcess().MainModule?.FileName;
-            var executableFolder = Path.GetDirectoryName(executableKey);
+            var executablePath = Process.GetCurrentProcess().MainModule?.FileName;
+            var executableFolder = Path.GetDirectoryName(executablePath);
 
             // Root reads "data/<adminConfig>" under the executable's folder; anyone else reads
             // <userConfig> directly beside it.

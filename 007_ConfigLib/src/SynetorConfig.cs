@@ -25,8 +25,7 @@ namespace ConfigLib
             if (!File.Exists(fileToRead))
                 return;
 
-            var fi = new FileInfo(fileToRead);
-            if (fi.Length <= 0)
+            if (new FileInfo(fileToRead).Length <= 0)
                 return;
 
             using (var r = new StreamReader(fileToRead))
@@ -75,7 +74,7 @@ namespace ConfigLib
                 Logger.LOG("IP value is invalid, returning default IP: 100.96.0.1", Logger.LogLevel.Debug);
                 return "100.96.0.1";
             }
-            Logger.LOG("Returning parsed IP: " + ip.ToString(), Logger.LogLevel.Debug);
+            Logger.LOG("Returning parsed IP: " + ip, Logger.LogLevel.Debug);
             return ip.ToString();
         }
 

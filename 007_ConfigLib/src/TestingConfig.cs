@@ -8,8 +8,8 @@ namespace ConfigLib
 {
     public class TestingConfig
     {
-        private bool mIsInitialized = false;
-        private bool mIsTestingOnly = false;
+        private bool mIsInitialized;
+        private bool mIsTestingOnly;
         private Dictionary<string, object> config;
         public TestingConfig(string adminConfig = "testing.json", string userConfig = "user.json")
         {
@@ -18,8 +18,7 @@ namespace ConfigLib
             if (!File.Exists(fileToRead))
                 return;
 
-            var fi = new FileInfo(fileToRead);
-            if (fi.Length <= 0)
+            if (new FileInfo(fileToRead).Length <= 0)
                 return;
 
             using (var r = new StreamReader(fileToRead))
@@ -47,15 +46,15 @@ namespace ConfigLib
             // Only logs; the value returned is still false, the field's initial value.
             if (!mIsInitialized)
             {
-                Logger.LOG("Testing config not initialized, returning default value: " + mIsTestingOnly.ToString());
+                Logger.LOG("Testing config not initialized, returning default value: " + mIsTestingOnly);
             }
 
             return mIsTestingOnly;
         }
-        public object ReadValueFromJson(string ValName, object defaultValue)
+        public object ReadValueFromJson(string valName, object defaultValue)
         {
             // config is null when the file is missing, empty or invalid; the default is returned then.
-            return config != null && config.ContainsKey(ValName) ? config[ValName] : defaultValue;
+            return config != null && config.ContainsKey(valName) ? config[valName] : defaultValue;
         }
     }
 }
