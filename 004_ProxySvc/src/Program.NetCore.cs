@@ -16,7 +16,7 @@ namespace ProxySvc
             // Log file name and debug level are fixed here, so the service takes no command-line
             // options.
             Logger.Init("synetor_Proxy.log", null, Logger.LogLevel.Debug, Logger.LogFormat.Default, null, true);
-            Logger.LOG($"******* NEW PROXY SERVICE INSTANCE STARTED *******");
+            Logger.LOG("******* NEW PROXY SERVICE INSTANCE STARTED *******");
 
             controller.StartProxy(false);
 

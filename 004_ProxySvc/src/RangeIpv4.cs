@@ -70,32 +70,28 @@ namespace ProxySvc
 
         public void AddMask(string mask)
         {
-            string[] mask_args = mask.Split('/');
+            string[] maskParts = mask.Split('/');
             uint ipAddrNet;
-            uint ipAddrMask;
+            uint prefixLength;
 
             // A bare address with no "/" suffix counts as a single host, prefix 32.
-            if (mask_args.Length == 1)
+            if (maskParts.Length == 1)
             {
-                ipAddrMask = 32;
+                prefixLength = 32;
             }
             else
             {
                 // uint.Parse throws on a negative or non-numeric prefix; values above 32 are
                 // clamped so the index stays inside the 33-entry mask table.
-                ipAddrMask = uint.Parse(mask_args[1]);
-                if (ipAddrMask > 32)
+                prefixLength = uint.Parse(maskParts[1]);
+                if (prefixLength > 32)
                 {
-                    ipAddrMask = 32;
-                }
-                if (ipAddrMask < 0)
-                {
-                    ipAddrMask = 0;
+                    prefixLength = 32;
                 }
             }
             // The host bits are cleared, so that a host address given with a prefix names its network.
-            ipAddrNet = (uint)IPAddress.NetworkToHostOrder(BitConverter.ToInt32(IPAddress.Parse(mask_args[0]).GetAddressBytes(), 0)) & bitMaskIpv4[ipAddrMask];
-            tuples.Add(Tuple.Create(ipAddrNet, ipAddrMask));
+            ipAddrNet = (uint)IPAddress.NetworkToHostOrder(BitConverter.ToInt32(IPAddress.Parse(maskParts[0]).GetAddressBytes(), 0)) & bitMaskIpv4[prefixLength];
+            tuples.Add(Tuple.Create(ipAddrNet, prefixLength));
         }
 
         public bool IsInRange(string ip)
@@ -104,7 +100,7 @@ namespace ProxySvc
 
             foreach (Tuple<uint, uint> one in tuples)
             {
-                if ((ipAddr & bitMaskIpv4[one.Item2]) == one.Item1) { return true; };
+                if ((ipAddr & bitMaskIpv4[one.Item2]) == one.Item1) { return true; }
             }
             return false;
         }
