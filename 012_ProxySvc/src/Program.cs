@@ -14,21 +14,20 @@ namespace ProxySvc
         {
             Logger.Init("synetor_Proxy.log", null, Logger.LogLevel.Info,
                 Logger.LogFormat.Default, null, true, false);
-            AppDomain.CurrentDomain.UnhandledException +=
-                new UnhandledExceptionEventHandler(CurrentDomain_UnhandledException);
+            AppDomain.CurrentDomain.UnhandledException += CurrentDomain_UnhandledException;
             Logger.LOG("******* NEW PROXY SERVICE INSTANCE STARTED *******");
-            ServiceBase[] ServicesToRun = new ServiceBase[]
+            ServiceBase[] servicesToRun = new ServiceBase[]
             {
-                new Service1()
+                new ProxyService()
             };
             try
             {
-                ServiceBase.Run(ServicesToRun);
+                ServiceBase.Run(servicesToRun);
             }
-            catch (Exception gex)
+            catch (Exception ex)
             {
-                Logger.LOG("Unhandled exception " + gex.Message +
-                    "\n" + gex.StackTrace);
+                Logger.LOG("Unhandled exception " + ex.Message +
+                    "\n" + ex.StackTrace);
                 Environment.Exit(-1);
             }
         }

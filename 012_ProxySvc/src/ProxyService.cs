@@ -7,12 +7,12 @@ using LoggerLib;
 
 namespace ProxySvc
 {
-    public class Service1 : ServiceBase
+    public class ProxyService : ServiceBase
     {
         private ProxyController controller;
         private IContainer components;
 
-        public Service1()
+        public ProxyService()
         {
             InitializeComponent();
         }
