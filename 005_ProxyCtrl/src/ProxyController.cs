@@ -24,10 +24,10 @@ namespace ProxyCtrl
     public class ProxyController
     {
         readonly ProxyServer proxyServer;
-        private Timer timer1;
-        private int timer2_counter;
-        private static int timer1_seconds = 2;
-        private static int timer2_counter_mult = 15;
+        private Timer timer;
+        private int flushTickCounter;
+        private static int timerSeconds = 2;
+        private static int flushEveryTicks = 15;
         static ConfigLib.TestingConfig testConfig = new ConfigLib.TestingConfig("testing.json", "user.json");
         private SynetorIpcLib.SynetorIpc m_SynetorIpc;
         private LoggerLib.Logger.LogLevel m_logLevel = Logger.LogLevel.Info;
@@ -54,7 +54,6 @@ namespace ProxyCtrl
         private string m_UrlPathTmp;
         private string m_UrlPath;
         private bool m_AccessLogEnabled = false;
-        private readonly SemaphoreSlim lock1 = new SemaphoreSlim(1);
         private LoggerLib.Writer m_AccessLogWriter;
         static DnsClient.LookupClientOptions QueryOptions = null;
         static DnsClient.LookupClient QueryClient = null;
@@ -129,12 +128,9 @@ namespace ProxyCtrl
         }
         public ProxyController()
         {
-            m_SendAll2Nevada = false;
-            m_SkipCertValidation = false;
-            m_StubDnsResolver = STUB_DNS_ADDRESS;
             try
             {
-                m_SynetorIpc = new SynetorIpcLib.SynetorIpc(6500, isClient: true);
+                m_SynetorIpc = new SynetorIpcLib.SynetorIpc(PROXY_SYNETOR_CLIENT_PORT, isClient: true);
             }
             catch (Exception e)
             {
@@ -143,8 +139,6 @@ namespace ProxyCtrl
             // Set to true even when creating the IPC server threw. The first timer tick then skips
             // the reconnect and goes straight to GetStatus.
             m_IpcConnected = true;
-            m_ProxyDirect = false;
-            m_NotRunningCounter = 0;
             httpRequestMap = new RequestMap(logHTTPMap);
             initUrlFolder();
 
@@ -170,7 +164,6 @@ namespace ProxyCtrl
                     m_SynetorIpc.ExternalSocketMessageString(IpcMessage.DAEMON_MSG_REDIRECT_CONTEXT_FAIL, false, "", false);
                 }
             };
-            m_RequestId = 0;
             // Picks the upstream for each request. Forcing everything to proxyHost:443 has top
             // priority. Next, ETPI-tagged sessions go to proxyHost:443 unless direct mode is on
             // for a non-internal domain. Next, sessions with no tag or an ETPA tag use the
@@ -257,10 +250,10 @@ namespace ProxyCtrl
                 proxyServer.initHttpsRequestMap();
                 proxyServer.ConnectTimeOutSeconds = 3;
 
-                var Readconfig = await ReadConfigFile();
+                var readConfig = await ReadConfigFile();
                 // A reset is run here only if this read asked for one. ContinueInit then runs
                 // ResetEndPoint once more.
-                if (Readconfig.Item2)
+                if (readConfig.Item2)
                 {
                     ResetEndPoint();
                 }
@@ -291,9 +284,9 @@ namespace ProxyCtrl
                     Logger.LOG("Proxy port is not configured, aborting initialization");
                 }
 
-                timer2_counter = 0;
-                timer1 = new Timer(timer1_Tick);
-                timer1.Change(0, 1000 * timer1_seconds);
+                flushTickCounter = 0;
+                timer = new Timer(timer_Tick);
+                timer.Change(0, 1000 * timerSeconds);
             }
             catch (Exception e)
             {
@@ -312,8 +305,8 @@ namespace ProxyCtrl
             {
 
                 Logger.LOG("Stop Proxy");
-                timer1.Dispose();
-                timer1 = null;
+                timer.Dispose();
+                timer = null;
                 proxyServer.OnGeneralEvent -= OnGeneralEvent;
                 proxyServer.BeforeRequest -= onRequest;
                 proxyServer.AfterResponse -= onResponse;
@@ -334,14 +327,12 @@ namespace ProxyCtrl
         /// </summary>
         private async Task checkForTokenExpiryAndLog(SessionEventArgs e)
         {
-            DateTime cur_udate_time = DateTime.Now;
-            cur_udate_time = cur_udate_time.ToUniversalTime();
-            UInt64 cur_time_sec = (UInt64)(cur_udate_time - new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc)).TotalSeconds;
+            DateTime now = DateTime.Now.ToUniversalTime();
+            UInt64 cur_time_sec = (UInt64)(now - new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc)).TotalSeconds;
             UInt64 auth_next_updated = 0;
             try
             {
-                object ob = null;
-                ob = ReadValueFromJson("authorize.json", "next_updated");
+                object ob = ReadValueFromJson("authorize.json", "next_updated");
                 if (ob != null)
                 {
                     auth_next_updated = Convert.ToUInt64(ob);
@@ -364,8 +355,7 @@ namespace ProxyCtrl
             }
             try
             {
-                String token_json = null;
-                token_json = (String)ReadValueFromJson("authorize.json", "auth_token_proxy");
+                String token_json = (String)ReadValueFromJson("authorize.json", "auth_token_proxy");
                 if ((token_json != null) && (token_json != proxyServer.Token))
                 {
                     await writeToLog(Logger.LogLevel.Info, "<<<< The in-memory token and token in authorize.json are different.");
@@ -398,20 +388,19 @@ namespace ProxyCtrl
             }
         }
         /// <summary>
-        /// The format is "&lt;device_id&gt;-&lt;ticks since 1970 UTC&gt;-&lt;counter&gt;". The
-        /// value is in 100 ns ticks, not seconds, despite the name. Interlocked keeps the counter
+        /// The format is "&lt;device_id&gt;-&lt;ticks since 1970 UTC&gt;-&lt;counter&gt;", the
+        /// ticks being 100 ns units. Interlocked keeps the counter
         /// unique across concurrent handlers. Before register.json is read the device part is
         /// empty, giving "-&lt;ticks&gt;-&lt;n&gt;".
         /// </summary>
         private String generateRequestId()
         {
             int id = Interlocked.Increment(ref m_RequestId);
-            DateTime cur_udate_time = DateTime.Now;
-            cur_udate_time = cur_udate_time.ToUniversalTime();
-            Int64 sec_time_for_req = (cur_udate_time - new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc)).Ticks;
+            DateTime now = DateTime.Now.ToUniversalTime();
+            Int64 ticksSince1970 = (now - new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc)).Ticks;
 
             //m_device_id-{CurrentTimeStamp}-senderCounter
-            return string.Format("{0}-{1}-{2}", m_device_id, sec_time_for_req, id);
+            return string.Format("{0}-{1}-{2}", m_device_id, ticksSince1970, id);
         }
         /// <summary>
         /// Runs for each plain HTTP request (and for decrypted ones). The request is registered in
@@ -427,7 +416,7 @@ namespace ProxyCtrl
             httpRequestMap.addId(e.getClientConnectionInternalRequestId(), domain, requestId);
             proxyServer.addId(e.getClientConnectionInternalRequestId(), domain, requestId);
             await writeToLog(Logger.LogLevel.Info,
-                        String.Format("onRequest [h:{0}] [{1}:{2}] Request Id: {3}", e.getClientConnectionInternalRequestId().ToString(),
+                        String.Format("onRequest [h:{0}] [{1}:{2}] Request Id: {3}", e.getClientConnectionInternalRequestId(),
                         logged_domain, e.HttpClient.Request.RequestUri.Port, requestId));
 
             try
@@ -442,8 +431,8 @@ namespace ProxyCtrl
                 if (action == SynetorTxtRecord.ETPB)
                 {
                     e.HttpClient.Response.StatusCode = 401;
-                    string reasonPhrase = "<!DOCTYPE html><html><body><h1>Website Blocked</h1><p>Blocked by AnswerX.</p></body></html>";
-                    e.Ok(reasonPhrase);
+                    string blockedPage = "<!DOCTYPE html><html><body><h1>Website Blocked</h1><p>Blocked by AnswerX.</p></body></html>";
+                    e.Ok(blockedPage);
                     return;
                 }
                 else if (action == SynetorTxtRecord.ETPI_E || action == SynetorTxtRecord.ETPI)
@@ -468,7 +457,7 @@ namespace ProxyCtrl
             catch (Exception ex)
             {
                 await writeToLog(Logger.LogLevel.Error,
-                    String.Format("onRequest [h:{0}] Exception in getDomainAction for {1}: {2}", e.getClientConnectionInternalRequestId(), logged_domain, ex.ToString()));
+                    String.Format("onRequest [h:{0}] Exception in getDomainAction for {1}: {2}", e.getClientConnectionInternalRequestId(), logged_domain, ex));
             }
         }
         /// <summary>
@@ -484,11 +473,11 @@ namespace ProxyCtrl
             proxyServer.addId(e.getClientConnectionInternalRequestId(), domain, requestId);
 
             // add ClientRemoteEndPoint.Port to the data for the access log
-            RequestMap.RequestData m_data;
+            RequestMap.RequestData data;
             // The entry added by addId just above is read back so the client port can be stored
             // for the access log row written in onBeforeTunnelConnectResponse.
-            proxyServer.GetData(e.getClientConnectionInternalRequestId(), out m_data);
-            m_data.m_remotePort = e.ClientRemoteEndPoint.Port;
+            proxyServer.GetData(e.getClientConnectionInternalRequestId(), out data);
+            data.m_remotePort = e.ClientRemoteEndPoint.Port;
 
             await writeToLog(Logger.LogLevel.Info,
                         String.Format("onBeforeTunnelConnectRequest [h:{0}] [{1}:{2}] Request Id: {3}", e.getClientConnectionInternalRequestId(),
@@ -508,7 +497,7 @@ namespace ProxyCtrl
             catch (Exception ex)
             {
                 await writeToLog(Logger.LogLevel.Error,
-                    String.Format("onBeforeTunnelConnectRequest [h:{0}] Exception in getDomainAction for {1}: {2}", e.getClientConnectionInternalRequestId(), logged_domain, ex.ToString()));
+                    String.Format("onBeforeTunnelConnectRequest [h:{0}] Exception in getDomainAction for {1}: {2}", e.getClientConnectionInternalRequestId(), logged_domain, ex));
                 // Fail Safe: Internal error in agent parsing policies. Deny connection if policy ETPB, or doubt: default ETPB.
                 e.DenyConnect = true;
             }
@@ -672,11 +661,11 @@ namespace ProxyCtrl
             {
                 if (m_AccessLogWriter != null)
                 {
-                    RequestMap.RequestData m_data;
+                    RequestMap.RequestData data;
 
-                    proxyServer.GetData(e.getClientConnectionInternalRequestId(), out m_data);
+                    proxyServer.GetData(e.getClientConnectionInternalRequestId(), out data);
 
-                    if (m_data != null)
+                    if (data != null)
                     {
                         // The column order must match the header given when the writer is created
                         // in ReadConfigFile. Only user_agent is quoted, since it may contain
@@ -685,8 +674,8 @@ namespace ProxyCtrl
                         m_AccessLogWriter.WriteLine(String.Format("{0},{1},{2},{3},{4},{5},{6},{7},{8},{9},{10},{11},{12},{13}",
                                 Logger.GetFormattedTime(DateTime.Now),
                                 e.TimeLine["Session Created"].ToLocalTime().ToString("HH:mm:ss.fff"),
-                                m_data.m_remotePort,
-                                m_data.m_requestId,
+                                data.m_remotePort,
+                                data.m_requestId,
                                 e.HttpClient.Request.RequestUri.Host,
                                 e.HttpClient.ConnectRequest.ClientHelloInfo != null ? e.HttpClient.ConnectRequest.ClientHelloInfo.SslProtocol.ToString() : "N/A",
                                 e.HttpClient.UserData != null ? e.HttpClient.UserData.ToString() : "N/A",
@@ -695,7 +684,7 @@ namespace ProxyCtrl
                                 (long)getTunnelTimeElapsed(e).TotalMilliseconds,
                                 string.IsNullOrEmpty(e.user_agent) ? "N/A" : "\"" + e.user_agent + "\"",
                                 string.IsNullOrEmpty(e.xff_ip) ? "N/A" : e.xff_ip,
-                                e.HttpClient.Response.StatusCode.ToString(),
+                                e.HttpClient.Response.StatusCode,
                                 e.HttpClient.Response.StatusDescription
                                 )
                         );
@@ -710,7 +699,7 @@ namespace ProxyCtrl
         /// </summary>
         private string getConnectionRouteName(TunnelConnectSessionEventArgs e)
         {
-            if (e.DenyConnect == true)
+            if (e.DenyConnect)
             {
                 return "block";
             }
@@ -763,7 +752,7 @@ namespace ProxyCtrl
             }
             else
             {
-                await writeToLog(LoggerLib.Logger.LogLevel.Info, "OnCertificateValidation FAILED: " + e.SslPolicyErrors.ToString());
+                await writeToLog(LoggerLib.Logger.LogLevel.Info, "OnCertificateValidation FAILED: " + e.SslPolicyErrors);
             }
 
         }
@@ -895,7 +884,7 @@ namespace ProxyCtrl
                 await writeToLog(LoggerLib.Logger.LogLevel.Error, "config.json not Found");
                 return new Tuple<bool, bool>(false, false);
             }
-            bool Need2Reset = false;
+            bool needReset = false;
             Dictionary<string, object> config = ReadJsonFromFile("config.json");
             if (config == null)
             {
@@ -918,9 +907,9 @@ namespace ProxyCtrl
             // endpoint setup below still has values to parse.
             try
             {
-                var config2 = new ConfigLib.SynetorConfig("config.json", "user.json");
-                m_proxyIpV4 = config2.ReadLocalProxyIpV4();
-                m_proxyIpV6 = config2.ReadLocalProxyIpV6();
+                var synetorConfig = new ConfigLib.SynetorConfig("config.json", "user.json");
+                m_proxyIpV4 = synetorConfig.ReadLocalProxyIpV4();
+                m_proxyIpV6 = synetorConfig.ReadLocalProxyIpV6();
                 Logger.LOG("localProxyIpV4: " + m_proxyIpV4);
                 Logger.LOG("localProxyIpV6: " + m_proxyIpV6);
             }
@@ -944,11 +933,11 @@ namespace ProxyCtrl
             // run by the caller's own start path.
             if (httpProxyPort != 0)
             {
-                if (fromIpc) //local file - skip this, onlly handle IPC request updates
+                if (fromIpc) //local file - skip this, only handle IPC request updates
                 {
                     if (proxyServer.proxyPort != httpProxyPort)
                     {
-                        Need2Reset = true;
+                        needReset = true;
                     }
                 }
             }
@@ -989,21 +978,21 @@ namespace ProxyCtrl
             }
 
             int success_threshold = 0;
-            var ob1 = (string)GetValueFromJson(config, "ex_requestSuccessThreshold");
-            if (!string.IsNullOrEmpty(ob1))
+            var textValue = (string)GetValueFromJson(config, "ex_requestSuccessThreshold");
+            if (!string.IsNullOrEmpty(textValue))
             {
                 // int.Parse throws on non-numeric text. This aborts the whole read, and in
                 // StartProxy it is caught by the outer catch.
-                success_threshold = int.Parse(ob1);
+                success_threshold = int.Parse(textValue);
                 await writeToLog(LoggerLib.Logger.LogLevel.Info, "Got Http Threshold: " + success_threshold);
                 httpRequestMap.SetThreshold(success_threshold);
                 proxyServer.SetRequestMapThreshold(success_threshold);
             }
 
-            ob1 = (string)GetValueFromJson(config, "ex_proxyDirect");
-            if (!string.IsNullOrEmpty(ob1))
+            textValue = (string)GetValueFromJson(config, "ex_proxyDirect");
+            if (!string.IsNullOrEmpty(textValue))
             {
-                m_ProxyDirect = bool.Parse(ob1);
+                m_ProxyDirect = bool.Parse(textValue);
                 await writeToLog(LoggerLib.Logger.LogLevel.Info, "Got Http proxyDirect: " + m_ProxyDirect);
             }
 
@@ -1012,13 +1001,13 @@ namespace ProxyCtrl
             m_ForceBypassNonHttpTraffic = (bool)GetValueFromJson(config, "forceBypassNonHttpTraffic", false);
             await writeToLog(LoggerLib.Logger.LogLevel.Info, "Got force bypass non-http: " + m_ForceBypassNonHttpTraffic);
 
-            ob1 = (string)GetValueFromJson(config, "accessLog");
+            textValue = (string)GetValueFromJson(config, "accessLog");
             // The access log is on unless the key says something other than "enable". The same
             // pattern makes FallbackIpOnFailure default to true.
-            bool isAccessLogEnabled = string.IsNullOrEmpty(ob1) || ob1 == "enable";
+            bool isAccessLogEnabled = string.IsNullOrEmpty(textValue) || textValue == "enable";
             await writeToLog(LoggerLib.Logger.LogLevel.Info, "Got access log enabled: " + isAccessLogEnabled);
-            ob1 = (string)GetValueFromJson(config, "ex_FallbackIpOnFailure");
-            proxyServer.FallbackIpOnFailure = string.IsNullOrEmpty(ob1) || ob1 == "true";
+            textValue = (string)GetValueFromJson(config, "ex_FallbackIpOnFailure");
+            proxyServer.FallbackIpOnFailure = string.IsNullOrEmpty(textValue) || textValue == "true";
             await writeToLog(LoggerLib.Logger.LogLevel.Info, "Got FallbackIpOnFailure: " + proxyServer.FallbackIpOnFailure);
 
             int accessLogSchemaVersion = 0;
@@ -1064,7 +1053,7 @@ namespace ProxyCtrl
             if (tc != m_TransparentCapture)
             {
                 m_TransparentCapture = tc;
-                Need2Reset = true;
+                needReset = true;
             }
 
             // Taken under the log lock because writeToAccessLog reads the enabled flag and the
@@ -1076,11 +1065,11 @@ namespace ProxyCtrl
             {
                 m_AccessLogWriter = LoggerLib.Logger.CreateWriterStandAlone("synetor_Proxy_Access.csv", LoggerLib.Logger.GetDefaultDirPath(),
                                         "log_time,req_time,app_port,req_id,domain,ssl_proto,resp_txt,route,connect_ms,tunnel_ms,user_agent,xff_ip,status_code,status_text",
-                                        true, (accessLogSchemaVersion != 1));
+                                        true, (accessLogSchemaVersion != ACCESS_LOG_SCHEMA_VERSION));
             }
             @lock.Release();
 
-            return new Tuple<bool, bool>(true, Need2Reset);
+            return new Tuple<bool, bool>(true, needReset);
         }
         /// <summary>
         /// Rebuilds the listeners from the current settings. The external proxy wins over
@@ -1220,7 +1209,7 @@ namespace ProxyCtrl
             }
         }
         /// <summary>
-        /// Returns true only when nevada_policy was found. The timer sends MSG_POLICY only on
+        /// Returns true only when nevada_policy was found. The timer sends DAEMON_MSG_POLICY_DONE only on
         /// success, so the service can retry.
         /// </summary>
         private async Task<bool> ReadPolicyFile()
@@ -1240,21 +1229,20 @@ namespace ProxyCtrl
             await writeToLog(LoggerLib.Logger.LogLevel.Info, "Got nevada_policy from file " + policy);
             return true;
         }
-        private Dictionary<string, object> ReadJsonFromFile(string FileName)
+        private Dictionary<string, object> ReadJsonFromFile(string fileName)
         {
-            string file = Path.Combine(m_ConfigDataDirName, FileName);
+            string file = Path.Combine(m_ConfigDataDirName, fileName);
             if (File.Exists(file))
             {
                 try
                 {
                     using StreamReader r = new StreamReader(file);
                     var json = r.ReadToEnd();
-                    Dictionary<string, object> items = JsonConvert.DeserializeObject<Dictionary<string, object>>(json);
-                    return items;
+                    return JsonConvert.DeserializeObject<Dictionary<string, object>>(json);
                 }
                 catch (Exception e)
                 {
-                    Logger.LOG($"Exception reading file :{FileName}, {e.Message} ");
+                    Logger.LOG($"Exception reading file :{fileName}, {e.Message} ");
                 }
             }
             else
@@ -1267,18 +1255,18 @@ namespace ProxyCtrl
         /// Returns defaultValue both for a missing key and when the dictionary itself is null (the
         /// exception is caught and logged).
         /// </summary>
-        private object GetValueFromJson(Dictionary<string, object> config, string ValName, object defaultValue = null)
+        private object GetValueFromJson(Dictionary<string, object> config, string valName, object defaultValue = null)
         {
             try
             {
-                if (config.ContainsKey(ValName))
+                if (config.ContainsKey(valName))
                 {
-                    return config[ValName];
+                    return config[valName];
                 }
             }
             catch (Exception e)
             {
-                Logger.LOG($"exception getting value {ValName} from json :{e.Message} ", Logger.LogLevel.Error);
+                Logger.LOG($"exception getting value {valName} from json :{e.Message} ", Logger.LogLevel.Error);
             }
             return defaultValue;
         }
@@ -1286,9 +1274,9 @@ namespace ProxyCtrl
         /// Reads and parses the whole file on every call. Null means a missing file, a missing key,
         /// or a parse error.
         /// </summary>
-        private object ReadValueFromJson(string FileName, string ValName)
+        private object ReadValueFromJson(string fileName, string valName)
         {
-            string file = Path.Combine(m_ConfigDataDirName, FileName);
+            string file = Path.Combine(m_ConfigDataDirName, fileName);
             if (File.Exists(file))
             {
                 try
@@ -1298,15 +1286,15 @@ namespace ProxyCtrl
                         var json = r.ReadToEnd();
                         Dictionary<string, object> items = JsonConvert.DeserializeObject<Dictionary<string, object>>(json);
 
-                        if (items.ContainsKey(ValName))
+                        if (items.ContainsKey(valName))
                         {
-                            return items[ValName];
+                            return items[valName];
                         }
                     }
                 }
                 catch (Exception e)
                 {
-                    Logger.LOG($"exception reading file :{FileName}, {e.Message} ");
+                    Logger.LOG($"exception reading file :{fileName}, {e.Message} ");
                 }
             }
             else
@@ -1339,17 +1327,13 @@ namespace ProxyCtrl
         /// writes them one per line as JSON objects into a fresh file. The file is named by the
         /// Unix second, so two flushes in the same second reuse the name.
         /// </summary>
-        private void timer2_Tick()
+        private void flushFailedUrls()
         {
-            RequestMap.result status;
-            List<RequestMap.RequestData> listHttp;
-            status = httpRequestMap.scan(out listHttp);
-            RequestMap.result statusHttps;
-            List<RequestMap.RequestData> listHttps;
-            statusHttps = proxyServer.scanHttpsRequestMap(out listHttps);
+            RequestMap.result status = httpRequestMap.scan(out List<RequestMap.RequestData> listHttp);
+            RequestMap.result statusHttps = proxyServer.scanHttpsRequestMap(out List<RequestMap.RequestData> listHttps);
             // The URL file is created and moved only when at least one list has entries. Empty
             // scans leave no files.
-            if (listHttp.Count() != 0 || listHttps.Count() != 0)
+            if (listHttp.Count != 0 || listHttps.Count != 0)
             {
                 using (LoggerLib.Writer fd = OpenUrlFile())
                 {
@@ -1369,7 +1353,7 @@ namespace ProxyCtrl
                 // moves from the tmp folder to the done folder.
                 CloseUrlFile();
             }
-            // Either map reporting SERVICE_NOT_RUNNING sends MSG_SCAN_FAILED. A negative answer to
+            // Either map reporting SERVICE_NOT_RUNNING sends DAEMON_MSG_DISABLE_HTTP_PROXY. A negative answer to
             // that means the service is unreachable, so the IPC is reset.
             if (statusHttps == RequestMap.result.SERVICE_NOT_RUNNING ||
                status == RequestMap.result.SERVICE_NOT_RUNNING)
@@ -1385,21 +1369,21 @@ namespace ProxyCtrl
             }
         }
         /// <summary>
-        /// Runs every timer1_seconds (2 s). With IPC disabled it only counts ticks, so the URL
+        /// Runs every timerSeconds (2 s). With IPC disabled it only counts ticks, so the URL
         /// flush and forced GC still happen every 15 ticks (30 s). With IPC enabled it also polls
         /// the service for status, log level, capture dumps, the external proxy and pending file
         /// reloads.
         /// </summary>
-        private async void timer1_Tick(object state)
+        private async void timer_Tick(object state)
         {
             if (m_IpcDisabled)
             {
-                timer2_counter++;
-                if (timer2_counter == timer2_counter_mult)
+                flushTickCounter++;
+                if (flushTickCounter == flushEveryTicks)
                 {
-                    timer2_counter = 0;
+                    flushTickCounter = 0;
                     GC.Collect(2, GCCollectionMode.Forced);
-                    timer2_Tick();
+                    flushFailedUrls();
                 }
                 return;
             }
@@ -1414,12 +1398,12 @@ namespace ProxyCtrl
 
             // Port 0 means the proxy is not listening, either because config has no port yet or
             // because ResetEndPoint failed to start. Config is re-read every tick until a port
-            // appears, and the service is told MSG_NO_PROXY_PORT.
+            // appears, and the service is told DAEMON_MSG_INITIALIZING.
             if (proxyServer.proxyPort == 0)
             {
                 var res1 = await ReadConfigFile();
                 var status1 = res1.Item1;
-                var need_reset = res1.Item2;
+                var needReset = res1.Item2;
 
                 if (status1 && proxyServer.proxyPort != 0)
                 {
@@ -1427,7 +1411,7 @@ namespace ProxyCtrl
                 }
                 else
                 {
-                    if (need_reset)
+                    if (needReset)
                     {
                         ResetEndPoint();
                     }
@@ -1477,8 +1461,8 @@ namespace ProxyCtrl
                 // The baseline is read back from the logger, so a level set by OnGeneralEvent is
                 // compared against and not overwritten.
                 m_logLevel = LoggerLib.Logger.GetLogLevel();
-                var prev_log_level = m_logLevel;
-                // The service log level codes 3, 4 and 5 map to STATUS, DEBUG and DETAILED_DEBUG.
+                var prevLogLevel = m_logLevel;
+                // The service log level codes 3, 4 and 5 map to Info, Trace and Debug.
                 // Any other code keeps the current logger level.
                 if (logLevel == 3)
                 {
@@ -1492,7 +1476,7 @@ namespace ProxyCtrl
                 {
                     m_logLevel = LoggerLib.Logger.LogLevel.Debug;
                 }
-                if (m_logLevel != prev_log_level)
+                if (m_logLevel != prevLogLevel)
                 {
                     await writeToLog(Logger.LogLevel.Trace, "Got log level from service: " + logLevel);
                     await setLogLevel(m_logLevel);
@@ -1508,7 +1492,7 @@ namespace ProxyCtrl
                     if (resAndPcapPath.Length == 1)
                     {
                         bool isStarted = proxyServer.isConDumpStart;
-                        if (proxyServer.isConDumpStart)
+                        if (isStarted)
                         {
                             await writeToLog(LoggerLib.Logger.LogLevel.Info, "CONDUMP_STOP");
                         }
@@ -1532,7 +1516,7 @@ namespace ProxyCtrl
 
                 String externalProxyResult = m_SynetorIpc.ExternalSocketMessageString(IpcMessage.DAEMON_MSG_GET_EXTERNAL_PROXY, false, "", false);
                 await writeToLog(LoggerLib.Logger.LogLevel.Trace, "Got external proxy result:" + externalProxyResult);
-                bool bNeedReset = false;
+                bool needReset = false;
 
                 if (string.IsNullOrEmpty(externalProxyResult) || externalProxyResult.Equals("-1"))
                 {
@@ -1540,7 +1524,7 @@ namespace ProxyCtrl
                 }
                 else
                 {
-                    await writeToLog(LoggerLib.Logger.LogLevel.Trace, "m_externalHttpProxy is " + (m_externalHttpProxy)?.ToString());
+                    await writeToLog(LoggerLib.Logger.LogLevel.Trace, "m_externalHttpProxy is " + m_externalHttpProxy?.ToString());
                     var externalProxyResultSlices = externalProxyResult.Split('*');
                     // A first slice of "0" means the external proxy is off. Clearing a configured
                     // proxy needs a reset so the explicit or transparent endpoints come back.
@@ -1549,7 +1533,7 @@ namespace ProxyCtrl
                         if (m_externalHttpProxy != null)
                         {
                             m_externalHttpProxy = null;
-                            bNeedReset = true;
+                            needReset = true;
                         }
                     }
                     else
@@ -1568,7 +1552,7 @@ namespace ProxyCtrl
                         // GetCustomUpStreamProxyFunc reads m_externalHttpProxy on each request.
                         if (m_externalHttpProxy == null)
                         {
-                            bNeedReset = true;
+                            needReset = true;
                         }
                         if (m_externalHttpProxy == null || m_externalHttpProxy.HostName != hostname
                             || m_externalHttpProxy.Port != port)
@@ -1583,7 +1567,7 @@ namespace ProxyCtrl
                     }
                 }
 
-                // Reload polling stops once MSG_GET_READ has returned a counter value that was not
+                // Reload polling stops once DAEMON_MSG_GET_READ has returned a counter value that was not
                 // higher than the last one MAX_TIME_NO_ANSWER times in a row. A higher counter
                 // resets m_StopSend to 0 and polling continues.
                 if (m_StopSend < MAX_TIME_NO_ANSWER)
@@ -1593,7 +1577,7 @@ namespace ProxyCtrl
                     {
                         var res1 = await ReadConfigFile(true);
                         var status1 = res1.Item1;
-                        bNeedReset = (bNeedReset || res1.Item2);
+                        needReset = needReset || res1.Item2;
                         if (status1)
                         {
                             GetStatus(IpcMessage.DAEMON_MSG_CONFIG_DONE);
@@ -1631,19 +1615,19 @@ namespace ProxyCtrl
                 }
                 // One ResetEndPoint covers both an external proxy change and a config reload that
                 // asked for a reset, so the listener restarts at most once per tick.
-                if (bNeedReset)
+                if (needReset)
                 {
                     ResetEndPoint();
                 }
             }
             // This counter runs in both modes, so the flush cadence is the same with or without
             // IPC.
-            timer2_counter++;
-            if (timer2_counter == timer2_counter_mult)
+            flushTickCounter++;
+            if (flushTickCounter == flushEveryTicks)
             {
-                timer2_counter = 0;
+                flushTickCounter = 0;
                 GC.Collect(2, GCCollectionMode.Forced);
-                timer2_Tick();
+                flushFailedUrls();
             }
             // prevCheckDnsRecord was captured before the status handling above, so this logs only
             // real transitions within this tick.
@@ -1725,7 +1709,7 @@ namespace ProxyCtrl
             m_UrlFileName = ts.ToString();
             try
             {
-                   writer = LoggerLib.Logger.CreateWriterStandAlone(m_UrlFileName, m_UrlPathTmp, null, true, false);
+                writer = LoggerLib.Logger.CreateWriterStandAlone(m_UrlFileName, m_UrlPathTmp, null, true, false);
             }
             catch (Exception e)
             {
