@@ -13,20 +13,20 @@ namespace PrintLog
         // Make the log file permissions read-write for all users
         private static void SetFilePermissions(string filePath)
         {
-            var start_info = new System.Diagnostics.ProcessStartInfo();
+            var startInfo = new System.Diagnostics.ProcessStartInfo();
 
             // Runs chmod directly with UseShellExecute off and an argument list, so a path with
             // spaces or shell characters is passed as one argument without quoting.
-            start_info.FileName = "/bin/chmod";
-            start_info.ArgumentList.Add("666");
-            start_info.ArgumentList.Add(filePath);
-            start_info.RedirectStandardOutput = true;
+            startInfo.FileName = "/bin/chmod";
+            startInfo.ArgumentList.Add("666");
+            startInfo.ArgumentList.Add(filePath);
+            startInfo.RedirectStandardOutput = true;
             // Both streams are redirected, so chmod's own output never reaches the console; stderr
             // is read only when the exit code is non-zero.
-            start_info.RedirectStandardError = true;
-            start_info.UseShellExecute = false;
+            startInfo.RedirectStandardError = true;
+            startInfo.UseShellExecute = false;
 
-            using (System.Diagnostics.Process process = System.Diagnostics.Process.Start(start_info))
+            using (System.Diagnostics.Process process = System.Diagnostics.Process.Start(startInfo))
             {
                 // A chmod that cannot be run or that fails is only reported on the console;
                 // logging carries on with the default permissions.
@@ -50,14 +50,14 @@ namespace PrintLog
         /// </summary>
         public static void Init(string fileName, bool setFilePermissions)
         {
-            string log_path = @"/tmp";
+            string logPath = @"/tmp";
 
-            Logger.Init(fileName, log_path, Logger.LogLevel.Info);
+            Logger.Init(fileName, logPath, Logger.LogLevel.Info);
 
             // The chmod runs after Logger.Init, so the file is expected to exist by then; the path
             // must match the one given to Logger.Init.
             if (setFilePermissions)
-                SetFilePermissions(System.IO.Path.Combine(log_path, fileName));
+                SetFilePermissions(System.IO.Path.Combine(logPath, fileName));
         }
 
         /// <summary>

@@ -273,8 +273,8 @@ namespace SendCmd
                         }
                         // A value that is not a number throws FormatException here; the outer
                         // catch logs it and the result stays -1 / "Undefined".
-                        Int32 muv = Convert.ToInt32(args[1]);
-                        if (muv < 0 || muv > 1)
+                        int multiUserEvent = Convert.ToInt32(args[1]);
+                        if (multiUserEvent < 0 || multiUserEvent > 1)
                         {
                             synetorResult = createAndPrintErrorSynetorResult("Only login \\ logout value allowed");
                             break;
@@ -312,7 +312,7 @@ namespace SendCmd
                         synetorResult = SendCmd.ConDumpStop();
                         break;
                     case "-conDumpCancel":
-                        synetorResult = SendCmd.ConDumpCancle();
+                        synetorResult = SendCmd.ConDumpCancel();
                         break;
                     case "-localCidrs":
                         {

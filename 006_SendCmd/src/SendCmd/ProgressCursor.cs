@@ -9,7 +9,7 @@ namespace SendCmd
     class ProgressCursor
     {
         private static int pos = 0;
-        private static readonly char[] arr = { '|', '/', '-', '\\' };
+        private static readonly char[] frames = { '|', '/', '-', '\\' };
 
         public static void Print()
         {
@@ -19,10 +19,10 @@ namespace SendCmd
             {
                 int x = Console.CursorLeft,
                     y = Console.CursorTop;
-                Console.Write(arr[pos]);
+                Console.Write(frames[pos]);
                 Console.SetCursorPosition(x, y);
-                // Cycles pos through 0, 1, 2, 3 to match the four frames in arr.
-                pos = ++pos % 4;
+                // Cycles pos through the four frames.
+                pos = (pos + 1) % frames.Length;
             }
             catch (Exception)
             {

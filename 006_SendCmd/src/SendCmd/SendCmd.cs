@@ -37,7 +37,7 @@ namespace SendCmd
         /// </summary>
         static private ServiceCommunication getServiceInstance()
         {
-            return new ServiceCommunication(6005);
+            return new ServiceCommunication(SynetorIpc.SENDCMD_SYNETOR_CLIENT_PORT);
         }
         /// <summary>
         /// Parses the level as an integer, so "3" selects Info. Non-numeric text makes
@@ -52,11 +52,11 @@ namespace SendCmd
             if (level >= LogLevel.NoLogs && level < LogLevel.NumLevels) // if the value is legal
             {
                 sendlogRes = getServiceInstance().SetLogLevel(LogLevelToIpcMessageDict[level]);
-                // Only a result of 15 is reported as success; any other value is passed back to
-                // the caller without a message.
-                if (sendlogRes == 15)
+                // Only DAEMON_MSG_RES_LOG_LEVEL_SET is reported as success; any other value is
+                // passed back to the caller without a message.
+                if (sendlogRes == (int)SynetorIpc.IpcMessage.DAEMON_MSG_RES_LOG_LEVEL_SET)
                 {
-                    PrintLog.Print.Info("Client Log level set to " + level.ToString());
+                    PrintLog.Print.Info("Client Log level set to " + level);
                 }
             }
             else
@@ -73,7 +73,7 @@ namespace SendCmd
             if (getLogRes >= (int)LogLevel.NoLogs && getLogRes < (int)LogLevel.NumLevels) // if the value is legal
             {
                 LogLevel level = (LogLevel)getLogRes;
-                PrintLog.Print.Info("Log level is " + level.ToString());
+                PrintLog.Print.Info("Log level is " + level);
             }
             return getLogRes;
         }
@@ -118,8 +118,8 @@ namespace SendCmd
                         ProgressCursor.Print();
                         break;
                     case SynetorIpc.DIAGNOSTIC_ENDED:
-                        string fn = synetorCommunication.GetDiagnosticFileName();
-                        PrintLog.Print.Info("diagnostic finished, Zip file placed at " + fn);
+                        string fileName = synetorCommunication.GetDiagnosticFileName();
+                        PrintLog.Print.Info("diagnostic finished, Zip file placed at " + fileName);
                         keepRunning = false;
                         break;
                     // Any status not listed, including -1 from a failed poll, ends the loop so it
@@ -161,16 +161,12 @@ namespace SendCmd
 
         internal static int printSYNETORStatus()
         {
-            // GetStatus fills fields by reference. If it is left null, the Length checks below
-            // throw.
-            string[] fields = null;
-
-            SynetorIpcLib.SynetorIpc.ClientUIStatus synetorStatus = getServiceInstance().GetStatus(out fields);
+            SynetorIpcLib.SynetorIpc.ClientUIStatus synetorStatus = getServiceInstance().GetStatus(out string[] fields);
             // fields[0] is the degraded flag and fields[1] the transparent flag; a missing entry
             // counts as "not set".
             string degradedStr = (fields.Length >= 1) && fields[0].Equals("1") ? "DEGRADED " : "";
             string transparentStr = (fields.Length >= 2) && fields[1].Equals("1") ? "in Transparent mode" : "";
-            PrintLog.Print.Info("Client Status is: " + degradedStr + synetorStatus.ToString() + " " + transparentStr);
+            PrintLog.Print.Info("Client Status is: " + degradedStr + synetorStatus + " " + transparentStr);
             return (int)synetorStatus;
         }
         internal static int isAllowedToDisable()
@@ -194,7 +190,7 @@ namespace SendCmd
                 return -1;
             }
 
-            ServiceCommunication etpc = getServiceInstance();
+            ServiceCommunication synetorCommunication = getServiceInstance();
             bool disable = disableValue == 0;
             bool disableAllowed = false, isEntitlementEnforced = false, isDisableForever = false;
             
@@ -204,7 +200,7 @@ namespace SendCmd
             {
                 // A nonzero result means the options could not be read, so the disable is refused
                 // rather than attempted blind.
-                res = etpc.getDisableOptions(out disableAllowed, out isEntitlementEnforced, out isDisableForever);
+                res = synetorCommunication.getDisableOptions(out disableAllowed, out isEntitlementEnforced, out isDisableForever);
                 if(res == 0)
                 {
                     if(!disableAllowed)
@@ -233,7 +229,7 @@ namespace SendCmd
                     return -1;
                 }
             }
-            res = etpc.SetEnableOnOff(disable, 0u, ""); 
+            res = synetorCommunication.SetEnableOnOff(disable, 0u, ""); 
             string resultPrefix = "Attempt to " + (disable ? "disable" : "enable") + " client ";
             string resultText = resultPrefix + (res == 0 ? "Succeeded" : "Failed");
             if (res == 0)
@@ -277,10 +273,10 @@ namespace SendCmd
         }
         internal static int GetEnabled()
         {
-            SynetorIpcLib.SynetorIpc.ClientUIStatus ret = getServiceInstance().GetEnabled();
-            string isEnabledStr = isEnabled(ret) ? "enabled" : "disabled";
+            SynetorIpcLib.SynetorIpc.ClientUIStatus enabledState = getServiceInstance().GetEnabled();
+            string isEnabledStr = isEnabled(enabledState) ? "enabled" : "disabled";
             PrintLog.Print.Info("Client Enabled state: " + isEnabledStr);
-            return (int)ret;
+            return (int)enabledState;
         }
         /// <summary>
         /// Formats a result as "OK" for 0, otherwise as the code and, when a message is present, ",
@@ -296,7 +292,7 @@ namespace SendCmd
             string textMsg = synetorResult.res.ToString();
             if(synetorResult.msg.Length > 0)
             {
-                textMsg = textMsg + ", " + synetorResult.msg.ToString();
+                textMsg = textMsg + ", " + synetorResult.msg;
             }
             return textMsg;
         }
@@ -307,18 +303,18 @@ namespace SendCmd
         /// </summary>
         internal static SynetorResult SendMessage(SynetorIpc.IpcMessage msg, string param = "", bool quiet = false)
         {
-            SynetorIpc etpc;
+            SynetorIpc synetorIpc;
             try
             {
-                etpc = new SynetorIpc(6005, true);
+                synetorIpc = new SynetorIpc(SynetorIpc.SENDCMD_SYNETOR_CLIENT_PORT, true);
             }
             catch(Exception exc)
             {
                 PrintLog.Print.Error("Exception: " + exc.Message);
                 return new SynetorResult(-1,exc.Message);
             }
-            SynetorResult result = etpc.ExternalSocketMessageWithTextResult(msg, true, param);
-            PrintLog.Print.Info($"message({msg}, {(int)msg}) result = {GetSynetorResultTextMessage(result)}", quiet); ;
+            SynetorResult result = synetorIpc.ExternalSocketMessageWithTextResult(msg, true, param);
+            PrintLog.Print.Info($"message({msg}, {(int)msg}) result = {GetSynetorResultTextMessage(result)}", quiet);
             return result;
         }
         /// <summary>
@@ -374,8 +370,8 @@ namespace SendCmd
         internal static SynetorResult SetDoTOverride(string option)
         {
             SynetorResult result;
-            int DoTOverrideOption = Convert.ToInt32(option);
-            if ((DoTOverrideOption >= -1) && (DoTOverrideOption <= 2))
+            int dotOverrideOption = Convert.ToInt32(option);
+            if ((dotOverrideOption >= -1) && (dotOverrideOption <= 2))
             {
                 result = SendMessage(SynetorIpc.IpcMessage.DAEMON_MSG_SET_DOTMODE, option);
             }
@@ -406,8 +402,8 @@ namespace SendCmd
         internal static SynetorResult SetFWaaSOverride(string option)
         {
             SynetorResult result;
-            int FWaaSOption = Convert.ToInt32(option);
-            if ((FWaaSOption >= -1) && (FWaaSOption <= 1))
+            int fwaasOption = Convert.ToInt32(option);
+            if ((fwaasOption >= -1) && (fwaasOption <= 1))
             {
                 result = SendMessage(SynetorIpc.IpcMessage.DAEMON_MSG_FWaaS_ON_OFF, option);
             }
@@ -421,8 +417,8 @@ namespace SendCmd
         internal static SynetorResult SetTransparentCapture(string option)
         {
             SynetorResult result;
-            int TransparentCapture = Convert.ToInt32(option);
-            if ((TransparentCapture >= -1) && (TransparentCapture <= 1))
+            int transparentCaptureOption = Convert.ToInt32(option);
+            if ((transparentCaptureOption >= -1) && (transparentCaptureOption <= 1))
             {
                 result = SendMessage(SynetorIpc.IpcMessage.DAEMON_MSG_TRANSPARENT_MODE_ON_OFF, option);
             }
@@ -482,13 +478,13 @@ namespace SendCmd
         internal static SynetorResult SetServerPoll(string option)
         {
             SynetorResult result;
-            int serverPool = Convert.ToInt32(option);
+            int serverPoll = Convert.ToInt32(option);
             // 1 selects active polling and 0 offline polling; both send an empty parameter.
-            if (serverPool == 1)
+            if (serverPoll == 1)
             {
                 result = SendMessage(SynetorIpc.IpcMessage.DAEMON_MSG_ENABLE_SERVER_POLL, "");
             }
-            else if (serverPool == 0)
+            else if (serverPoll == 0)
             {
                 result = SendMessage(SynetorIpc.IpcMessage.DAEMON_MSG_DISABLE_SERVER_POLL, "");
             }
@@ -510,7 +506,7 @@ namespace SendCmd
             return SendMessage(SynetorIpc.IpcMessage.DAEMON_MSG_CONDUMP_STOP_AND_SEND_PCAPS_FILE_NAMES, "");
         }
 
-        internal static SynetorResult ConDumpCancle()
+        internal static SynetorResult ConDumpCancel()
         {
             return SendMessage(SynetorIpc.IpcMessage.DAEMON_MSG_CONDUMP_CANCEL, "");
         }

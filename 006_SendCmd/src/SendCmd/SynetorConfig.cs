@@ -30,24 +30,22 @@ namespace SendCmd
                 throw new FileNotFoundException(null, path);
             }
 
-            FileInfo fi = new FileInfo(path);
-            if (fi.Length <= 0)
+            if (new FileInfo(path).Length <= 0)
             {
                 throw new Exception(path + " is empty");
             }
 
             using (StreamReader sr = new StreamReader(path))
             {
-                string config_buf = sr.ReadToEnd();
-                this.config = JsonConvert.DeserializeObject<Dictionary<string, dynamic>>(config_buf) ?? throw new Exception(path + " is empty");
+                this.config = JsonConvert.DeserializeObject<Dictionary<string, dynamic>>(sr.ReadToEnd()) ?? throw new Exception(path + " is empty");
             }
         }
 
-        public dynamic ReadValueFromJson(string ValName)
+        public dynamic ReadValueFromJson(string valName)
         {
-            if (this.config.ContainsKey(ValName))
+            if (this.config.ContainsKey(valName))
             {
-                return this.config[ValName];
+                return this.config[valName];
             }
 
             return null;
