@@ -34,7 +34,7 @@ namespace PrintLog
             try
             {
                 Logger.LOG(err, level, callerMemberName, callerFilePath, callerFileLineNumber);
-                if (quiet == false)
+                if (!quiet)
                 {
                     Console.WriteLine(err);
                 }

@@ -184,8 +184,8 @@ namespace SendCmd
                         {
                             string answersType = args[2];
                             // Only the exact, case-sensitive names "answers" and "china_answers"
-                            // are accepted. The same rule is checked again for the set branch at
-                            // 191.
+                            // are accepted. The same rule is checked again for the set branch
+                            // below.
                             if (answersType.CompareTo("answers") == 0 || answersType.CompareTo("china_answers") == 0)
                             {
                                 synetorResult = SendCmd.setGtmOverrideMode(args[1], answersType, "");
@@ -208,14 +208,14 @@ namespace SendCmd
                         string type = args[2];
                         if (type.CompareTo("answers") == 0 || type.CompareTo("china_answers") == 0)
                         {
-                            string val = String.Join("", args, 3, args.Length - 3);
+                            string overrideData = String.Join("", args, 3, args.Length - 3);
                             try
                             {
                                 // The JSON is parsed only to validate it before sending. The
                                 // parsed result is discarded and the raw joined text is what gets
                                 // sent.
                                 System.Web.Script.Serialization.JavaScriptSerializer js = new System.Web.Script.Serialization.JavaScriptSerializer();
-                                var result = js.Deserialize<System.Collections.Generic.List<System.Collections.ArrayList>>(val);
+                                js.Deserialize<System.Collections.Generic.List<System.Collections.ArrayList>>(overrideData);
                             }
                             catch (Exception e)
                             {
@@ -223,7 +223,7 @@ namespace SendCmd
                                 break;
                             }
 
-                            synetorResult = SendCmd.setGtmOverrideMode(args[1], type, val);
+                            synetorResult = SendCmd.setGtmOverrideMode(args[1], type, overrideData);
                             break;
                         }
                         else
@@ -312,8 +312,8 @@ namespace SendCmd
                         // Convert.ToInt32 throws on non-numeric text, and the catch below handles
                         // that. Only 0 and 1 pass this check, and the original string is forwarded
                         // unchanged.
-                        int val_ = System.Convert.ToInt32(args[1]);
-                        if ((val_ < 0) || (val_ > 1))
+                        int multiUserEvent = System.Convert.ToInt32(args[1]);
+                        if ((multiUserEvent < 0) || (multiUserEvent > 1))
                         {
                             synetorResult = createAndPrintErrorSynetorResult("Only login \\ logout value allowed");
                             break;
@@ -361,7 +361,7 @@ namespace SendCmd
                         break;
 
                     case "-conDumpCancel":
-                        synetorResult = SendCmd.ConDumpCancle();
+                        synetorResult = SendCmd.ConDumpCancel();
                         break;
 
                     case "-localCidrs":
@@ -515,7 +515,7 @@ namespace SendCmd
     internal class ProgressCursor
     {
         static int pos = 0;
-        static readonly char[] arr = { '|', '/', '-', '\\' };
+        static readonly char[] frames = { '|', '/', '-', '\\' };
 
         public static void Print()
         {
@@ -525,11 +525,11 @@ namespace SendCmd
                 // character advances it.
                 int x = System.Console.CursorLeft;
                 int y = System.Console.CursorTop;
-                System.Console.Write(arr[pos]);
+                System.Console.Write(frames[pos]);
                 System.Console.SetCursorPosition(x, y);
-                // Wraps from 3 back to 0, cycling | / - \. The counter is static and shared
-                // without locking.
-                pos = (pos + 1) % 4;
+                // Wraps back to 0 after the last frame, cycling | / - \. The counter is static
+                // and shared without locking.
+                pos = (pos + 1) % frames.Length;
             }
             catch (Exception)
             {

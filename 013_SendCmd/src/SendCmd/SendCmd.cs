@@ -65,12 +65,12 @@ namespace SendCmd
         static TestingConfig testConfig = new TestingConfig("testing.json", "user.json");
 
         /// <summary>
-        /// Each call builds a new connection object on port 6005; SendMessage uses the same port
-        /// separately, so the two must change together.
+        /// Each call builds a new connection object on the SendCmd port, the one SendMessage uses
+        /// too.
         /// </summary>
         private static ServiceCommunication getServiceInstance()
         {
-            return new ServiceCommunication(6005);
+            return new ServiceCommunication(SENDCMD_SYNETOR_CLIENT_PORT);
         }
 
         internal static int SendLogLevel(String args)
@@ -78,7 +78,7 @@ namespace SendCmd
             int ret = -1;
             // Convert.ToInt32 throws FormatException on non-numeric text and OverflowException
             // beyond int range; neither is caught here.
-            int logLevel = (int)Convert.ToInt32(args);
+            int logLevel = Convert.ToInt32(args);
 
             // Accepts 0 through 6; for example 7 equals NumLevels and is rejected.
             if (logLevel >= (int)LogLevel.NoLogs && logLevel < (int)LogLevel.NumLevels)
@@ -86,11 +86,11 @@ namespace SendCmd
                 LogLevel val = (LogLevel)logLevel;
                 ret = getServiceInstance().SetLogLevel(LogLevelToIpcMessageDict[val]);
 
-                // Only a reply of 15 is reported as success; any other return value is passed back
-                // to the caller without a message.
-                if (ret == 15)
+                // Only a reply of DAEMON_MSG_RES_LOG_LEVEL_SET is reported as success; any other
+                // return value is passed back to the caller without a message.
+                if (ret == (int)IpcMessage.DAEMON_MSG_RES_LOG_LEVEL_SET)
                 {
-                    Print.Info("Client Log level set to " + val.ToString());
+                    Print.Info("Client Log level set to " + val);
                 }
             }
             else
@@ -107,7 +107,7 @@ namespace SendCmd
             if (ret >= (int)LogLevel.NoLogs && ret < (int)LogLevel.NumLevels)
             {
                 LogLevel val = (LogLevel)ret;
-                Print.Info("Log level is " + val.ToString());
+                Print.Info("Log level is " + val);
             }
             return ret;
         }
@@ -129,11 +129,7 @@ namespace SendCmd
             }
             Print.Info("Run Diagnostic request sent");
 
-            // Status codes from GetDiagnostic; only IN_PROGRESS keeps the loop running.
-            const int IN_PROGRESS = 1;
-            const int DONE = 10;
-            const int ERROR = -10;
-            const int NO_DIAG_IN_PROGRESS = 0;
+            // Status codes from GetDiagnostic; only DIAGNOSTIC_RUNNING keeps the loop running.
             Console.Write("Waiting: ");
             bool keepSearching = true;
             while (keepSearching)
@@ -142,23 +138,23 @@ namespace SendCmd
                 ret = service.GetDiagnostic();
                 switch (ret)
                 {
-                    case DONE:
+                    case DIAGNOSTIC_ENDED:
                         String filename = service.GetDiagnosticFileName();
                         Print.Info("diagnostic finished, Zip file placed at " + filename);
                         keepSearching = false;
                         break;
                     // The loop has no timeout, so it keeps polling as long as the service answers
                     // 1.
-                    case IN_PROGRESS:
+                    case DIAGNOSTIC_RUNNING:
                         ProgressCursor.Print();
                         continue;
-                    case ERROR:
-                        Print.Error("Got " + ERROR.ToString() + " at diagnostic");
+                    case DIAGNOSTIC_ABORTED:
+                        Print.Error("Got " + DIAGNOSTIC_ABORTED + " at diagnostic");
                         keepSearching = false;
                         break;
                     // 0 ends the wait, because there is no diagnostic left to follow.
-                    case NO_DIAG_IN_PROGRESS:
-                        Print.Error("Got " + NO_DIAG_IN_PROGRESS.ToString() + " at diagnostic");
+                    case DIAGNOSTIC_DEFAULT:
+                        Print.Error("Got " + DIAGNOSTIC_DEFAULT + " at diagnostic");
                         keepSearching = false;
                         break;
                     default:
@@ -187,13 +183,12 @@ namespace SendCmd
 
         internal static int printSYNETORStatus()
         {
-            string[] Modes;
-            // Modes may be shorter than two entries, so each flag below is checked against the
+            // modes may be shorter than two entries, so each flag below is checked against the
             // length before indexing.
-            ClientUIStatus clientUIStatus = getServiceInstance().GetStatus(out Modes); ;
-            string degraded = (Modes.Length > 0) && Modes[0].Equals("1") ? "DEGRADED " : "";
-            string transparent = (Modes.Length > 1) && Modes[1].Equals("1") ? "in Transparent mode" : "";
-            Print.Info("Client Status is: " + degraded + clientUIStatus.ToString() + " " + transparent);
+            ClientUIStatus clientUIStatus = getServiceInstance().GetStatus(out string[] modes);
+            string degraded = (modes.Length > 0) && modes[0].Equals("1") ? "DEGRADED " : "";
+            string transparent = (modes.Length > 1) && modes[1].Equals("1") ? "in Transparent mode" : "";
+            Print.Info("Client Status is: " + degraded + clientUIStatus + " " + transparent);
             return (int)clientUIStatus;
         }
 
@@ -233,17 +228,17 @@ namespace SendCmd
                 // failure, and nothing is sent.
                 if (ret == (int)APIConstants.RESULT_SUCCESS)
                 {
-                    if (userChange == false)
+                    if (!userChange)
                     {
                         Print.Error("Disabling client not allowed for user.");
                         return (int)APIConstants.RESULT_FAIL;
                     }
-                    if (entitlementCode == true)
+                    if (entitlementCode)
                     {
                         Print.Error("Disable with entitlement code is enforced, and it is not supported using SendCmd.");
                         return (int)APIConstants.RESULT_FAIL;
                     }
-                    if (foreverOnly == false)
+                    if (!foreverOnly)
                     {
                         Print.Error("SendCmd supports only disabling client forever, but it is not allowed in configuration.");
                         return (int)APIConstants.RESULT_FAIL;
@@ -256,10 +251,9 @@ namespace SendCmd
                 }
             }
 
-            // Both branches give 0, so every enable or disable is sent with a zero duration.
-            uint duration_seconds = (uint)(disabling ? 0 : ((uint)0));
-            string serviceProvider = "";
-            ret = service.SetEnableOnOff(disabling, duration_seconds, serviceProvider);
+            // Every enable or disable is sent with a zero duration and no entitlement code.
+            uint durationSeconds = 0;
+            ret = service.SetEnableOnOff(disabling, durationSeconds, "");
 
             var logMsg = "Attempt to " + (disabling ? "disable" : "enable") + " client "
                         + ((ret == (int)APIConstants.RESULT_SUCCESS) ? "Succeeded" : "Failed");
@@ -305,10 +299,10 @@ namespace SendCmd
 
         internal static int GetEnabled()
         {
-            ClientUIStatus ret = getServiceInstance().GetEnabled();
-            String status = (isEnabled(ret) == true) ? "enabled" : "disabled";
+            ClientUIStatus enabledState = getServiceInstance().GetEnabled();
+            String status = isEnabled(enabledState) ? "enabled" : "disabled";
             Print.Info("Client Enabled state: " + status);
-            return ((int)ret);
+            return (int)enabledState;
         }
 
         /// <summary>
@@ -325,7 +319,7 @@ namespace SendCmd
             String resultMessage = synetorResult.res.ToString();
             if (synetorResult.msg.Length > 0)
             {
-                resultMessage += ", " + synetorResult.msg.ToString();
+                resultMessage += ", " + synetorResult.msg;
             }
             return resultMessage;
         }
@@ -340,7 +334,7 @@ namespace SendCmd
 
             try
             {
-                synetorIpc = new SynetorIpc(port: 6005, isClient: true);
+                synetorIpc = new SynetorIpc(port: SENDCMD_SYNETOR_CLIENT_PORT, isClient: true);
             }
             catch (Exception e)
             {
@@ -430,11 +424,10 @@ namespace SendCmd
 
         internal static SynetorResult setGtmOverrideMode(String mode, String answers_type, String data = "")
         {
-            SynetorResult res;
             String param;
             // In mode "0" the data part is left out, so the service receives two fields instead of
             // three.
-            if (mode == 0.ToString())
+            if (mode == "0")
             {
                 param = mode + "|" + answers_type;
             }
@@ -443,8 +436,7 @@ namespace SendCmd
                 param = mode + "|" + answers_type + "|" + data;
             }
 
-            res = SendMessage(msg: IpcMessage.DAEMON_MSG_SET_GTM_OVERRRIDE, param: param);
-            return res;
+            return SendMessage(msg: IpcMessage.DAEMON_MSG_SET_GTM_OVERRRIDE, param: param);
         }
 
         internal static SynetorResult SetFWaaSOverride(String option)
@@ -565,7 +557,7 @@ namespace SendCmd
             return SendMessage(msg: IpcMessage.DAEMON_MSG_CONDUMP_STOP_AND_SEND_PCAPS_FILE_NAMES);
         }
 
-        internal static SynetorResult ConDumpCancle()
+        internal static SynetorResult ConDumpCancel()
         {
             return SendMessage(msg: IpcMessage.DAEMON_MSG_CONDUMP_CANCEL);
         }

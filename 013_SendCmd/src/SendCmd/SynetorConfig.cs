@@ -30,10 +30,9 @@ namespace SendCmd
                 throw new FileNotFoundException(null, filePath);
             }
 
-            FileInfo fileInfo = new FileInfo(filePath);
             // Caught before parsing so an empty file fails with a clear message rather than a
             // serializer error.
-            if (fileInfo.Length <= 0) // Checking for Zero Size File
+            if (new FileInfo(filePath).Length <= 0) // Checking for Zero Size File
             {
                 throw new Exception(filePath + " is empty");
             }
@@ -48,11 +47,11 @@ namespace SendCmd
             }
         }
 
-        public Object ReadValueFromJson(String ValName)
+        public Object ReadValueFromJson(String valName)
         {
-            if (config.ContainsKey(ValName))
+            if (config.ContainsKey(valName))
             {
-                return config[ValName];
+                return config[valName];
             }
 
             // A missing key returns null and does not throw.
