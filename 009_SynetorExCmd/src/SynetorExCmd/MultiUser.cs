@@ -14,12 +14,12 @@ namespace SynetorExCmd
         /// </summary>
         public static int Logout(String url)
         {
-            string emptyParam = "";
+            string responseBody = "";
             // The reply sent to the agent is "<code>*<body>". For example, "200*{...}" on success,
             // or "3*" when the config could not be read. The body stays empty unless a response
             // stream was read.
-            int urlOk = SendMultiUserRequest("ex_LogoutUri", ref emptyParam, url);
-            SynetorResult result = SendMessage(IpcMessage.DAEMON_MSG_SEND_USER_LOGOUT_RESPONSE, urlOk + "*" + emptyParam);
+            int requestResult = SendMultiUserRequest("ex_LogoutUri", ref responseBody, url);
+            SynetorResult result = SendMessage(IpcMessage.DAEMON_MSG_SEND_USER_LOGOUT_RESPONSE, requestResult + "*" + responseBody);
             return result.res;
         }
 
@@ -29,9 +29,9 @@ namespace SynetorExCmd
         /// </summary>
         public static int GetStatus(String url)
         {
-            string emptyParam = "";
-            int urlOk = SendMultiUserRequest("ex_UserstatusUri", ref emptyParam, url);
-            SynetorResult result = SendMessage(IpcMessage.DAEMON_MSG_SEND_USER_STATUS_RESPONSE, urlOk + "*" + emptyParam);
+            string responseBody = "";
+            int requestResult = SendMultiUserRequest("ex_UserstatusUri", ref responseBody, url);
+            SynetorResult result = SendMessage(IpcMessage.DAEMON_MSG_SEND_USER_STATUS_RESPONSE, requestResult + "*" + responseBody);
             return result.res;
         }
         /// <summary>
@@ -46,7 +46,7 @@ namespace SynetorExCmd
             {
                 string urlLocal;
                 ConfigLib.SynetorConfig config = new SynetorConfig("config.json", "user.json");
-                bool SkipCertificateCheck = Convert.ToBoolean(config.ReadValueFromJson("ex_multiUserSkipCertificateCheck"));
+                bool skipCertificateCheck = Convert.ToBoolean(config.ReadValueFromJson("ex_multiUserSkipCertificateCheck"));
                 // An empty url falls back to the config value stored under configurationKey.
                 if (string.IsNullOrEmpty(url))
                 {
@@ -61,7 +61,7 @@ namespace SynetorExCmd
                 var request = (HttpWebRequest)WebRequest.Create(urlLocal);
                 // Both callbacks accept only when errors is None, so this flag changes only what
                 // is logged.
-                if (SkipCertificateCheck)
+                if (skipCertificateCheck)
                 {
                     request.ServerCertificateValidationCallback += SendCmdProbe.OnCertificateValidationStub;
                 }
@@ -72,8 +72,8 @@ namespace SynetorExCmd
                 request.Method = "GET";
                 using WebResponse response = request.GetResponse();
                 var httpResponse = (HttpWebResponse)response;
-                PrintLog.Print.Debug("Got response : " + httpResponse.StatusCode.ToString());
-                ret = (int)(httpResponse.StatusCode);
+                PrintLog.Print.Debug("Got response : " + httpResponse.StatusCode);
+                ret = (int)httpResponse.StatusCode;
 
                 var responseStream = response.GetResponseStream();
 
@@ -94,7 +94,7 @@ namespace SynetorExCmd
                 if (httpResponse != null)
                 {
                     responseString = httpResponse.StatusCode.ToString();
-                    ret = (int)(httpResponse.StatusCode);
+                    ret = (int)httpResponse.StatusCode;
                 }
                 else
                 {
@@ -121,7 +121,7 @@ namespace SynetorExCmd
             return ret;
         }
         /// <summary>
-        /// A new IPC connection on port 6005 is made for each message. If it cannot be created, -1
+        /// A new IPC connection on the SendCmd port is made for each message. If it cannot be created, -1
         /// is returned with the exception text.
         /// </summary>
         private static SynetorResult SendMessage(IpcMessage msg, string param = "", bool quiet = false)
@@ -130,7 +130,7 @@ namespace SynetorExCmd
             SynetorResult result;
             try
             {
-                ipc = new SynetorIpc(6005, true);
+                ipc = new SynetorIpc(SENDCMD_SYNETOR_CLIENT_PORT, true);
             }
             catch (Exception ex)
             {
@@ -156,7 +156,7 @@ namespace SynetorExCmd
             // Assumes msg is never null; a null msg would throw here.
             if (synetorResult.msg.Length > 0)
             {
-                resultString = resultString + ", " + (synetorResult.msg).ToString();
+                resultString = resultString + ", " + synetorResult.msg;
             }
 
             return resultString;

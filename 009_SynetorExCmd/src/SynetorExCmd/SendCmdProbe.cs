@@ -54,7 +54,7 @@ namespace SynetorExCmd
             }
             else
             {
-                PrintLog.Print.Info($"Sent test to Nevada: without proxy");
+                PrintLog.Print.Info("Sent test to Nevada: without proxy");
             }
             return ret;
         }
@@ -85,33 +85,33 @@ namespace SynetorExCmd
             // tasks.
             Task<IDnsQueryResponse>[] tasks = new Task<IDnsQueryResponse>[2 * client.NameServers.Count];
 
-            int task_ctr = 0;
+            int taskCounter = 0;
 
             foreach (var ns in client.NameServers)
             {
-                var single_ns = new[] { ns };
+                var singleNameServer = new[] { ns };
 
-                tasks[task_ctr++] = Task.Run(() => client.QueryServerAsync(single_ns, url, QueryType.A, QueryClass.IN, ct.Token));
+                tasks[taskCounter++] = Task.Run(() => client.QueryServerAsync(singleNameServer, url, QueryType.A, QueryClass.IN, ct.Token));
 
-                tasks[task_ctr++] = Task.Run(() => client.QueryServerAsync(single_ns, url, QueryType.AAAA, QueryClass.IN, ct.Token));
+                tasks[taskCounter++] = Task.Run(() => client.QueryServerAsync(singleNameServer, url, QueryType.AAAA, QueryClass.IN, ct.Token));
             }
 
 
-            task_ctr = 0;
+            taskCounter = 0;
 
-            int total_tasks = tasks.Length;
+            int totalTasks = tasks.Length;
 
             do
             {
                 // The finished task is dropped from the array each round, so WaitAny only waits on
                 // tasks still pending.
-                var remaining_tasks = tasks.ToList();
+                var remainingTasks = tasks.ToList();
 
                 int index = Task.WaitAny(tasks);
 
                 // A faulted task is passed over while others may still answer; the last one's own
                 // exception reaches the caller.
-                if (!tasks[index].IsFaulted || task_ctr + 1 == total_tasks)
+                if (!tasks[index].IsFaulted || taskCounter + 1 == totalTasks)
                 foreach (var record in tasks[index].GetAwaiter().GetResult().Answers)
                 {
                     if (record is AddressRecord)
@@ -123,19 +123,19 @@ namespace SynetorExCmd
                         PrintLog.Print.Error($"Resolution: {ip}", true);
                     }
                 }
-                task_ctr++;
+                taskCounter++;
 
-                remaining_tasks.RemoveAt(index);
+                remainingTasks.RemoveAt(index);
 
-                tasks = remaining_tasks.ToArray();
-            } while (addresses.Count == 0 && task_ctr < total_tasks);
+                tasks = remainingTasks.ToArray();
+            } while (addresses.Count == 0 && taskCounter < totalTasks);
 
             // Cancels any queries still outstanding after the loop.
             ct.Cancel();
 
             if (addresses.Count == 0)
             {
-                PrintLog.Print.Error($"Failed to resolve url :{url} counter: {task_ctr} list: {addresses.Count}");
+                PrintLog.Print.Error($"Failed to resolve url :{url} counter: {taskCounter} list: {addresses.Count}");
 
                 foreach (var task in tasks)
                 {
@@ -145,18 +145,18 @@ namespace SynetorExCmd
                 throw new Exception("No resolution");
             }
 
-            var ip_to_use = addresses.ElementAt(0);
+            var ipToUse = addresses.ElementAt(0);
 
-            PrintLog.Print.Info($"First resolution is {ip_to_use}");
+            PrintLog.Print.Info($"First resolution is {ipToUse}");
 
             // IPv6 literals need brackets to be used as a URI host.
-            if (ip_to_use.AddressFamily == System.Net.Sockets.AddressFamily.InterNetworkV6)
+            if (ipToUse.AddressFamily == System.Net.Sockets.AddressFamily.InterNetworkV6)
             {
-                return $"[{ip_to_use}]";
+                return $"[{ipToUse}]";
             }
             else
             {
-                return ip_to_use.ToString();
+                return ipToUse.ToString();
             }
         }
 
@@ -191,8 +191,8 @@ namespace SynetorExCmd
                     request.ServerCertificateValidationCallback += OnCertificateValidation;
                 }
                 using var response = (HttpWebResponse)request.GetResponse();
-                PrintLog.Print.Info("Got response : " + response.StatusCode.ToString());
-                ret = (int)(response.StatusCode);
+                PrintLog.Print.Info("Got response : " + response.StatusCode);
+                ret = (int)response.StatusCode;
             }
             catch (WebException e)
             {
@@ -201,7 +201,7 @@ namespace SynetorExCmd
                 if (httpResponse != null)
                 {
                     responseString = httpResponse.StatusCode.ToString();
-                    ret = (int)(httpResponse.StatusCode);
+                    ret = (int)httpResponse.StatusCode;
                 }
                 else
                 {
@@ -231,7 +231,7 @@ namespace SynetorExCmd
         /// </summary>
         internal static int SendExternalProbe2NevadaDns(String probeUrl)
         {
-            int ret = 10;
+            int ret = (int)FailureCodesToClient.FailedToResolve;
 
             PrintLog.Print.Info("sent test DNS query to Nevada");
 
@@ -274,19 +274,19 @@ namespace SynetorExCmd
             IWebProxy proxyToUse = proxy ?? WebRequest.DefaultWebProxy;
             // With no proxy in the way, the probe goes straight to alternativeIp, and the real
             // host name travels in the Host header.
-            UriBuilder myBuilder = new UriBuilder(probeUrl);
+            UriBuilder probeUriBuilder = new UriBuilder(probeUrl);
 
-            if (CheckProxy(proxyToUse, localProxyIpV4, myBuilder.Uri) == false)
+            if (!CheckProxy(proxyToUse, localProxyIpV4, probeUriBuilder.Uri))
             {
                 if (alternativeIp == "")
                 {
                     PrintLog.Print.Error("dns_hosts_v4 from config was empty");
                     return (int)FailureCodesToClient.NoDnsHosts;
                 }
-                hostHeader = myBuilder.Host;
-                myBuilder.Host = alternativeIp;
+                hostHeader = probeUriBuilder.Host;
+                probeUriBuilder.Host = alternativeIp;
             }
-            return ActualProbe(myBuilder.Uri, proxyToUse, skipCertValidation, hostHeader);
+            return ActualProbe(probeUriBuilder.Uri, proxyToUse, skipCertValidation, hostHeader);
         }
     }
 }

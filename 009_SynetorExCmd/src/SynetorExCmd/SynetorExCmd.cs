@@ -20,7 +20,7 @@ namespace SynetorExCmd
             string proxyUrl = "";
             string proxyTransparentAddress = "";
             int proxyPort = -1;
-            bool sniffForIcap = false;
+            bool skipCertValidation = false;
             string hostV4 = "";
 
             try
@@ -36,7 +36,7 @@ namespace SynetorExCmd
                 else
                 {
                     Print.Error("ProbeURL is missing from config");
-                    return 2;
+                    return (int)FailureCodesToClient.NoProbeUrl;
                 }
 
                 if (probeType == ProbeType.ProbeTypeHttpNExt)
@@ -47,19 +47,19 @@ namespace SynetorExCmd
                     else
                     {
                         Print.Error("ex_TransparentCaptureProbeAddress is missing from config");
-                        return 6;
+                        return (int)FailureCodesToClient.NoTransparentCaptureProbeAddress;
                     }
                 }
 
                 if (probeType == ProbeType.ProbeTypeHttpSynetor)
                 {
-                    var dynamicProxyProbeIp = config.ReadValueFromJson("httpProxyPort");
-                    if (dynamicProxyProbeIp != null)
-                        proxyPort = Convert.ToInt32(dynamicProxyProbeIp);
+                    var dynamicProxyPort = config.ReadValueFromJson("httpProxyPort");
+                    if (dynamicProxyPort != null)
+                        proxyPort = Convert.ToInt32(dynamicProxyPort);
                     else
                     {
                         Print.Error("httpProxyPort is missing from config");
-                        return 8;
+                        return (int)FailureCodesToClient.NoProxyPort;
                     }
                 }
 
@@ -77,13 +77,13 @@ namespace SynetorExCmd
                 if (proxyUrl == "")
                 {
                     Print.Error("Empty ProbeURL in config");
-                    return 4;
+                    return (int)FailureCodesToClient.EmptyProbeUrl;
                 }
 
                 if ((probeType == ProbeType.ProbeTypeHttpNExt) && (proxyTransparentAddress == ""))
                 {
                     Print.Error("Empty Transparent Probe Address in config");
-                    return 7;
+                    return (int)FailureCodesToClient.EmptyTransparentCaptureProbeAddress;
                 }
 
                 if (probeType == ProbeType.ProbeTypeHttpSynetor)
@@ -92,7 +92,7 @@ namespace SynetorExCmd
                     if (proxyPort < 1 || proxyPort > 65535)
                     {
                         Print.Error($"Bad proxy port: {proxyPort}");
-                        return 9;
+                        return (int)FailureCodesToClient.BadProxyPort;
                     }
                 }
 
@@ -105,17 +105,17 @@ namespace SynetorExCmd
                         }
                     case ProbeType.ProbeTypeHttpSystem:
                         {
-                            exitCode = SendCmdProbe.SendExternalProbe2NevadaHttp(proxyUrl, null, localProxyIpV4, sniffForIcap, hostV4);
+                            exitCode = SendCmdProbe.SendExternalProbe2NevadaHttp(proxyUrl, null, localProxyIpV4, skipCertValidation, hostV4);
                             break;
                         }
                     case ProbeType.ProbeTypeHttpSynetor:
                         {
-                            exitCode = SendCmdProbe.SendExternalProbe2NevadaHttp(proxyUrl, new WebProxy(localProxyIpV4, proxyPort), localProxyIpV4, sniffForIcap, hostV4);
+                            exitCode = SendCmdProbe.SendExternalProbe2NevadaHttp(proxyUrl, new WebProxy(localProxyIpV4, proxyPort), localProxyIpV4, skipCertValidation, hostV4);
                             break;
                         }
                     case ProbeType.ProbeTypeHttpNExt:
                         {
-                            exitCode = SendCmdProbe.SendExternalProbe2NevadaHttp(proxyUrl, new WebProxy(proxyTransparentAddress), localProxyIpV4, sniffForIcap, hostV4);
+                            exitCode = SendCmdProbe.SendExternalProbe2NevadaHttp(proxyUrl, new WebProxy(proxyTransparentAddress), localProxyIpV4, skipCertValidation, hostV4);
                             break;
                         }
                 }
@@ -123,7 +123,7 @@ namespace SynetorExCmd
             catch (Exception e)
             {
                 Print.Error("Exception reading config file: " + e.Message);
-                return 3;
+                return (int)FailureCodesToClient.ExceptionReadingConfig;
             }
             return exitCode;
         }
