@@ -10,20 +10,18 @@ namespace SynetorExCmd
     {
         public static int Logout(string url)
         {
-            string urlBody = "";
-            int resUri = SendMultiUserRequest("ex_LogoutUri", ref urlBody, url);
-            string commandBody = resUri.ToString() + "*" + urlBody;
-            int res = SendMessage(SynetorIpc.IpcMessage.DAEMON_MSG_SEND_USER_LOGOUT_RESPONSE, commandBody).res;
-            return res;
+            string responseBody = "";
+            int requestResult = SendMultiUserRequest("ex_LogoutUri", ref responseBody, url);
+            string commandBody = requestResult + "*" + responseBody;
+            return SendMessage(SynetorIpc.IpcMessage.DAEMON_MSG_SEND_USER_LOGOUT_RESPONSE, commandBody).res;
         }
 
         public static int GetStatus(string url)
         {
-            string urlBody = "";
-            int resUri = SendMultiUserRequest("ex_UserstatusUri", ref urlBody, url);
-            string commandBody = resUri.ToString() + "*" + urlBody;
-            int res = SendMessage(SynetorIpc.IpcMessage.DAEMON_MSG_SEND_USER_STATUS_RESPONSE, commandBody).res;
-            return res;
+            string responseBody = "";
+            int requestResult = SendMultiUserRequest("ex_UserstatusUri", ref responseBody, url);
+            string commandBody = requestResult + "*" + responseBody;
+            return SendMessage(SynetorIpc.IpcMessage.DAEMON_MSG_SEND_USER_STATUS_RESPONSE, commandBody).res;
         }
 
         static int SendMultiUserRequest(string configurationKey, ref string responseBody, string url)
@@ -63,7 +61,7 @@ namespace SynetorExCmd
 
                 using WebResponse response = request.GetResponse(); //Blocking
                 HttpWebResponse realResponse = (HttpWebResponse)response;
-                Print.Debug("Got response : " + realResponse.StatusCode.ToString());
+                Print.Debug("Got response : " + realResponse.StatusCode);
                 res = (int)realResponse.StatusCode;
                 System.IO.Stream stream = response.GetResponseStream();
 
@@ -102,7 +100,7 @@ namespace SynetorExCmd
             catch (Exception ex)
             {
                 Print.Error("Exception reading config file: " + ex.Message);
-                res = 3;
+                res = (int)FailureCodesToClient.ExceptionReadingConfig;
             }
 
             return res;
@@ -114,7 +112,7 @@ namespace SynetorExCmd
 
             try
             {
-                ipc = new SynetorIpc(6005, true);
+                ipc = new SynetorIpc(SynetorIpc.SENDCMD_SYNETOR_CLIENT_PORT, true);
             }
             catch (Exception ex)
             {
@@ -134,7 +132,7 @@ namespace SynetorExCmd
                 return "OK";
             string msg = synetorResult.res.ToString();
             if (synetorResult.msg.Length > 0)
-                msg += ", " + synetorResult.msg.ToString(); ;
+                msg += ", " + synetorResult.msg;
             return msg;
         }
     }

@@ -43,7 +43,7 @@ namespace SynetorExCmd
                 return -1;
             }
             Print.Init("synetor_ExCmd.log", false);
-            int Res = -1;
+            int res = -1;
             try
             {
                 Print.Info($"Invoked with the following parameters {String.Join(" ",args)}", true);
@@ -52,19 +52,19 @@ namespace SynetorExCmd
                 {
                     case "-h":
                         Usage();
-                        Res = 0;
+                        res = 0;
                         break;
                     case "-hs":
-                        Res = SendCmdHelperFunctions.SendExternalProbe2Nevada(ProbeType.ProbeTypeHttpSystem);
+                        res = SendCmdHelperFunctions.SendExternalProbe2Nevada(ProbeType.ProbeTypeHttpSystem);
                         break;
                     case "-hh":
-                        Res = SendCmdHelperFunctions.SendExternalProbe2Nevada(ProbeType.ProbeTypeHttpNExt);
+                        res = SendCmdHelperFunctions.SendExternalProbe2Nevada(ProbeType.ProbeTypeHttpNExt);
                         break;
                     case "-he":
-                        Res = SendCmdHelperFunctions.SendExternalProbe2Nevada(ProbeType.ProbeTypeHttpSynetor);
+                        res = SendCmdHelperFunctions.SendExternalProbe2Nevada(ProbeType.ProbeTypeHttpSynetor);
                         break;
                     case "-dns":
-                        Res = SendCmdHelperFunctions.SendExternalProbe2Nevada(ProbeType.ProbeTypeDns);
+                        res = SendCmdHelperFunctions.SendExternalProbe2Nevada(ProbeType.ProbeTypeDns);
                         break;
                     case "-restart":
                         if (args.Length == 1)
@@ -87,14 +87,14 @@ namespace SynetorExCmd
                             }
 
                             Info("restart " + svcName + " ...");
-                            Res = Restart.Service(svcName, waitForExit, forceStop);
+                            res = Restart.Service(svcName, waitForExit, forceStop);
                         }
                         break;
                     case "-muLogout":
                         string ssoUriLogout = "";
                         if (args.Length > 2)
                         {
-                            Res = createAndPrintErrorSynetorResult("Too many arguments").res;
+                            res = createAndPrintErrorSynetorResult("Too many arguments").res;
                             Usage();
                         }
                         else
@@ -103,14 +103,14 @@ namespace SynetorExCmd
                             {
                                 ssoUriLogout = args[1];
                             }
-                            Res = MultiUser.Logout(ssoUriLogout);
+                            res = MultiUser.Logout(ssoUriLogout);
                         }
                         break;
                     case "-muStatus":
                         string ssoUriStatus = "";
                         if (args.Length > 2)
                         {
-                            Res = createAndPrintErrorSynetorResult("Too many arguments").res;
+                            res = createAndPrintErrorSynetorResult("Too many arguments").res;
                             Usage();
                         }
                         else
@@ -119,7 +119,7 @@ namespace SynetorExCmd
                             {
                                 ssoUriStatus = args[1];
                             }
-                            Res = MultiUser.GetStatus(ssoUriStatus);
+                            res = MultiUser.GetStatus(ssoUriStatus);
                         }
                         
                         break;
@@ -138,9 +138,9 @@ namespace SynetorExCmd
             }
             finally
             {
-                Info($"Exiting with res {Res}", true);
+                Info($"Exiting with res {res}", true);
             }
-            return Res;
+            return res;
         }
     }
 }

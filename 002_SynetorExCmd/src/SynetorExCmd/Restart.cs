@@ -86,19 +86,19 @@ namespace SynetorExCmd
         {
             RestartServiceStatus status;
 
-            int error_code = 0;
+            int errorCode = 0;
             int stopTimeoutMsec = 5000;
             int startTimeoutMsec = 5000;
 
-            if ((status = restartService(svcName, stopTimeoutMsec, startTimeoutMsec, waitForExitOnStopSec, ref error_code, forceStop)) != RestartServiceStatus.Success &&
-                error_code != ERROR_SERVICE_DOES_NOT_EXIST)
+            if ((status = restartService(svcName, stopTimeoutMsec, startTimeoutMsec, waitForExitOnStopSec, ref errorCode, forceStop)) != RestartServiceStatus.Success &&
+                errorCode != ERROR_SERVICE_DOES_NOT_EXIST)
             {
                 // 2nd retry
-                error_code = 0;
-                status = restartService(svcName, stopTimeoutMsec, startTimeoutMsec, waitForExitOnStopSec, ref error_code, forceStop);
+                errorCode = 0;
+                status = restartService(svcName, stopTimeoutMsec, startTimeoutMsec, waitForExitOnStopSec, ref errorCode, forceStop);
             }
 
-            return (status == RestartServiceStatus.Success) ? 0 : error_code;
+            return (status == RestartServiceStatus.Success) ? 0 : errorCode;
         }
     }
 }

@@ -30,7 +30,7 @@ namespace SynetorExCmd
             if (proxyUrl != null && !proxy.IsBypassed(probe))
             {
                 Print.Info(string.Format("Sent test to Nevada: proxy set to {0}:{1} ", proxyUrl.Host, proxyUrl.Port) +
-                            (((proxyUrl.Host == localProxyIpV4)) ? "(Synetor proxy)" : ""));
+                            (proxyUrl.Host == localProxyIpV4 ? "(Synetor proxy)" : ""));
                 ret = true;
             }
             else
@@ -42,16 +42,16 @@ namespace SynetorExCmd
         
         static string ResolveHost(string url)
         {
-            DnsClient.LookupClientOptions loadBalancingStrategy = new DnsClient.LookupClientOptions()
+            DnsClient.LookupClientOptions options = new DnsClient.LookupClientOptions()
             {
                 UseRandomNameServer = false, //Disabled by default. When true - choose a random name server from the NameServers collection
                 UseCache = false,            //Disabled by default. When true - use internal cache. When false - add a header indicating that caching is disabled
                 Retries = 0,                 //The amount of retries when encountering transient issues. (No retries by default)
                 Timeout = TimeSpan.FromSeconds(1)
             };
-            DnsClient.LookupClient dns = new DnsClient.LookupClient(loadBalancingStrategy);
+            DnsClient.LookupClient dns = new DnsClient.LookupClient(options);
 
-            System.Collections.Generic.List<System.Net.IPAddress> list = new System.Collections.Generic.List<System.Net.IPAddress>();
+            System.Collections.Generic.List<System.Net.IPAddress> addresses = new System.Collections.Generic.List<System.Net.IPAddress>();
 
             var cts = new System.Threading.CancellationTokenSource();
             var tasks = new System.Threading.Tasks.Task<DnsClient.IDnsQueryResponse>[2 * dns.NameServers.Count];
@@ -66,7 +66,7 @@ namespace SynetorExCmd
             int lastTask = tasks.Length;
             do
             {
-                var x = tasks.ToList();
+                var remainingTasks = tasks.ToList();
                 int finishedTask = System.Threading.Tasks.Task.WaitAny(tasks);
                 // A failed query is passed over while others may still answer; the last one's own exception reaches the caller.
                 if (!tasks[finishedTask].IsFaulted || i + 1 == lastTask)
@@ -74,35 +74,33 @@ namespace SynetorExCmd
                 {
                     if (answer is DnsClient.Protocol.AddressRecord)
                     {
-                        var resAAAA = (answer as DnsClient.Protocol.AddressRecord).Address;
-                        {
-                            list.Add(resAAAA);
-                            Print.Error(string.Format("Resolution: {0}", resAAAA), true);
-                        }
+                        var address = (answer as DnsClient.Protocol.AddressRecord).Address;
+                        addresses.Add(address);
+                        Print.Error(string.Format("Resolution: {0}", address), true);
                     }
 
                 }
                 i++;
-                x.RemoveAt(finishedTask);
-                tasks = x.ToArray();
-            } while (list.Count == 0 && i < lastTask);
+                remainingTasks.RemoveAt(finishedTask);
+                tasks = remainingTasks.ToArray();
+            } while (addresses.Count == 0 && i < lastTask);
             cts.Cancel();
-            if (list.Count == 0)
+            if (addresses.Count == 0)
             {
-                Print.Error(string.Format("Failed to resolve url :{0} counter: {1} list: {2}", url, i, list.Count));
+                Print.Error(string.Format("Failed to resolve url :{0} counter: {1} list: {2}", url, i, addresses.Count));
                 foreach (Task<DnsClient.IDnsQueryResponse> t in tasks)
                 {
                     Print.Error(string.Format("Task {0} status: {1}", t.Id, t.Status));
                 }
                 throw new Exception("No resolution");
             }
-            System.Net.IPAddress ipv6 = list.ElementAt(0);
-            Print.Info(string.Format("First resolution is {0}", ipv6));
-            if (ipv6.AddressFamily == System.Net.Sockets.AddressFamily.InterNetworkV6)
+            System.Net.IPAddress firstAddress = addresses.ElementAt(0);
+            Print.Info(string.Format("First resolution is {0}", firstAddress));
+            if (firstAddress.AddressFamily == System.Net.Sockets.AddressFamily.InterNetworkV6)
             {
-                return string.Format("[{0}]", ipv6);
+                return string.Format("[{0}]", firstAddress);
             }
-            return ipv6.ToString();
+            return firstAddress.ToString();
         }
 
         // return value:
@@ -138,7 +136,7 @@ namespace SynetorExCmd
 
                 using HttpWebResponse response = (HttpWebResponse)request.GetResponse(); //Blocking
 
-                Print.Info("Got response : " + response.StatusCode.ToString());
+                Print.Info("Got response : " + response.StatusCode);
                 ret = (int)response.StatusCode;
             }
             catch (WebException ex)
@@ -171,7 +169,7 @@ namespace SynetorExCmd
             catch (Exception ex)
             {
                 Print.Error("Got an exception while send test to Nevada Message: " + ex.Message + " StackTrace: " + ex.StackTrace);
-                ret = 5; //PROXY_TEST_RES_CODE::FAILED_ON_INTERNAL_ERROR; // failed
+                ret = (int)FailureCodesToClient.UnknownExceptionAtSend;
             }
             return ret;
         }
@@ -180,7 +178,7 @@ namespace SynetorExCmd
         //		res = 0 - ok
         static internal int SendExternalProbe2NevadaDns(string probeUrl)
         {
-            int ret = 10; // PROXY_TEST_RES_CODE::UNKNOWN_TEST_RESULT;
+            int ret = (int)FailureCodesToClient.FailedToResolve;
             Print.Info("sent test DNS query to Nevada");
             try
             {
@@ -222,7 +220,7 @@ namespace SynetorExCmd
                 if (alternativeIp == "")
                 {
                     Print.Error("dns_hosts_v4 from config was empty");
-                    return 11; // PROXY_TEST_RES_CODE::NO_RESOLUTION_SUCCESS;
+                    return (int)FailureCodesToClient.NoDnsHosts;
                 }
                 // RESOLUTION
                 hostHeader = destBuilder.Host; // initial host

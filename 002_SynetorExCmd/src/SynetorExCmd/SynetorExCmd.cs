@@ -13,8 +13,8 @@ namespace SynetorExCmd
     class SendCmdHelperFunctions
     {
         /// <summary>
-        /// Returns a probe result code, or an SynetorExCmdResCodeEnum value when settings are missing
-        /// or invalid; any exception while reading settings maps to ExCmdResInvalidSettingFile.
+        /// Returns a probe result code, or a FailureCodesToClient value when settings are missing
+        /// or invalid; any exception while reading settings maps to ExceptionReadingConfig.
         /// </summary>
         internal static int SendExternalProbe2Nevada(ProbeType probeType)
         {
@@ -22,7 +22,7 @@ namespace SynetorExCmd
             int ret = -1;
             string transparentProbeAddress = "";
             int proxyPort = -1;
-            bool isHostEncrypted = false;
+            bool skipCertValidation = false;
             string nameServer = "";
             try
             {
@@ -30,8 +30,8 @@ namespace SynetorExCmd
                 string localProxyIpV4 = synetorConfig.ReadLocalProxyIpV4();
                 Print.Info("localProxyIpV4: " + localProxyIpV4);
 
-                // A missing key and an empty value give different codes: BadUrl here, EmptyUrl in
-                // the later check.
+                // A missing key and an empty value give different codes: NoProbeUrl here,
+                // EmptyProbeUrl in the later check.
                 var urlTemp = synetorConfig.ReadValueFromJson("ex_proxyProbeUrl");
                 string probeUrl = "";
                 if (urlTemp != null)
@@ -106,7 +106,7 @@ namespace SynetorExCmd
                     // Valid TCP ports are 1 through 65535; 0 or 70000 is rejected.
                     if (proxyPort < 1 || proxyPort > 65535)
                     {
-                        Print.Error(String.Format("Bad proxy port: {0}", (proxyPort)));
+                        Print.Error(String.Format("Bad proxy port: {0}", proxyPort));
                         return (int)FailureCodesToClient.BadProxyPort;
                     }
                 }
@@ -120,17 +120,17 @@ namespace SynetorExCmd
                     case ProbeType.ProbeTypeHttpSystem:
                         // System probe passes no explicit proxy, leaving routing to the system
                         // settings.
-                        ret = SendCmdProbe.SendExternalProbe2NevadaHttp(probeUrl, null, localProxyIpV4, isHostEncrypted, nameServer);
+                        ret = SendCmdProbe.SendExternalProbe2NevadaHttp(probeUrl, null, localProxyIpV4, skipCertValidation, nameServer);
                         break;
 
                     case ProbeType.ProbeTypeHttpSynetor:
-                        ret = SendCmdProbe.SendExternalProbe2NevadaHttp(probeUrl, new WebProxy(localProxyIpV4, proxyPort), localProxyIpV4, isHostEncrypted, nameServer);
+                        ret = SendCmdProbe.SendExternalProbe2NevadaHttp(probeUrl, new WebProxy(localProxyIpV4, proxyPort), localProxyIpV4, skipCertValidation, nameServer);
                         break;
 
                     case ProbeType.ProbeTypeHttpNExt:
                         // Transparent probe address is used as the proxy URI, so it must be
                         // accepted by the WebProxy constructor or the probe throws.
-                        ret = SendCmdProbe.SendExternalProbe2NevadaHttp(probeUrl, new WebProxy(transparentProbeAddress), localProxyIpV4, isHostEncrypted, nameServer);
+                        ret = SendCmdProbe.SendExternalProbe2NevadaHttp(probeUrl, new WebProxy(transparentProbeAddress), localProxyIpV4, skipCertValidation, nameServer);
                         break;
 
                 }
