@@ -43,7 +43,7 @@ class TLS : IDisposable
 
         reason = "";
 
-        if (m_SkipCertValidation == true)
+        if (m_SkipCertValidation)
             return true;
 
         if (sslPolicyErrors == SslPolicyErrors.None)
@@ -53,17 +53,14 @@ class TLS : IDisposable
 
         if (chain != null)
         {
-            for (int lIndex = 0; lIndex < chain.ChainStatus.Length; lIndex++)
+            for (int index = 0; index < chain.ChainStatus.Length; index++)
             {
-                X509ChainStatus lCertError = chain.ChainStatus[lIndex];
-                string lErrorString = " ";
-                X509ChainStatusFlags statusFlags = chain.ChainStatus[lIndex].Status;
-                int statusInt = (int)statusFlags;
-                reasons += statusFlags.ToString() + lErrorString + lCertError.StatusInformation;
+                X509ChainStatus certError = chain.ChainStatus[index];
+                reasons += certError.Status + " " + certError.StatusInformation;
             }
         }
 
-        reason = sslPolicyErrors.ToString() + reasons;
+        reason = sslPolicyErrors + reasons;
 
         return false;
     }
@@ -72,44 +69,36 @@ class TLS : IDisposable
 
     public Int32 Get_TlsProtocol()
     {
-        SslProtocols rett;
-
-        rett = sslStream.SslProtocol;
+        SslProtocols result = sslStream.SslProtocol;
         GC.KeepAlive(this);
-        return (Int32)rett;
+        return (Int32)result;
 
     }
 
 
     public Int32 Get_Cipher()
     {
-        CipherAlgorithmType rett;
-
-        rett = sslStream.CipherAlgorithm;
+        CipherAlgorithmType result = sslStream.CipherAlgorithm;
         GC.KeepAlive(this);
-        return (Int32)rett;
+        return (Int32)result;
 
     }
 
 
     public Int32 Get_HashAlgorithm()
     {
-        HashAlgorithmType rett;
-
-        rett = sslStream.HashAlgorithm;
+        HashAlgorithmType result = sslStream.HashAlgorithm;
         GC.KeepAlive(this);
-        return (Int32)rett;
+        return (Int32)result;
 
     }
 
 
     public Int32 Get_KeyExchangeAlgorithm()
     {
-        ExchangeAlgorithmType rett;
-
-        rett = sslStream.KeyExchangeAlgorithm;
+        ExchangeAlgorithmType result = sslStream.KeyExchangeAlgorithm;
         GC.KeepAlive(this);
-        return (Int32)rett;
+        return (Int32)result;
 
     }
 
@@ -118,17 +107,17 @@ class TLS : IDisposable
     {
         X509Certificate2 cert;
 
-        string AuthenticationAlgorithm;
+        string authenticationAlgorithm;
 
         cert = new X509Certificate2(sslStream.RemoteCertificate);
 
         if (cert != null)
-            AuthenticationAlgorithm = cert.PublicKey.Oid.FriendlyName;
+            authenticationAlgorithm = cert.PublicKey.Oid.FriendlyName;
         else
-            AuthenticationAlgorithm = "";
+            authenticationAlgorithm = "";
 
         GC.KeepAlive(this);
-        return AuthenticationAlgorithm;
+        return authenticationAlgorithm;
 
     }
 
@@ -136,32 +125,26 @@ class TLS : IDisposable
     [return: MarshalAs(UnmanagedType.U1)]
     public System.Boolean CanWrite()
     {
-        bool rett;
-
-        rett = sslStream.CanWrite;
+        bool result = sslStream.CanWrite;
         GC.KeepAlive(this);
-        return rett;
+        return result;
     }
 
 
     [return: MarshalAs(UnmanagedType.U1)]
     public System.Boolean CanRead()
     {
-        bool rett;
-
-        rett = sslStream.CanRead;
+        bool result = sslStream.CanRead;
         GC.KeepAlive(this);
-        return rett;
+        return result;
     }
 
 
     public IntPtr GetLocalSocket()
     {
-        IntPtr rett;
-
-        rett = client.Client.Handle;
+        IntPtr result = client.Client.Handle;
         GC.KeepAlive(this);
-        return rett;
+        return result;
     }
 
 
@@ -172,8 +155,6 @@ class TLS : IDisposable
         IPAddress ipAddress = null;
 
         DestroyStream();
-
-        ipAddress = null;
 
         if (!IPAddress.TryParse(ip, out ipAddress))
         {
@@ -186,8 +167,7 @@ class TLS : IDisposable
         m_CreateTimeout = create_timeout * 1000;
         try
         {
-            int cTimeout = m_CreateTimeout;
-            if (client.ConnectAsync(ip, port).Wait(cTimeout) == false)
+            if (!client.ConnectAsync(ip, port).Wait(m_CreateTimeout))
             {
                 throw new System.Exception("Failed to connect a socket at time");
             }
@@ -198,7 +178,7 @@ class TLS : IDisposable
 
             if (exc.InnerException != null && exc.InnerException.GetType() == typeof(SocketException))
             {
-                SocketException sockExc = (SocketException)(exc.InnerException);
+                SocketException sockExc = (SocketException)exc.InnerException;
                 extraInfo = " Error code: ";
 
                 throw new System.Exception("Failed to connect a socket! " + exc.Message + extraInfo + sockExc.ErrorCode);
@@ -244,7 +224,7 @@ class TLS : IDisposable
 
             if (exc.InnerException != null && exc.InnerException.GetType() == typeof(SocketException))
             {
-                SocketException sockExc = (SocketException)(exc.InnerException);
+                SocketException sockExc = (SocketException)exc.InnerException;
                 extraInfo = " Error code: ";
 
                 throw new System.Exception("Failed to Authenticate! " + exc.Message + extraInfo + sockExc.ErrorCode);
@@ -252,15 +232,15 @@ class TLS : IDisposable
 
             if (exc.InnerException != null && exc.InnerException.GetType() == typeof(AuthenticationException))
             {
-                AuthenticationException authExc = (AuthenticationException)(exc.InnerException);
+                AuthenticationException authExc = (AuthenticationException)exc.InnerException;
                 string msg;
                 if (authExc.InnerException == null)
                 {
-                    msg = "Failed to Authenticate! " + authExc.Message + " reason: " + (reason != "" ? reason : "");
+                    msg = "Failed to Authenticate! " + authExc.Message + " reason: " + reason;
                 }
                 else
                 {
-                    msg = "Failed to Authenticate! " + authExc.Message + authExc.InnerException.Message + " reason: " + (reason != "" ? reason : "");
+                    msg = "Failed to Authenticate! " + authExc.Message + authExc.InnerException.Message + " reason: " + reason;
                 }
 
                 throw new System.Exception(msg);
@@ -290,8 +270,6 @@ class TLS : IDisposable
 
         DestroyStream();
 
-        ipAddress = null;
-
         if (!IPAddress.TryParse(ip, out ipAddress))
         {
             throw new System.Exception("Failed to parse IP address " + ip);
@@ -303,7 +281,7 @@ class TLS : IDisposable
         create_timeout = create_timeout * 1000;
         try
         {
-            if (client.ConnectAsync(ip, port).Wait(create_timeout) == false)
+            if (!client.ConnectAsync(ip, port).Wait(create_timeout))
             {
                 throw new System.Exception("Failed to connect a socket at time");
             }
@@ -314,7 +292,7 @@ class TLS : IDisposable
 
             if (exc.InnerException != null && exc.InnerException.GetType() == typeof(SocketException))
             {
-                SocketException sockExc = (SocketException)(exc.InnerException);
+                SocketException sockExc = (SocketException)exc.InnerException;
                 extraInfo = " Error code: ";
 
                 throw new System.Exception("Failed to connect a socket! " + exc.Message + extraInfo + sockExc.ErrorCode);
@@ -352,7 +330,7 @@ class TLS : IDisposable
 
             if (exc.InnerException != null && exc.InnerException.GetType() == typeof(SocketException))
             {
-                SocketException sockExc = (SocketException)(exc.InnerException);
+                SocketException sockExc = (SocketException)exc.InnerException;
                 extraInfo = " Error code: ";
 
                 throw new System.Exception("Failed to Authenticate! " + exc.Message + extraInfo + sockExc.ErrorCode);
@@ -360,16 +338,16 @@ class TLS : IDisposable
 
             if (exc.InnerException != null && exc.InnerException.GetType() == typeof(AuthenticationException))
             {
-                AuthenticationException authExc = (AuthenticationException)(exc.InnerException);
+                AuthenticationException authExc = (AuthenticationException)exc.InnerException;
 
                 string msg;
                 if (authExc.InnerException == null)
                 {
-                    msg = "Failed to Authenticate! " + authExc.Message + " reason: " + (reason != "" ? reason : "");
+                    msg = "Failed to Authenticate! " + authExc.Message + " reason: " + reason;
                 }
                 else
                 {
-                    msg = "Failed to Authenticate! " + authExc.Message + authExc.InnerException.Message + " reason: " + (reason != "" ? reason : "");
+                    msg = "Failed to Authenticate! " + authExc.Message + authExc.InnerException.Message + " reason: " + reason;
                 }
 
                 throw new System.Exception(msg);
@@ -392,12 +370,11 @@ class TLS : IDisposable
         GC.KeepAlive(this);
     }
     // 
-    public Int32 Send_Tls(Byte[] DnsReqBytes)
+    public Int32 Send_Tls(Byte[] dnsReqBytes)
     {
-        int retVal = 0;
         try
         {
-            sslStream.Write(DnsReqBytes);
+            sslStream.Write(dnsReqBytes);
             sslStream.Flush();
         }
         catch (Exception exc)
@@ -406,7 +383,7 @@ class TLS : IDisposable
         }
 
         GC.KeepAlive(this);
-        return retVal;
+        return 0;
     }
 
 
@@ -415,7 +392,7 @@ class TLS : IDisposable
         client = new TcpClient(af);
         client.SendBufferSize = 4096;
         client.ReceiveBufferSize = 4096;
-        if (keepalive_enabled == true)
+        if (keepalive_enabled)
         {
             UInt32 dummy = 0;
 
@@ -427,10 +404,10 @@ class TLS : IDisposable
             Buffer.BlockCopy(BitConverter.GetBytes((uint)1), 0, keepAlive, 0, sizeOfUint);
 
             // Idle time before the first probe (in milliseconds)
-            Buffer.BlockCopy(BitConverter.GetBytes((uint)(tcp_keepalive_idle_time * 1000)), 0, keepAlive, (int)sizeOfUint, sizeOfUint);
+            Buffer.BlockCopy(BitConverter.GetBytes((uint)(tcp_keepalive_idle_time * 1000)), 0, keepAlive, sizeOfUint, sizeOfUint);
 
             // Then send at intevals of... (in milliseconds)
-            Buffer.BlockCopy(BitConverter.GetBytes((uint)(tcp_keepalive_interval * 1000)), 0, keepAlive, (int)(sizeOfUint * 2), sizeOfUint);
+            Buffer.BlockCopy(BitConverter.GetBytes((uint)(tcp_keepalive_interval * 1000)), 0, keepAlive, sizeOfUint * 2, sizeOfUint);
 
             client.Client.IOControl(IOControlCode.KeepAliveValues, keepAlive, null);
         }
@@ -460,9 +437,9 @@ class TLS : IDisposable
         GC.KeepAlive(this);
     }
 
-    protected virtual void Dispose([MarshalAs(UnmanagedType.U1)] bool A_0)
+    protected virtual void Dispose([MarshalAs(UnmanagedType.U1)] bool disposing)
     {
-        if (A_0)
+        if (disposing)
         {
             DestroyStream();
         }
@@ -471,7 +448,7 @@ class TLS : IDisposable
     public void Dispose() /* Implements System.IDisposable.Dispose */
     {
         Dispose(true);
-        global::System.GC.SuppressFinalize(this);
+        GC.SuppressFinalize(this);
         GC.KeepAlive(this);
     }
 }
