@@ -45,12 +45,12 @@ namespace SendCmd
             bool ret = false;
 
             // A null result or a bypassed probe is treated as a direct connection with no proxy.
-            Uri proxy_rv = proxy.GetProxy(probe);
+            Uri proxyUri = proxy.GetProxy(probe);
 
-            if (proxy_rv != null && !proxy.IsBypassed(probe))
+            if (proxyUri != null && !proxy.IsBypassed(probe))
             {
-                printError(string.Format("Sent test to Nevada: proxy set to {0}:{1} ", proxy_rv.Host, proxy_rv.Port) +
-                                    (proxy_rv.Host == localProxyIpV4 ? "(Synetor proxy)" : ""),
+                printError(string.Format("Sent test to Nevada: proxy set to {0}:{1} ", proxyUri.Host, proxyUri.Port) +
+                                    (proxyUri.Host == localProxyIpV4 ? "(Synetor proxy)" : ""),
                                     LogLevel.LoggerLevelHigh);
 
                 ret = true;
@@ -91,29 +91,28 @@ namespace SendCmd
             #endregion
 
             idx = 0;
-            int i = tasks.Length;
+            int totalTasks = tasks.Length;
             //We are awaiting for some responces while we have PARALLEL TASKS or responces list is empty
             do
             {
-                List<Task<IDnsQueryResponse>> lTask = tasks.ToList();
-                int ii;
-                ii = Task.WaitAny(tasks);
+                List<Task<IDnsQueryResponse>> remainingTasks = tasks.ToList();
+                int finishedTask = Task.WaitAny(tasks);
                 //Collect Resolutions; a failed query is passed over unless it is the last one, whose exception reaches the caller
-                if (!tasks[ii].IsFaulted || idx + 1 == i)
-                foreach (DnsResourceRecord RR in tasks[ii].GetAwaiter().GetResult().Answers)
+                if (!tasks[finishedTask].IsFaulted || idx + 1 == totalTasks)
+                foreach (DnsResourceRecord record in tasks[finishedTask].GetAwaiter().GetResult().Answers)
                 {
-                    if (RR is AddressRecord)
+                    if (record is AddressRecord)
                     {
-                        IPAddress rslt = (RR as AddressRecord).Address;
-                        resolutions.Add(rslt);
-                        printError(string.Format("Resolution: {0}", rslt), LogLevel.LoggerLevelHigh, true);
+                        IPAddress address = (record as AddressRecord).Address;
+                        resolutions.Add(address);
+                        printError(string.Format("Resolution: {0}", address), LogLevel.LoggerLevelHigh, true);
                     }
                 }
                 idx++;
                 //Delete completed task from list, since you can waitany for it again.
-                lTask.RemoveAt(ii);
-                tasks = lTask.ToArray();
-            } while (resolutions.Count == 0 && idx < i);
+                remainingTasks.RemoveAt(finishedTask);
+                tasks = remainingTasks.ToArray();
+            } while (resolutions.Count == 0 && idx < totalTasks);
             // Queries still running are cancelled once an answer is in hand, so the method does
             // not wait for the slower servers.
             ts.Cancel(); //Close parallel tasks
@@ -127,12 +126,12 @@ namespace SendCmd
                 throw new Exception("No resolution");
             }
             //Return the first resolution
-            IPAddress rv = resolutions.ElementAt(0);
-            printError(string.Format("First resolution is {0}", rv));
-            if (rv.AddressFamily == System.Net.Sockets.AddressFamily.InterNetworkV6)
-                return String.Format("[{0}]", rv);
+            IPAddress firstAddress = resolutions.ElementAt(0);
+            printError(string.Format("First resolution is {0}", firstAddress));
+            if (firstAddress.AddressFamily == System.Net.Sockets.AddressFamily.InterNetworkV6)
+                return String.Format("[{0}]", firstAddress);
             else
-                return rv.ToString();
+                return firstAddress.ToString();
         }
 
         private static int actualProbe(Uri probeUrl, IWebProxy proxy, bool skipCertValidation, string host = "")
@@ -163,14 +162,14 @@ namespace SendCmd
                     webRequest.ServerCertificateValidationCallback += OnCertificateValidation;
                 }
                 using HttpWebResponse webResponse = (HttpWebResponse)webRequest.GetResponse();
-                printError("Got response : " + webResponse.StatusCode.ToString());
+                printError("Got response : " + webResponse.StatusCode);
                 status = (int)webResponse.StatusCode;
             }
             catch (System.Net.WebException e)
             {
                 HttpWebResponse res;
                 string message;
-                if ((res = (e.Response as HttpWebResponse)) != null)
+                if ((res = e.Response as HttpWebResponse) != null)
                 {
                     // HTTP error replies such as 404 are returned as their status code rather than
                     // as a failure code.
@@ -216,8 +215,8 @@ namespace SendCmd
             try
             {
                 Uri nevadaUrl = new Uri(probeUrl);
-                string ResHost = ResolveHost(nevadaUrl.Host);
-                printError("URL resolution for " + nevadaUrl.Host + " resolved to: " + ResHost);
+                string resolvedHost = ResolveHost(nevadaUrl.Host);
+                printError("URL resolution for " + nevadaUrl.Host + " resolved to: " + resolvedHost);
                 rv = (int)FailureCodesToClient.OK;
             }
             catch (ArgumentException e)
@@ -251,11 +250,11 @@ namespace SendCmd
         internal static int SendExternalProbe2NevadaHTTP(string probeUrl, WebProxy proxy = null, String localProxyIpV4 = "", bool skipCertValidation = false, String alternativeIp = "")
         {
             String oldHost = "";
-            IWebProxy ChkProxy = (proxy != null ? proxy : WebRequest.DefaultWebProxy);
+            IWebProxy probeProxy = proxy ?? WebRequest.DefaultWebProxy;
             UriBuilder nevadaUri = new UriBuilder(probeUrl);
             // When no proxy applies to the probe address, the request goes directly to the
             // fallback IP.
-            if (!checkProxy(ChkProxy, localProxyIpV4, nevadaUri.Uri))
+            if (!checkProxy(probeProxy, localProxyIpV4, nevadaUri.Uri))
             {
                 //IP Resolution failed
                 if (alternativeIp == "")
@@ -269,7 +268,7 @@ namespace SendCmd
                 oldHost = nevadaUri.Host;
                 nevadaUri.Host = alternativeIp;
             }
-            return actualProbe(nevadaUri.Uri, ChkProxy, skipCertValidation, oldHost);
+            return actualProbe(nevadaUri.Uri, probeProxy, skipCertValidation, oldHost);
         }
     }
 }
