@@ -62,7 +62,7 @@ namespace SendCmd
             options.Timeout = TimeSpan.FromSeconds(1);
 
             LookupClient client = new LookupClient(options);
-            List<System.Net.IPAddress> resolutionIp = new List<System.Net.IPAddress>();
+            List<System.Net.IPAddress> resolutions = new List<System.Net.IPAddress>();
             var ts = new System.Threading.CancellationTokenSource();
             int numTasksCreated = 0, numTasks;
             // Two slots per name server, one for the A query and one for the AAAA query, so every
@@ -103,7 +103,7 @@ namespace SendCmd
                     if (answerResult is DnsClient.Protocol.AddressRecord)
                     {
                         System.Net.IPAddress address = (answerResult as DnsClient.Protocol.AddressRecord).Address;
-                        resolutionIp.Add(address);
+                        resolutions.Add(address);
                         SendCmd.printError(string.Format("Resolution: {0}", address), Logger.LogLevel.LOG_INFO, true);
                     }
                 }
@@ -112,13 +112,13 @@ namespace SendCmd
                 // Removing the finished task keeps WaitAny from returning it again at once.
                 working.RemoveAt(index);
                 tasks = working.ToArray();
-            } while (resolutionIp.Count == 0 && numTasksCreated < numTasks);
+            } while (resolutions.Count == 0 && numTasksCreated < numTasks);
 
             // Cancels queries still running once an answer is in hand or none is left.
             ts.Cancel();
-            if (resolutionIp.Count == 0)
+            if (resolutions.Count == 0)
             {
-                SendCmd.printError(string.Format("Failed to resolve url :{0} counter: {1} list: {2}", url, numTasksCreated, resolutionIp.Count), Logger.LogLevel.LOG_ERROR);
+                SendCmd.printError(string.Format("Failed to resolve url :{0} counter: {1} list: {2}", url, numTasksCreated, resolutions.Count), Logger.LogLevel.LOG_ERROR);
                 // Only tasks still pending are listed, because finished ones were removed from the
                 // array.
                 foreach(var task in tasks)
@@ -131,7 +131,7 @@ namespace SendCmd
 
             // Only the first address collected is used, and it comes from whichever query answered
             // first, so it may be IPv4 or IPv6.
-            System.Net.IPAddress ip = resolutionIp.ElementAt(0);
+            System.Net.IPAddress ip = resolutions.ElementAt(0);
 
             SendCmd.printError(string.Format("First resolution is {0}", ip));
             // IPv6 literals need brackets to be placed in a URL host, for example "[::1]".
@@ -182,7 +182,7 @@ namespace SendCmd
                 }
 
                 using HttpWebResponse response = (HttpWebResponse)probe.GetResponse();
-                SendCmd.printError("Got response : " + response.StatusCode.ToString());
+                SendCmd.printError("Got response : " + response.StatusCode);
 
                 returnValue = (int)response.StatusCode;
 
@@ -217,7 +217,7 @@ namespace SendCmd
             {
                 SendCmd.printError("Got an exception while send test to Nevada Message: " + ex.Message + " StackTrace: " + ex.StackTrace, Logger.LogLevel.LOG_ERROR);
                 returnValue = (int)FailureCodesToClient.UnknownExceptionAtSend; //unknown error code
-            };
+            }
             return returnValue;
         }
 
@@ -235,7 +235,7 @@ namespace SendCmd
                 Uri probe = new Uri(probeUrl);
                 string resolvedIP = ResolveHost(probe.Host);
                 SendCmd.printError("URL resolution for " + probe.Host + " resolved to: " + resolvedIP);
-                returnValue = (int)0;
+                returnValue = 0;
             }
             catch (ArgumentException e)
             {
@@ -265,25 +265,25 @@ namespace SendCmd
         {
             string originalHost = "";
 
-            IWebProxy proxyPicked = (proxy == null) ? WebRequest.DefaultWebProxy : proxy;
-            UriBuilder baseUrl = new UriBuilder(probeUrl);
+            IWebProxy proxyPicked = proxy ?? WebRequest.DefaultWebProxy;
+            UriBuilder probeUriBuilder = new UriBuilder(probeUrl);
 
 
             // Without a proxy the request goes directly to alternativeIp, and the original name
             // travels in the host header.
-            if (!checkProxy(proxyPicked, localProxyIpV4, baseUrl.Uri))
+            if (!checkProxy(proxyPicked, localProxyIpV4, probeUriBuilder.Uri))
             {
                 if (alternativeIp == "")
                 {
                     SendCmd.printError("dns_hosts_v4 from config was empty", Logger.LogLevel.LOG_ERROR);
-                    return (int)FailureCodesToClient.NoDnsHosts; // 11;
+                    return (int)FailureCodesToClient.NoDnsHosts;
                 }
 
-                originalHost = baseUrl.Host;
-                baseUrl.Host = alternativeIp;
+                originalHost = probeUriBuilder.Host;
+                probeUriBuilder.Host = alternativeIp;
             }
 
-            return actualProbe(baseUrl.Uri, proxyPicked, skipCertValidation, originalHost);
+            return actualProbe(probeUriBuilder.Uri, proxyPicked, skipCertValidation, originalHost);
         }
     }
 }
